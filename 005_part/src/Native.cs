@@ -40,6 +40,9 @@ internal static class Native
   public static extern IntPtr SetWinEventHook(uint min, uint max, IntPtr mod, WinEventProc cb, uint pid, uint tid, uint flags);
   [DllImport("user32.dll")] public static extern bool UnhookWinEvent(IntPtr hook);
   [DllImport("dwmapi.dll")] private static extern int DwmGetWindowAttribute(IntPtr h, int attr, out RECT r, int size);
+  [DllImport("dwmapi.dll")] private static extern int DwmSetWindowAttribute(IntPtr h, int attr, ref int v, int size);
+  /// <summary>DWMWA_CLOAK (13) hides or shows a window without unmapping it; false when DWM refused.</summary>
+  public static bool Cloak(IntPtr h, bool on) { int v = on ? 1 : 0; try { return DwmSetWindowAttribute(h, 13, ref v, 4) == 0; } catch { return false; } }
 
   [DllImport("user32.dll")] private static extern bool SetProcessDpiAwarenessContext(IntPtr ctx);
   [DllImport("user32.dll")] private static extern bool SetProcessDPIAware();

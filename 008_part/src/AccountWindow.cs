@@ -453,7 +453,7 @@ p{line-height:1.5;margin:0 0 14px}.muted{color:#5f5f66;font-size:15px}a{color:#1
         {
             string dir = Path.Combine(
                 Environment.GetEnvironmentVariable("APPDATA") ?? Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                "hitGO");
+                "zalriVia");
             Directory.CreateDirectory(dir);
             accountWatch = new FileSystemWatcher(dir, "account.json");
             accountWatch.NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite;
@@ -504,8 +504,10 @@ p{line-height:1.5;margin:0 0 14px}.muted{color:#5f5f66;font-size:15px}a{color:#1
         if (Program.Test) { Program.Log("test: would open in the browser " + u.AbsoluteUri); return; }
         try
         {
-            // UseShellExecute hands the URL to the default handler for its scheme.
-            Process.Start(new ProcessStartInfo(u.AbsoluteUri) { UseShellExecute = true });
+            // UseShellExecute hands the URL to the default handler for its scheme; Mono reaches that
+            // handler only as xdg-open by name.
+            Process.Start(Type.GetType("Mono.Runtime") != null ? new ProcessStartInfo("xdg-open", u.AbsoluteUri)
+                                                               : new ProcessStartInfo(u.AbsoluteUri) { UseShellExecute = true });
         }
         catch { }
     }

@@ -1,0 +1,123 @@
+/* Stand-in for the Windows DLL functions the suite P/Invokes (user32, kernel32, shell32, dwmapi).
+ * It answers as a Windows desktop on which no Claude window is open: windows are not found,
+ * attaching a console and the DPI calls report failure, SetWindowPos succeeds, SHAppBarMessage and
+ * the DWM calls fail, keybd_event does nothing. OpenProcess and QueryFullProcessImageName read this
+ * machine's processes from /proc, naming a Mono process by the .exe it runs.
+ * Built with gcc into libwin32.so beside each program; App.config maps each DLL to it. */
+#include <stdint.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <unistd.h>
+#include <limits.h>
+#include <strings.h>
+
+typedef int BOOL;
+typedef void *HWND;
+typedef intptr_t LRESULT;
+typedef struct { int32_t left, top, right, bottom; } RECT;
+typedef BOOL (*ENUMPROC)(HWND, intptr_t);
+
+#define E_FAIL ((int32_t)0x80004005)
+
+/* user32: no windows to find */
+BOOL EnumWindows(ENUMPROC cb, intptr_t l) { (void)cb; (void)l; return 1; }
+BOOL IsWindow(HWND h) { (void)h; return 0; }
+BOOL IsWindowVisible(HWND h) { (void)h; return 0; }
+BOOL IsIconic(HWND h) { (void)h; return 0; }
+HWND GetWindow(HWND h, uint32_t cmd) { (void)h; (void)cmd; return 0; }
+uint32_t GetWindowThreadProcessId(HWND h, uint32_t *pid) { (void)h; if (pid) *pid = 0; return 0; }
+BOOL GetWindowRect(HWND h, RECT *r) { (void)h; if (r) memset(r, 0, sizeof *r); return 0; }
+BOOL SetWindowPos(HWND h, HWND after, int x, int y, int w, int hh, uint32_t flags)
+{ (void)h; (void)after; (void)x; (void)y; (void)w; (void)hh; (void)flags; return 1; }
+int GetWindowTextLength(HWND h) { (void)h; return 0; }
+int GetWindowTextLengthW(HWND h) { (void)h; return 0; }
+intptr_t GetWindowLongPtrW(HWND h, int i) { (void)h; (void)i; return 0; }
+intptr_t SetWindowLongPtrW(HWND h, int i, intptr_t v) { (void)h; (void)i; (void)v; return 0; }
+intptr_t GetWindowLong(HWND h, int i) { (void)h; (void)i; return 0; }
+intptr_t SetWindowLong(HWND h, int i, intptr_t v) { (void)h; (void)i; (void)v; return 0; }
+HWND SetWinEventHook(uint32_t min, uint32_t max, void *mod, void *cb, uint32_t pid, uint32_t tid, uint32_t flags)
+{ (void)min; (void)max; (void)mod; (void)cb; (void)pid; (void)tid; (void)flags; return (HWND)(intptr_t)1; }
+BOOL UnhookWinEvent(HWND hook) { (void)hook; return 1; }
+BOOL SetProcessDpiAwarenessContext(intptr_t ctx) { (void)ctx; return 0; }
+BOOL SetProcessDPIAware(void) { return 0; }
+uint32_t GetDpiForWindow(HWND h) { (void)h; return 0; }
+HWND FindWindow(const void *cls, const void *title) { (void)cls; (void)title; return 0; }
+HWND FindWindowW(const void *cls, const void *title) { (void)cls; (void)title; return 0; }
+BOOL SetForegroundWindow(HWND h) { (void)h; return 0; }
+HWND GetForegroundWindow(void) { return 0; }
+BOOL ShowWindow(HWND h, int cmd) { (void)h; (void)cmd; return 0; }
+LRESULT SendMessage(HWND h, int msg, intptr_t w, void *l) { (void)h; (void)msg; (void)w; (void)l; return 0; }
+LRESULT SendMessageW(HWND h, int msg, intptr_t w, void *l) { (void)h; (void)msg; (void)w; (void)l; return 0; }
+LRESULT SendMessageTimeoutW(HWND h, int msg, intptr_t w, void *l, int flags, int timeout, intptr_t *result)
+{ (void)h; (void)msg; (void)w; (void)l; (void)flags; (void)timeout; if (result) *result = 0; return 0; }
+LRESULT SendMessageTimeout(HWND h, int msg, intptr_t w, void *l, int flags, int timeout, intptr_t *result)
+{ return SendMessageTimeoutW(h, msg, w, l, flags, timeout, result); }
+int GetClassName(HWND h, void *s, int n) { (void)h; (void)s; (void)n; return 0; }
+int GetClassNameW(HWND h, void *s, int n) { (void)h; (void)s; (void)n; return 0; }
+HWND MonitorFromWindow(HWND h, uint32_t flags) { (void)h; (void)flags; return 0; }
+BOOL GetMonitorInfo(HWND m, void *info) { (void)m; (void)info; return 0; }
+BOOL GetMonitorInfoW(HWND m, void *info) { (void)m; (void)info; return 0; }
+void keybd_event(uint8_t vk, uint8_t scan, uint32_t flags, uintptr_t extra) { (void)vk; (void)scan; (void)flags; (void)extra; }
+
+/* dwmapi: DWM gives no answer */
+int32_t DwmGetWindowAttribute(HWND h, int attr, void *v, int size) { (void)h; (void)attr; (void)v; (void)size; return E_FAIL; }
+int32_t DwmSetWindowAttribute(HWND h, int attr, void *v, int size) { (void)h; (void)attr; (void)v; (void)size; return E_FAIL; }
+
+/* shell32: no app bars */
+uintptr_t SHAppBarMessage(uint32_t msg, void *data) { (void)msg; (void)data; return 0; }
+
+/* kernel32 */
+BOOL AttachConsole(int pid) { (void)pid; return 0; }
+BOOL CloseHandle(HWND h) { (void)h; return 1; }
+
+/* A process handle here is its pid; zero when there is no such process. */
+HWND OpenProcess(uint32_t rights, BOOL inherit, int pid)
+{
+  char p[64];
+  (void)rights; (void)inherit;
+  snprintf(p, sizeof p, "/proc/%d", pid);
+  return pid > 0 && access(p, F_OK) == 0 ? (HWND)(intptr_t)pid : 0;
+}
+
+/* The image's full path, as UTF-16; for a Mono process, the .exe it runs. */
+BOOL QueryFullProcessImageNameW(HWND h, int flags, uint16_t *name, int *size)
+{
+  char p[64], path[PATH_MAX], cwd[PATH_MAX], args[8192];
+  int pid = (int)(intptr_t)h, i;
+  ssize_t n;
+  (void)flags;
+  snprintf(p, sizeof p, "/proc/%d/exe", pid);
+  n = readlink(p, path, sizeof path - 1);
+  if (n <= 0) return 0;
+  path[n] = 0;
+  if (strstr(strrchr(path, '/') ? strrchr(path, '/') : path, "mono")) {
+    FILE *f;
+    snprintf(p, sizeof p, "/proc/%d/cmdline", pid);
+    f = fopen(p, "rb");
+    if (!f) return 0;
+    n = (ssize_t)fread(args, 1, sizeof args - 1, f);
+    fclose(f);
+    args[n > 0 ? n : 0] = 0;
+    for (i = 0; i < n; i += (int)strlen(args + i) + 1) {
+      size_t len = strlen(args + i);
+      if (len > 4 && strcasecmp(args + i + len - 4, ".exe") == 0) {
+        if (args[i] == '/') snprintf(path, sizeof path, "%s", args + i);
+        else {
+          snprintf(p, sizeof p, "/proc/%d/cwd", pid);
+          n = readlink(p, cwd, sizeof cwd - 1);
+          if (n <= 0) return 0;
+          cwd[n] = 0;
+          snprintf(path, sizeof path, "%s/%s", cwd, args + i);
+        }
+        break;
+      }
+    }
+  }
+  n = (ssize_t)strlen(path);
+  if (!size || n + 1 > *size) return 0;
+  for (i = 0; i <= n; i++) name[i] = (unsigned char)path[i];
+  *size = (int)n;
+  return 1;
+}
+BOOL QueryFullProcessImageName(HWND h, int flags, uint16_t *name, int *size) { return QueryFullProcessImageNameW(h, flags, name, size); }
