@@ -35,7 +35,7 @@ internal static class Import
 
     public static int Run(bool dryRun)
     {
-        if (Host.IsCodex)
+        if (Host.Codex)
         {
             // Under this host nothing is imported; the reply keeps the usual shape with an empty
             // list.

@@ -32,6 +32,9 @@ static class Program
         { AutoFlush = true });
     }
 
+    // host.txt beside the exe marks the Codex edition.
+    Host.Codex = Host.FileSaysCodex(AppDomain.CurrentDomain.BaseDirectory);
+
     // Option removes each flag and its value from this copy, so reading --files-dir first leaves
     // the command name at args[0] and its target at args[1].
     var args = new List<string>(argv);
@@ -64,13 +67,15 @@ static class Program
         {
           // Everything after the id is rejoined with spaces, so "Weekly every Monday" arrives as
           // one phrase.
-          string w = args.Count > 2 ? string.Join(" ", args.GetRange(2, args.Count - 2).ToArray()) : null;
-          w = Schedule.Normalize(w);
+          string said = args.Count > 2 ? string.Join(" ", args.GetRange(2, args.Count - 2).ToArray()) : null;
+          string w = Schedule.Normalize(said);
           if (w == null) return Fail("Unknown frequency.");
+          // The day and hour the phrase names set the anchor and run hour, as edit --frequency does.
+          int at; DateTime when; Schedule.Details(said, DateTime.Now, out at, out when);
           // Once an imported agent is scheduled here, its cron is cleared so Reschedule goes by
           // the new frequency instead. A frequency with no schedule can never come around by
           // itself, so it is never left paused.
-          return Change(arg1, a => { a.frequency = w; if (a.resumedHere) { a.cron = null; a.realSchedule = null; } if (!Schedule.IsScheduled(w)) a.paused = false; Reschedule(a); });
+          return Change(arg1, a => { a.anchorAt = when.ToString("yyyy-MM-ddTHH:mm:ss"); a.runHour = at; a.frequency = w; if (a.resumedHere) { a.cron = null; a.realSchedule = null; } if (!Schedule.IsScheduled(w)) a.paused = false; Reschedule(a); });
         }
         // Pinning is the default; only an explicit "off" unpins.
         case "pin":                { bool on = args.Count < 3 || args[2].ToLowerInvariant() != "off"; return Change(arg1, a => a.pinned = on); }
@@ -108,7 +113,7 @@ static class Program
           var f = Store.Read(); var a = Store.Find(f, arg1 ?? ""); if (a == null) return Fail("No such agent.");
           // Quiet, so marking it seen prints nothing before the window's own result line.
           Change(arg1, x => x.unread = false, true);
-          Native.DpiAware(); Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
+          Native.MakeDpiAware(); Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
           // A missing or unparsable --scale leaves s at 0, which the window takes as no scale
           // given.
           float s; float.TryParse(Option(args, "--scale") ?? "", System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out s);
@@ -460,7 +465,7 @@ static class Program
   public static void Spawn(params string[] args)
   {
     // The worker is this same exe in another mode, so IsOurs can match it by process name.
-    string exe = Process.GetCurrentProcess().MainModule.FileName;
+    string exe = Self.Exe;
     var psi = new ProcessStartInfo(exe, ClaudeApp.Join(args)) {
       UseShellExecute = true,
       WindowStyle = ProcessWindowStyle.Hidden,
@@ -586,8 +591,8 @@ static class Program
     try
     {
       var p = Process.GetProcessById(pid);
-      // Matches on process name only, so any running copy of this exe counts as ours.
-      bool ours = !p.HasExited && p.ProcessName.Equals(Process.GetCurrentProcess().ProcessName, StringComparison.OrdinalIgnoreCase);
+      // Matches on the exe's file name only, so any running copy of this exe counts as ours.
+      bool ours = !p.HasExited && string.Equals(Path.GetFileName(Self.Image(pid)), Path.GetFileName(Self.Exe), StringComparison.OrdinalIgnoreCase);
       p.Dispose();
       return ours;
     }

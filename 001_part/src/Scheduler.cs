@@ -77,14 +77,14 @@ internal static class Scheduler
         }
         int busy = 0;
         Process me = Process.GetCurrentProcess();
-        string mine = me.MainModule.FileName;
-        foreach (Process p in Process.GetProcessesByName(me.ProcessName))
+        string mine = Self.Exe;
+        foreach (Process p in Process.GetProcesses())
         {
             try
             {
                 // Only other processes started from the same executable file are counted as runs
                 // in progress; ones whose module cannot be read are skipped.
-                if (p.Id != me.Id && string.Equals(p.MainModule.FileName, mine, StringComparison.OrdinalIgnoreCase))
+                if (p.Id != me.Id && string.Equals(Self.Image(p.Id), mine, StringComparison.OrdinalIgnoreCase))
                 {
                     busy++;
                 }

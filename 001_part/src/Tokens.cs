@@ -52,7 +52,7 @@ internal static class Tokens
     public static string Gate(string key)
     {
         // Codex hosts are never gated.
-        if (Host.IsCodex) return "go";
+        if (Host.Codex) return "go";
         try
         {
             var s = State();
@@ -122,7 +122,7 @@ internal static class Tokens
 
     public static void Charge(string key)
     {
-        if (Host.IsCodex) return;
+        if (Host.Codex) return;
         try
         {
             Directory.CreateDirectory(Folder);

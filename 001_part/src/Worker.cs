@@ -37,8 +37,8 @@ static class Worker {
         bool signIn = false;
 
         try {
-            string claude = Host.IsCodex ? null : ClaudeApp.FindExe();
-            if (Host.IsCodex) RunOnCodex(a, agentDir, runDir, out outcome, out needs, out detail, out report, out newName);
+            string claude = Host.Codex ? null : ClaudeApp.FindExe();
+            if (Host.Codex) RunOnCodex(a, agentDir, runDir, out outcome, out needs, out detail, out report, out newName);
             else if (claude == null) {
                 outcome = "I couldn't find Claude on this computer."; needs = "Install the Claude app, then press GO! again."; detail = "claude.exe not found";
             } else {
@@ -48,7 +48,7 @@ static class Worker {
                 File.WriteAllText(Path.Combine(runDir, "prompt.txt"), prompt, new UTF8Encoding(false));
                 File.WriteAllText(Path.Combine(runDir, "rules.txt"), Rules(a, writeDir, Program.SelfEmail()), new UTF8Encoding(false));
 
-                string gateExe = Process.GetCurrentProcess().MainModule.FileName;
+                string gateExe = Self.Exe;
                 var roots = new List<string>();
                 string[] folders = { "Desktop", "Downloads", "Documents", "Pictures", "Videos", "Music" };
                 /* A scheduled run has no chat to ask over, so it can read these folders up front
@@ -254,7 +254,7 @@ static class Worker {
         if (!String.IsNullOrEmpty(requires)) sb.Append("What the job needs: ").Append(requires.Trim()).Append(" If any of it isn't available (an account that isn't connected, a folder that's missing), say so plainly under NEEDS YOU instead of guessing.\n");
         // The blank line is added only when at least one pack line was written.
         if (!String.IsNullOrEmpty(result) || !String.IsNullOrEmpty(requires)) sb.Append("\n");
-        if (Host.IsCodex) {
+        if (Host.Codex) {
             /* On Codex, last time's report goes into the prompt itself. */
             try {
                 if (!String.IsNullOrEmpty(a.lastGoodRunFolder) && File.Exists(Path.Combine(a.lastGoodRunFolder, "report.md"))) {
@@ -464,8 +464,9 @@ ToolLinkRules(a) +
             // The whole tree is killed, since the app's own child processes would otherwise
             // outlive it.
             if (timedOut) KillTree(p.Id);
-            // This second wait gives the killed process, and the output readers, time to finish.
-            p.WaitForExit(10000);
+            // This second wait gives the killed process time to finish, and the parameterless one
+            // waits for the output readers.
+            if (p.WaitForExit(10000)) p.WaitForExit();
             // -1 stands for a process that still hadn't exited.
             code = p.HasExited ? p.ExitCode : -1;
         }

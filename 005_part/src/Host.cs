@@ -8,6 +8,17 @@ internal static class Host
 {
   public static bool Codex = false;
 
+  /// <summary>True when host.txt in the folder says "codex", the Codex edition.</summary>
+  public static bool FileSaysCodex(string folder)
+  {
+    try
+    {
+      string f = System.IO.Path.Combine(folder, "host.txt");
+      return System.IO.File.Exists(f) && System.IO.File.ReadAllText(f).Trim().Equals("codex", StringComparison.OrdinalIgnoreCase);
+    }
+    catch (Exception) { return false; }
+  }
+
   // PIDs of the running host app.
   public static List<uint> Pids()
   {

@@ -64,12 +64,17 @@ internal static class TestKit
     };
     using (Process p = Process.Start(psi))
     {
-      var err = p.StandardError.ReadToEndAsync();
-      var o = p.StandardOutput.ReadToEndAsync();
+      // Read line by line rather than to the end: a program may leave a child behind (a worker)
+      // that holds the same output open long after the program itself has exited.
+      var said = new StringBuilder();
+      Action<StreamReader> pump = r => { string l; while ((l = r.ReadLine()) != null) lock (said) said.Append(l).Append('\n'); };
+      new Thread(() => pump(p.StandardOutput)) { IsBackground = true }.Start();
+      new Thread(() => pump(p.StandardError)) { IsBackground = true }.Start();
       if (stdin != null) { p.StandardInput.Write(stdin); p.StandardInput.Close(); }
       if (!p.WaitForExit(seconds * 1000)) { try { p.Kill(); } catch { } throw new TimeoutException(exe + " " + args); }
-      p.WaitForExit();
-      output = o.Result + err.Result;
+      int was = -1;
+      for (int i = 0; i < 20; i++) { Thread.Sleep(50); lock (said) { if (said.Length == was) break; was = said.Length; } }
+      lock (said) output = said.ToString();
       return p.ExitCode;
     }
   }
