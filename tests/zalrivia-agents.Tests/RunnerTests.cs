@@ -75,6 +75,9 @@ public class RunnerTests
       Assert.True(File.Exists(Path.Combine(run, f)), f);
     Assert.StartsWith("RESULT: I looked into sort my downloads.", File.ReadAllText(Path.Combine(run, "report.md")));
     Assert.Contains("gate-mcp", File.ReadAllText(Path.Combine(run, "mcp.json")));
+    // Claude asked the gate before it saved, and the gate let it write in the files folder.
+    Assert.Contains("ALLOW Write", File.ReadAllText(Path.Combine(run, "gate.log")));
+    Assert.Contains("I saved this in", File.ReadAllText(Path.Combine(run, "report.md")));
     Assert.Equal(true, r.Do("find-claude")["ok"]);
   }
 
