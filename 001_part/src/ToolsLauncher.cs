@@ -20,7 +20,7 @@ internal static class ToolsLauncher
         // form a path are skipped.
         string p = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Windows), "pyw.exe");
         if (File.Exists(p)) return p;
-        foreach (string dir in (System.Environment.GetEnvironmentVariable("PATH") ?? "").Split(';'))
+        foreach (string dir in (System.Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator))
             try { string c = Path.Combine(dir.Trim(), "pyw.exe"); if (File.Exists(c)) return c; } catch { }
         return null;
     }

@@ -20,7 +20,8 @@ internal static class TestKit
 
   static string FindRepo()
   {
-    string d = Path.GetDirectoryName(typeof(TestKit).Assembly.Location);
+
+    string d = AppDomain.CurrentDomain.BaseDirectory;
     while (d != null && !File.Exists(Path.Combine(d, "zalriVia.sln"))) d = Path.GetDirectoryName(d);
     return d;
   }
@@ -85,6 +86,21 @@ internal static class TestKit
   /// </summary>
   public static int RunMain(Type program, string[] args, Action<Form> step, out string output, int seconds = 30)
   {
+    MethodInfo main = program.GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public);
+    return Run(() => (int)main.Invoke(null, new object[] { args }), step, out output, seconds);
+  }
+
+  /// <summary>Shows a window the way its program does, stepping it as RunMain does; returns the window once closed.</summary>
+  public static T RunForm<T>(Func<T> make, Action<Form> step, int seconds = 30) where T : Form
+  {
+    T form = null;
+    string output;
+    Run(() => { form = make(); Application.Run(form); return 0; }, step, out output, seconds);
+    return form;
+  }
+
+  static int Run(Func<int> body, Action<Form> step, out string output, int seconds)
+  {
     int code = -1;
     Exception failure = null;
     var said = new StringWriter();
@@ -113,8 +129,7 @@ internal static class TestKit
         };
         timer.Start();
         Console.SetOut(said);
-        MethodInfo main = program.GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public);
-        code = (int)main.Invoke(null, new object[] { args });
+        code = body();
         timer.Stop();
         Application.ThreadException -= thrown;
       }
