@@ -50,9 +50,9 @@ internal class AgentsScreen : ClaudeOverlay
 
     static string AgentsFile
     {
-        get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".hitgo", "agents", "agents.json"); }
+        get { return Path.Combine(Environment.GetEnvironmentVariable("ZALRIVIA_AGENTS_ROOT") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".zalrivia", "agents"), "agents.json"); }
     }
-    static string AgentsExe { get { return SettingFile("hitgo-agents.exe"); } }
+    static string AgentsExe { get { return SettingFile("zalrivia-agents.exe"); } }
 
     class Hit { public Rectangle R; public string Kind; public AgentInfo Agent; public int Tab; public Suggestion Sugg; public int Slot; public string Label; public int Q, C; }
     private readonly List<Hit> hits = new List<Hit>();

@@ -45,6 +45,8 @@ class ClaudeOverlay : Form {
     // Moves and sizes the window only; it does not activate it and leaves the z-order alone.
     Native.SetWindowPos(Handle, IntPtr.Zero, r.X, r.Y, r.Width, r.Height,
                         SWP_NOZORDER | SWP_NOACTIVATE | SWP_NOOWNERZORDER);
+    // Where SetWindowPos moved nothing (Mono's own windows), the form is placed as a form.
+    if (Bounds != r) Bounds = r;
   }
 
   protected bool WholeScreen {

@@ -175,6 +175,8 @@ internal class FooterForm : Form
 		if (bounds != lastBounds)
 		{
 			Native.SetWindowPos(Handle, IntPtr.Zero, bounds.X, bounds.Y, bounds.Width, bounds.Height, Native.SWP_NOZORDER | Native.SWP_NOACTIVATE | Native.SWP_NOOWNERZORDER);
+			// Where SetWindowPos moved nothing (Mono's own windows), the form is placed as a form.
+			if (Bounds != bounds) Bounds = bounds;
 			lastBounds = bounds;
 			// The search field moves with the footer, so an open search entry would be left behind.
 			CloseSearchEntry();

@@ -44,6 +44,24 @@ internal static class Native
   /// <summary>DWMWA_CLOAK (13) hides or shows a window without unmapping it; false when DWM refused.</summary>
   public static bool Cloak(IntPtr h, bool on) { int v = on ? 1 : 0; try { return DwmSetWindowAttribute(h, 13, ref v, 4) == 0; } catch { return false; } }
 
+  [DllImport("user32.dll")] public static extern bool SetForegroundWindow(IntPtr h);
+  [DllImport("user32.dll", CharSet = CharSet.Unicode)] public static extern IntPtr FindWindow(string cls, string title);
+  [DllImport("user32.dll")] public static extern bool ShowWindow(IntPtr h, int cmd);
+  [DllImport("user32.dll")] public static extern void keybd_event(byte vk, byte scan, uint flags, UIntPtr extra);
+  /// <summary>Makes owner the owner of win, so win stays above it and minimizes with it.</summary>
+  public static void SetOwner(IntPtr win, IntPtr owner) { SetWindowLongPtr(win, GWLP_HWNDPARENT, owner); }
+
+  public const uint MONITOR_DEFAULTTONEAREST = 2;
+  [StructLayout(LayoutKind.Sequential)]
+  public struct MONITORINFO { public int cbSize; public RECT rcMonitor, rcWork; public uint dwFlags; }
+  [DllImport("user32.dll")] public static extern IntPtr MonitorFromWindow(IntPtr h, uint flags);
+  [DllImport("user32.dll", CharSet = CharSet.Unicode)] public static extern bool GetMonitorInfo(IntPtr monitor, ref MONITORINFO mi);
+
+  public const uint ABM_NEW = 0, ABM_REMOVE = 1, ABM_QUERYPOS = 2, ABM_SETPOS = 3;
+  [StructLayout(LayoutKind.Sequential)]
+  public struct APPBARDATA { public int cbSize; public IntPtr hWnd; public uint uCallbackMessage, uEdge; public RECT rc; public IntPtr lParam; }
+  [DllImport("shell32.dll")] public static extern UIntPtr SHAppBarMessage(uint msg, ref APPBARDATA data);
+
   [DllImport("user32.dll")] private static extern bool SetProcessDpiAwarenessContext(IntPtr ctx);
   [DllImport("user32.dll")] private static extern bool SetProcessDPIAware();
   [DllImport("user32.dll")] private static extern uint GetDpiForWindow(IntPtr h);

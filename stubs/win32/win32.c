@@ -1,7 +1,7 @@
 /* Stand-in for the Windows DLL functions the suite P/Invokes (user32, kernel32, shell32, dwmapi).
  * It answers as a Windows desktop on which no Claude window is open: windows are not found,
  * attaching a console and the DPI calls report failure, SetWindowPos succeeds, SHAppBarMessage and
- * the DWM calls fail, keybd_event does nothing. OpenProcess and QueryFullProcessImageName read this
+ * the DWM calls fail, keybd_event does nothing; the one monitor is the X display's screen. OpenProcess and QueryFullProcessImageName read this
  * machine's processes from /proc, naming a Mono process by the .exe it runs.
  * Built with gcc into libwin32.so beside each program; App.config maps each DLL to it. */
 #include <stdint.h>
@@ -11,6 +11,7 @@
 #include <unistd.h>
 #include <limits.h>
 #include <strings.h>
+#include <dlfcn.h>
 
 typedef int BOOL;
 typedef void *HWND;
@@ -55,9 +56,35 @@ LRESULT SendMessageTimeout(HWND h, int msg, intptr_t w, void *l, int flags, int 
 { return SendMessageTimeoutW(h, msg, w, l, flags, timeout, result); }
 int GetClassName(HWND h, void *s, int n) { (void)h; (void)s; (void)n; return 0; }
 int GetClassNameW(HWND h, void *s, int n) { (void)h; (void)s; (void)n; return 0; }
-HWND MonitorFromWindow(HWND h, uint32_t flags) { (void)h; (void)flags; return 0; }
-BOOL GetMonitorInfo(HWND m, void *info) { (void)m; (void)info; return 0; }
-BOOL GetMonitorInfoW(HWND m, void *info) { (void)m; (void)info; return 0; }
+/* One monitor: the X display's screen, read through libX11 when there is a display. */
+typedef struct { int32_t cbSize; RECT rcMonitor, rcWork; uint32_t dwFlags; } MONITORINFO;
+static int screen_size(int *w, int *h)
+{
+  void *x = dlopen("libX11.so.6", RTLD_LAZY);
+  void *(*open)(const char *); int (*width)(void *, int), (*height)(void *, int), (*close)(void *);
+  void *d;
+  if (!x) return 0;
+  open = (void *(*)(const char *))dlsym(x, "XOpenDisplay");
+  width = (int (*)(void *, int))dlsym(x, "XDisplayWidth");
+  height = (int (*)(void *, int))dlsym(x, "XDisplayHeight");
+  close = (int (*)(void *))dlsym(x, "XCloseDisplay");
+  d = open && width && height && close ? open(NULL) : NULL;
+  if (!d) return 0;
+  *w = width(d, 0); *h = height(d, 0);
+  close(d);
+  return 1;
+}
+HWND MonitorFromWindow(HWND h, uint32_t flags) { int w, hh; (void)h; (void)flags; return screen_size(&w, &hh) ? (HWND)(intptr_t)1 : 0; }
+BOOL GetMonitorInfoW(HWND m, MONITORINFO *info)
+{
+  int w, h;
+  if (!m || !info || !screen_size(&w, &h)) return 0;
+  info->rcMonitor.left = info->rcMonitor.top = 0; info->rcMonitor.right = w; info->rcMonitor.bottom = h;
+  info->rcWork = info->rcMonitor;
+  info->dwFlags = 1;  /* MONITORINFOF_PRIMARY */
+  return 1;
+}
+BOOL GetMonitorInfo(HWND m, MONITORINFO *info) { return GetMonitorInfoW(m, info); }
 void keybd_event(uint8_t vk, uint8_t scan, uint32_t flags, uintptr_t extra) { (void)vk; (void)scan; (void)flags; (void)extra; }
 
 /* dwmapi: DWM gives no answer */

@@ -95,7 +95,7 @@ internal static class TestKit
   {
     T form = null;
     string output;
-    Run(() => { form = make(); Application.Run(form); return 0; }, step, out output, seconds);
+    Run(() => { form = make(); Application.Run(form); return 0; }, f => { if (form != null && !form.IsDisposed) step(form); }, out output, seconds);
     return form;
   }
 
