@@ -13,7 +13,7 @@ internal static class Opener
         // blank manage target falls back to the open target.
         bool managed = st.Done && !String.IsNullOrEmpty(st.ManageTarget);
         string type   = managed ? st.ManageType   : st.OpenType;
-        string target = managed ? Environment.ExpandEnvironmentVariables(st.ManageTarget) : st.OpenTarget;
+        string target = Environment.ExpandEnvironmentVariables((managed ? st.ManageTarget : st.OpenTarget) ?? "");
         // Empty targets and "claude" steps launch nothing and count as success.
         if (String.IsNullOrEmpty(target) || type == "claude") return null;
 
@@ -41,7 +41,9 @@ internal static class Opener
     }
 
     static void Shell(string target) {
-        Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
+        // Mono reaches the shell's handler only as xdg-open by name.
+        Process.Start(Type.GetType("Mono.Runtime") != null ? new ProcessStartInfo("xdg-open", "\"" + target + "\"")
+                                                           : new ProcessStartInfo(target) { UseShellExecute = true });
     }
 
     static string ChromePath() {

@@ -620,7 +620,7 @@ internal static class Rewards {
     private static string Python() {
         // PATH entries are trimmed and empty ones skipped. A bad entry that throws is ignored, and
         // the search moves on.
-        foreach (string dir in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(';')) {
+        foreach (string dir in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)) {
             try { if (dir.Trim().Length > 0 && File.Exists(Path.Combine(dir.Trim(), "py.exe"))) return Path.Combine(dir.Trim(), "py.exe"); } catch { }
         }
         string standard = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Programs\Python\Launcher\py.exe");

@@ -62,7 +62,8 @@ internal static class Native
   public struct APPBARDATA { public int cbSize; public IntPtr hWnd; public uint uCallbackMessage, uEdge; public RECT rc; public IntPtr lParam; }
   [DllImport("shell32.dll")] public static extern UIntPtr SHAppBarMessage(uint msg, ref APPBARDATA data);
 
-  [DllImport("user32.dll")] private static extern bool SetProcessDpiAwarenessContext(IntPtr ctx);
+  [DllImport("user32.dll")] public static extern bool SetProcessDpiAwarenessContext(IntPtr ctx);
+  [DllImport("kernel32.dll")] public static extern bool AttachConsole(int pid);
   [DllImport("user32.dll")] private static extern bool SetProcessDPIAware();
   [DllImport("user32.dll")] private static extern uint GetDpiForWindow(IntPtr h);
   /// <summary>
