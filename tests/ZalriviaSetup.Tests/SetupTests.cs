@@ -91,4 +91,30 @@ public class SetupTests
     using (var bmp = new System.Drawing.Bitmap(picture)) Assert.Equal(new System.Drawing.Size(900, 700), bmp.Size);
     Assert.Contains("<td>defaultMode</td><td>unknown</td>", Security.Page(ClaudeState.Read()));
   }
+
+  [Fact]
+  public void TheWindowShowsTheStepsAndItsGoOpensOne()
+  {
+    var setup = new Setup();
+    var folder = new Step { Id = "files", Name = "Make your files folder", Why = "Files land here.", OpenType = "folder", OpenTarget = Path.Combine(home, "Made") };
+    folder.Checks.Add(new Check { Type = "path-exists", Path = Path.Combine(home, "Made") });
+    setup.Steps.Add(folder);
+    setup.Steps.Add(new Step { Id = "extra", Name = "Extra", Why = "Later.", More = true });
+    string caption = null;
+    bool doneAfter = false;
+    TestKit.RunForm(() => new SetupScreen(setup, new System.Drawing.Rectangle(0, 0, 900, 700), 1f, false), f =>
+    {
+      var screen = (SetupScreen)f;
+      caption = screen.Text;
+      screen.Press("go:files");
+      doneAfter = setup.Refresh() && folder.Done;
+      screen.Press("close");
+    });
+    Assert.Equal(Program.SetupTitle, caption);
+    Assert.True(doneAfter);
+    Assert.True(File.Exists(Path.Combine(home, "opened.log")));
+    string output;
+    Assert.Equal(0, Run("--test-video \"" + Path.Combine(home, "video.txt") + "\" --test-follow 0", out output));
+    Assert.Equal("video: none", File.ReadAllText(Path.Combine(home, "video.txt")));
+  }
 }

@@ -1,0 +1,5 @@
+internal interface IProgress { }
+internal enum RowState { Waiting, Working, Done, NeedsYou, Skipped }
+internal class Answers { }
+internal class Mic { }
+internal class Scan { }
