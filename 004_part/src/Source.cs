@@ -256,8 +256,8 @@ internal static class Uninstall {
       } catch (Exception e) { Sys.Note("uninstall: couldn't undo " + Json.Write(r).Trim() + ": " + e.Message); }
     }
 
-    Reg.DeleteTree("HKCU", @"Software\Microsoft\Windows\CurrentVersion\Uninstall\hitGO");
-    Reg.DeleteValue("HKCU", @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run", "hitGO");
+    Reg.DeleteTree("HKCU", @"Software\Microsoft\Windows\CurrentVersion\Uninstall\zalriVia");
+    Reg.DeleteValue("HKCU", @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run", "zalriVia");
     try { if (Directory.Exists(Reports.Dir)) Directory.Delete(Reports.Dir, true); } catch { }
     RemoveSearchIndex();
     Record.Clear();
@@ -270,7 +270,7 @@ internal static class Uninstall {
   static void RemoveSearchIndex() {
     // The toolbar's search database. Not a tracked file, but never left behind: it belongs to
     // what was here, and a reinstall starts again. Retried for a moment.
-    string dir = Path.Combine(Sys.LocalAppData, @"hitGO\search");
+    string dir = Path.Combine(Sys.LocalAppData, @"zalriVia\search");
     // Up to 5 tries, 1 s apart, for about 4 s in all while the search database may still be held
     // open. Only the last failure goes in the log.
     for (int attempt = 0; attempt < 5 && Directory.Exists(dir); attempt++) {
@@ -330,8 +330,8 @@ internal static class Uninstall {
     string path = S(r, "path");
     if (!File.Exists(path)) return;
     string text = File.ReadAllText(path);
-    const string start = "<!-- hitGO: start. hitGO keeps this part up to date; edit outside it. -->";
-    const string end = "<!-- hitGO: end -->";
+    const string start = Config.ClaudeMdStart;
+    const string end = Config.ClaudeMdEnd;
     int before = text.IndexOf(start, StringComparison.Ordinal);
     int after = text.IndexOf(end, StringComparison.Ordinal);
     // There is no block, or the end marker comes before the start marker, so the file is left
@@ -353,8 +353,8 @@ internal static class Uninstall {
   static void StopToolbar() {
     // A sandbox run never stops the toolbar that is really installed.
     if (Sys.Sandbox) return;      // one test never stops what the customer installed
-    string me = Path.Combine(Sys.InstallDir, "hitGO.exe");
-    foreach (Process p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension("hitGO.exe"))) {
+    string me = Path.Combine(Sys.InstallDir, Config.ToolbarExe);
+    foreach (Process p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Config.ToolbarExe))) {
       string path = "";
       try { path = p.MainModule.FileName; } catch { }
       // Only the toolbar started from the install folder is stopped. Another copy with the same

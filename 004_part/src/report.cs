@@ -22,7 +22,7 @@ internal static class Report
         b.AppendLine("- Computer: " + Environment.MachineName + ", " + WindowsVersion());
         b.AppendLine("- Installer: 0.1.135" + (Sys.Sandbox ? " (sandbox, nothing real was changed)" : ""));
         b.AppendLine("- License agreement: " + (a.EulaVersion != null ? "version " + a.EulaVersion + ", agreed" : "not shown (test run)"));
-        b.AppendLine("- Answers: Claude asks" + a.Mode + "; files go in " + a.FilesDir + "; install Chrome if missing: " + (a.InstallChrome ? "yes" : "no"));
+        b.AppendLine("- Answers: Claude asks " + a.Mode + "; files go in " + a.FilesDir + "; install Chrome if missing: " + (a.InstallChrome ? "yes" : "no"));
         b.AppendLine();
         b.AppendLine("## Before");
         b.AppendLine();

@@ -148,3 +148,17 @@ BOOL QueryFullProcessImageNameW(HWND h, int flags, uint16_t *name, int *size)
   return 1;
 }
 BOOL QueryFullProcessImageName(HWND h, int flags, uint16_t *name, int *size) { return QueryFullProcessImageNameW(h, flags, name, size); }
+
+/* winmm: no microphones */
+uint32_t waveInGetNumDevs(void) { return 0; }
+uint32_t waveInGetDevCapsW(uintptr_t id, void *caps, uint32_t size) { (void)id; (void)caps; (void)size; return 2; /* MMSYSERR_BADDEVICEID */ }
+uint32_t waveInOpen(HWND *h, uintptr_t id, void *format, void *cb, void *inst, uint32_t flags)
+{ (void)id; (void)format; (void)cb; (void)inst; (void)flags; if (h) *h = 0; return 2; }
+uint32_t waveInClose(HWND h) { (void)h; return 0; }
+
+/* wintrust: no file here carries a signature Windows trusts */
+int32_t WinVerifyTrust(HWND h, void *action, void *data) { (void)h; (void)action; (void)data; return (int32_t)0x800B0100; /* TRUST_E_NOSIGNATURE */ }
+
+/* ntdll: no WNF state (Focus Assist unknown) */
+int32_t NtQueryWnfStateData(void *name, void *type, void *scope, uint32_t *stamp, void *buf, uint32_t *size)
+{ (void)name; (void)type; (void)scope; (void)buf; if (stamp) *stamp = 0; if (size) *size = 0; return (int32_t)0xC0000001; }

@@ -18,7 +18,8 @@ public class WordsmithTests
   public void OpensAtTheHintCoversUntilLoadedStaysOnItsOriginAndClosesWhenThePageSays()
   {
     TestKit.Home();
-    using (var server = new PageServer(path => "<html><body>Wordsmith</body></html>"))
+    // A page that takes its time, so the window is seen covered before it loads.
+    using (var server = new PageServer(path => { System.Threading.Thread.Sleep(800); return "<html><body>Wordsmith</body></html>"; }))
     {
       Rectangle bounds = Rectangle.Empty;
       bool coveredAtFirst = false, loaded = false, strayed = true;

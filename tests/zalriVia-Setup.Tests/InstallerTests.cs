@@ -1,0 +1,61 @@
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+public class InstallerTests
+{
+  static readonly string Exe = Path.Combine(TestKit.Out, "zalriVia-Setup.exe");
+  readonly string home = TestKit.Home();
+
+  static int Run(string args, out string output) { return TestKit.Start(Exe, args, out output, 180); }
+
+  [Fact]
+  public void TheLicenceMustBeAgreedAndTheCliIsOnlyForASandbox()
+  {
+    string output;
+    Assert.Equal(0, Run("--eula-status", out output));
+    Assert.Contains("\"shipped\":\"" + Eula.Version + "\",\"agreed\":\"\",\"needsAgreement\":true", output);
+    Assert.Equal(2, Run("--cli", out output));
+    Assert.Contains("--cli is for sandbox tests", output);
+  }
+
+  [Fact]
+  public void ASandboxInstallWritesEverythingInsideItAndUninstallUndoesIt()
+  {
+    string sandbox = TestKit.Scratch(), output;
+    string claudeMd = Path.Combine(sandbox, "home", ".claude", "CLAUDE.md");
+    Directory.CreateDirectory(Path.GetDirectoryName(claudeMd));
+    File.WriteAllText(claudeMd, "My notes.\n");
+    Assert.Equal(0, Run("--sandbox \"" + sandbox + "\" --cli --no-chrome --mode default", out output));
+    Assert.Contains("[tools] Done", output);
+    string install = Path.Combine(sandbox, "LocalAppData", "Programs", "zalriVia");
+    Assert.True(File.Exists(Path.Combine(install, "zalriVia.exe")));
+    Assert.True(File.Exists(Path.Combine(install, "setup", "ZalriviaSetup.exe")));
+    Assert.False(File.Exists(Path.Combine(install, "host.txt")));
+    Assert.Contains("zalriVia", File.ReadAllText(Path.Combine(sandbox, "registry.json")));
+    Assert.Contains("Claude asks default;", File.ReadAllText(Directory.GetFiles(sandbox, "*install report*.md").Single()));
+    // A second install replaces its CLAUDE.md block rather than adding another.
+    Assert.Equal(0, Run("--sandbox \"" + sandbox + "\" --cli --no-chrome", out output));
+    string md = File.ReadAllText(claudeMd);
+    Assert.Equal(1, md.Split(new[] { Config.ClaudeMdStart }, StringSplitOptions.None).Length - 1);
+    Assert.StartsWith("My notes.", md);
+    // Nothing reached the real home.
+    Assert.False(Directory.Exists(Path.Combine(home, ".claude")));
+
+    Assert.Equal(0, Run("--sandbox \"" + sandbox + "\" --uninstall --quiet", out output));
+    Assert.False(Directory.Exists(install));
+    Assert.Equal("My notes.\n", File.ReadAllText(claudeMd));
+    Assert.DoesNotContain("zalriVia\"", File.ReadAllText(Path.Combine(sandbox, "registry.json")));
+  }
+
+  [Fact]
+  public void ScanAndVerifyAnswerFromThisComputer()
+  {
+    string output;
+    Assert.Equal(0, Run("--scan", out output));
+    Assert.Contains("[look] Done", output);
+    Assert.Equal(1, Run("--verify \"" + Exe + "\" Anthropic", out output));
+    Assert.Contains("NOT signed by Anthropic", output);
+  }
+}
