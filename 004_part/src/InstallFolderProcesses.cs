@@ -14,7 +14,7 @@ internal static class InstallFolderProcesses
         var found = new List<Info>();
         // The trailing backslash keeps a sibling such as "C:\zalriVia2\" from matching a root of
         // "C:\zalriVia\".
-        var root = Path.GetFullPath(Sys.InstallDir).TrimEnd('\\') + "\\";
+        var root = Path.GetFullPath(Sys.InstallDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         using (var q = new ManagementObjectSearcher("SELECT ProcessId, Name, ExecutablePath, CommandLine FROM Win32_Process"))
             foreach (ManagementObject p in q.Get())
             {

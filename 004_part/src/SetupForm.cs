@@ -587,7 +587,25 @@ internal class SetupForm : Form, IProgress
         using (Bitmap b = new Bitmap(Width, Height))
         {
             DrawToBitmap(b, new Rectangle(0, 0, Width, Height));
+            // Mono's DrawToBitmap draws the form alone; its controls are drawn in on top here.
+            if (Type.GetType("Mono.Runtime") != null) DrawChildren(this, b, Point.Empty);
             b.Save(path, System.Drawing.Imaging.ImageFormat.Png);
+        }
+    }
+
+    private static void DrawChildren(Control parent, Bitmap b, Point at)
+    {
+        for (int i = parent.Controls.Count - 1; i >= 0; i--)
+        {
+            Control c = parent.Controls[i];
+            if (!c.Visible || c.Width <= 0 || c.Height <= 0) continue;
+            Point p = new Point(at.X + c.Left, at.Y + c.Top);
+            using (Bitmap one = new Bitmap(c.Width, c.Height))
+            {
+                c.DrawToBitmap(one, new Rectangle(0, 0, c.Width, c.Height));
+                using (Graphics g = Graphics.FromImage(b)) g.DrawImage(one, p);
+            }
+            DrawChildren(c, b, p);
         }
     }
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Collections.Generic;
 using Xunit;
 
 public class InstallerTests
@@ -57,5 +58,39 @@ public class InstallerTests
     Assert.Contains("[look] Done", output);
     Assert.Equal(1, Run("--verify \"" + Exe + "\" Anthropic", out output));
     Assert.Contains("NOT signed by Anthropic", output);
+  }
+}
+
+public class EulaTests
+{
+  [Fact]
+  public void GoStaysOffUntilTheAgreementIsTickedAndAgreeingSavesItsVersion()
+  {
+    TestKit.Home();
+    Sys.Sandbox = true;
+    Sys.SandboxRoot = TestKit.Scratch();
+    bool offBefore = false, onAfter = false;
+    var form = TestKit.RunForm(() => new SetupForm(true), f =>
+    {
+      var go = TestKit.All<GoButton>(f).Single();
+      var agree = TestKit.All<System.Windows.Forms.CheckBox>(f).Single();
+      offBefore = !go.Enabled;
+      agree.Checked = true;
+      onAfter = go.Enabled;
+      typeof(SetupForm).GetMethod("OnGo", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(f, null);
+    });
+    Assert.True(offBefore);
+    Assert.True(onAfter);
+    Assert.True(form.Agreed);
+    Assert.False(EulaAgreement.NeedsAgreement());
+    Assert.Equal(Eula.Version, File.ReadAllText(Path.Combine(Sys.SandboxRoot, "AppData", "zalriVia", "eula.txt")));
+  }
+
+  [Fact]
+  public void TheUpdateTaskIsMadeThroughSchtasks()
+  {
+    string home = TestKit.Home(), output;
+    Assert.Equal(0, TestKit.Start(Path.Combine(TestKit.Out, "zalriVia-Setup.exe"), "--test-task", out output, 60));
+    Assert.True(File.Exists(Path.Combine(home, ".schtasks", "hitGO Update TEST")));
   }
 }
