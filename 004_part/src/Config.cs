@@ -42,6 +42,8 @@ internal static class Config
     /// Every download a manifest names has to start with this prefix.
     /// </summary>
     public const string UpdateDownloadPrefix = "https://updates.example/download/"; // a manifest downloads from here or nowhere
+    public const string ReportsUrl = "https://reports.example/reports"; // where crash and manual reports go; ZALRIVIA_REPORTS_URL points it elsewhere
+    public const string InstallCheckUrl = "https://reports.example/install-check"; // where install checks go; ZALRIVIA_INSTALL_CHECK_URL points it elsewhere
     public const string UpdateTaskName = "zalriVia Update";
     /// <summary>
     /// The Codex build this copy was tested on, as the update comment above describes.
