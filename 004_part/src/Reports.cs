@@ -166,9 +166,107 @@ internal static class InstallCheck
     }
 }
 
-/// <summary>Updates. (Members only for now: the updates part of the reports issue.)</summary>
+/// <summary>
+/// Updates: --update reads the manifest for this edition and, when it offers a newer version
+/// downloaded from where updates come from (Config.UpdateDownloadPrefix, or beside the manifest
+/// that --update-url names), fetches it and starts it with --quiet-update --after PID. That one
+/// waits for this process, installs its payload over the install, and starts the toolbar again,
+/// putting the old files back if the toolbar doesn't start.
+/// </summary>
 internal static class Updater
 {
-    public static int Check(string url, List<string> keep) { Console.WriteLine("updates are not in this build yet"); return 1; }
-    public static int Apply(int afterPid, bool pretendBadStart) { return 1; }
+    public static int Check(string url, List<string> keep)
+    {
+        string manifestUrl = url ?? (Host.Codex ? Config.UpdateManifestCodexUrl : Config.UpdateManifestUrl);
+        string prefix = url != null ? url.Substring(0, url.LastIndexOf('/') + 1) : Config.UpdateDownloadPrefix;
+        Dictionary<string, object> manifest;
+        try { manifest = Json.Parse(Get(manifestUrl)) as Dictionary<string, object>; }
+        catch (Exception e) { Console.WriteLine("couldn't read the update manifest: " + e.Message); return 1; }
+        object v, u;
+        if (manifest == null || !manifest.TryGetValue("version", out v) || !manifest.TryGetValue("url", out u)) { Console.WriteLine("the update manifest is damaged"); return 1; }
+        string version = Convert.ToString(v), download = Convert.ToString(u);
+        if (!Newer(version, Program.Version)) { Console.WriteLine("up to date: " + Program.Version); return 0; }
+        if (!download.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) { Console.WriteLine("update refused: its download is outside " + prefix); return 1; }
+        string folder = Path.Combine(Path.GetTempPath(), "zalriVia-update-" + version), file = Path.Combine(folder, Config.SetupExe);
+        try
+        {
+            Directory.CreateDirectory(folder);
+            File.WriteAllBytes(file, GetBytes(download));
+            // The files the running installer has beside it (its .config, and under Mono the
+            // Windows stand-in) go beside the update too, so it starts the same way.
+            string here = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+            foreach (string side in new[] { Config.SetupExe + ".config", "libwin32.so" })
+                if (File.Exists(Path.Combine(here, side))) File.Copy(Path.Combine(here, side), Path.Combine(folder, side), true);
+        }
+        catch (Exception e) { Console.WriteLine("couldn't download the update: " + e.Message); return 1; }
+        if (Config.RequireSignedUpdates && !Trust.SignedBy(file, Config.UpdateSigner)) { Console.WriteLine("update refused: it isn't signed by " + Config.UpdateSigner); return 1; }
+        var args = new List<string> { "--quiet-update", "--after", Process.GetCurrentProcess().Id.ToString() };
+        args.AddRange(keep);
+        Sys.Note("update: starting " + version);
+        using (Process.Start(new ProcessStartInfo(file, Quote(args)) { UseShellExecute = false, CreateNoWindow = true })) { }
+        Console.WriteLine("updating to " + version);
+        return 0;
+    }
+
+    public static int Apply(int afterPid, bool pretendBadStart)
+    {
+        try { using (Process p = Process.GetProcessById(afterPid)) p.WaitForExit(60000); } catch (ArgumentException) { }
+        string dir = Sys.InstallDir, old = dir + ".before-update";
+        Sys.Note("update: installing " + Program.Version + " over " + dir);
+        if (Directory.Exists(old)) Files.DeleteTree(old);
+        if (Directory.Exists(dir)) CopyTree(dir, old);
+        Installer.ExtractPayload(dir);
+        if (Started(dir, pretendBadStart)) { Files.DeleteTree(old); Sys.Note("update: done"); return 0; }
+        // The bad-start path: the new files go, the old ones come back, and the old toolbar starts.
+        Sys.Note("update: the toolbar didn't start, so the old version is put back");
+        if (Directory.Exists(old)) { Files.DeleteTree(dir); CopyTree(old, dir); Files.DeleteTree(old); Started(dir, false); }
+        return 3;
+    }
+
+    /// <summary>Starts the toolbar from the install folder; true when it is running a moment later.</summary>
+    static bool Started(string dir, bool pretendBad)
+    {
+        if (pretendBad) return false;
+        string toolbar = Path.Combine(dir, Config.ToolbarExe);
+        if (!File.Exists(toolbar)) return false;
+        if (Sys.Sandbox) { Sys.Note("  sandbox: would start " + toolbar); return true; }
+        try
+        {
+            Process p = Process.Start(new ProcessStartInfo(toolbar) { UseShellExecute = false, WorkingDirectory = dir });
+            return p != null && !p.WaitForExit(5000);
+        }
+        catch { return false; }
+    }
+
+    static void CopyTree(string from, string to)
+    {
+        foreach (string d in Directory.GetDirectories(from, "*", SearchOption.AllDirectories)) Directory.CreateDirectory(d.Replace(from, to));
+        Directory.CreateDirectory(to);
+        foreach (string f in Directory.GetFiles(from, "*", SearchOption.AllDirectories)) File.Copy(f, f.Replace(from, to), true);
+    }
+
+    /// <summary>True when a is a later dotted version than b.</summary>
+    internal static bool Newer(string a, string b)
+    {
+        Version va, vb;
+        return Version.TryParse(a, out va) && Version.TryParse(b, out vb) && va > vb;
+    }
+
+    static string Get(string url) { return Encoding.UTF8.GetString(GetBytes(url)); }
+
+    static byte[] GetBytes(string url)
+    {
+        using (var w = new WebClient())
+        {
+            if (new Uri(url).IsLoopback) w.Proxy = null;
+            return w.DownloadData(url);
+        }
+    }
+
+    static string Quote(List<string> args)
+    {
+        var parts = new List<string>();
+        foreach (string a in args) parts.Add("\"" + a.Replace("\"", "\\\"") + "\"");
+        return string.Join(" ", parts.ToArray());
+    }
 }

@@ -51,6 +51,16 @@ public class InstallerTests
   }
 
   [Fact]
+  public void ThePlanCheckAsksClaudeCodeThroughTheRunner()
+  {
+    string output;
+    Environment.SetEnvironmentVariable("ZALRIVIA_AGENTS_EXE", Path.Combine(TestKit.Out, "zalrivia-agents.exe"));
+    try { Assert.Equal(0, Run("--plan-check", out output)); }
+    finally { Environment.SetEnvironmentVariable("ZALRIVIA_AGENTS_EXE", null); }
+    Assert.Equal("plan check: ok", output.Trim());
+  }
+
+  [Fact]
   public void ScanAndVerifyAnswerFromThisComputer()
   {
     string output;
