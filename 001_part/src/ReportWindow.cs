@@ -107,24 +107,12 @@ internal class ReportWindow : Form
     card.Paint += (o, e) =>
     {
       e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-      using (GraphicsPath p = Round(new RectangleF(0, 0, card.Width - 1, card.Height - 1), Px(10)))
+      using (GraphicsPath p = Ui.Round(new RectangleF(0, 0, card.Width - 1, card.Height - 1), Px(10)))
       using (var fill = new SolidBrush(Card))
       using (var pen = new Pen(Line))
       { e.Graphics.FillPath(fill, p); e.Graphics.DrawPath(pen, p); }
     };
     return card;
-  }
-
-  static GraphicsPath Round(RectangleF r, float rad)
-  {
-    float d = Math.Max(1f, rad * 2f);
-    var p = new GraphicsPath();
-    p.AddArc(r.X, r.Y, d, d, 180, 90);
-    p.AddArc(r.Right - d, r.Y, d, d, 270, 90);
-    p.AddArc(r.Right - d, r.Bottom - d, d, d, 0, 90);
-    p.AddArc(r.X, r.Bottom - d, d, d, 90, 90);
-    p.CloseFigure();
-    return p;
   }
 
   Button Action(string text, EventHandler click)

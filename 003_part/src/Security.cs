@@ -71,7 +71,8 @@ internal static class Security
         return sb.ToString();
     }
 
-    static string Say(object v)
+    /// <summary>A setting as the page and the Status panel say it: on/off, a list, or unknown.</summary>
+    internal static string Say(object v)
     {
         if (v == null) return "unknown";
         if (v is bool) return (bool)v ? "on" : "off";

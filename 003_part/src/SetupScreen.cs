@@ -170,7 +170,7 @@ internal class SetupScreen : Form
         for (int i = 0; i < s.HowTo.Count && !s.Done; i++) Words(g, (i + 1) + ". " + s.HowTo[i], small, Ink2, tx, ref y, inner);
         y += Px(6);
         var card = new Rectangle(x, top, w, y - top);
-        using (GraphicsPath p = Round(card, Px(10))) using (var pen = new Pen(Line)) g.DrawPath(pen, p);
+        using (GraphicsPath p = Ui.Round(new RectangleF(card.X, card.Y, card.Width - 1, card.Height - 1), Px(10))) using (var pen = new Pen(Line)) g.DrawPath(pen, p);
         Button(g, new Rectangle(x + w - Px(120), top + Px(14), Px(100), Px(38)), s.Done && string.IsNullOrEmpty(s.ManageTarget) ? "Open" : "GO!", "go:" + s.Id, !s.Done);
         y += Px(12);
     }
@@ -183,24 +183,10 @@ internal class SetupScreen : Form
         Dictionary<string, object> state;
         try { state = Host.Codex ? CodexState.Read() : ClaudeState.Read(); } catch { state = new Dictionary<string, object>(); }
         foreach (var kv in state)
-            Words(g, kv.Key + ": " + Say(kv.Value), small, Ink2, x + Px(18), ref y, w - Px(36));
+            Words(g, kv.Key + ": " + Security.Say(kv.Value), small, Ink2, x + Px(18), ref y, w - Px(36));
         var card = new Rectangle(x, top, w, y - top + Px(6));
-        using (GraphicsPath p = Round(card, Px(10))) using (var pen = new Pen(Line)) g.DrawPath(pen, p);
+        using (GraphicsPath p = Ui.Round(new RectangleF(card.X, card.Y, card.Width - 1, card.Height - 1), Px(10))) using (var pen = new Pen(Line)) g.DrawPath(pen, p);
         y += Px(20);
-    }
-
-    static string Say(object v)
-    {
-        if (v == null) return "unknown";
-        if (v is bool) return (bool)v ? "on" : "off";
-        var list = v as System.Collections.IEnumerable;
-        if (list != null && !(v is string))
-        {
-            var parts = new List<string>();
-            foreach (object o in list) parts.Add(Convert.ToString(o));
-            return parts.Count == 0 ? "none" : string.Join(", ", parts.ToArray());
-        }
-        return Convert.ToString(v);
     }
 
     void Words(Graphics g, string text, Font f, Color c, int x, ref int y, int w)
@@ -221,23 +207,11 @@ internal class SetupScreen : Form
 
     void Box(Graphics g, Rectangle r, Color fill, Color edge)
     {
-        using (GraphicsPath p = Round(r, Px(6)))
+        using (GraphicsPath p = Ui.Round(new RectangleF(r.X, r.Y, r.Width - 1, r.Height - 1), Px(6)))
         {
             using (var b = new SolidBrush(fill)) g.FillPath(b, p);
             if (edge != Color.Empty) using (var pen = new Pen(edge)) g.DrawPath(pen, p);
         }
-    }
-
-    static GraphicsPath Round(Rectangle r, float rad)
-    {
-        float d = Math.Max(1f, rad * 2f);
-        var p = new GraphicsPath();
-        p.AddArc(r.X, r.Y, d, d, 180, 90);
-        p.AddArc(r.Right - d - 1, r.Y, d, d, 270, 90);
-        p.AddArc(r.Right - d - 1, r.Bottom - d - 1, d, d, 0, 90);
-        p.AddArc(r.X, r.Bottom - d - 1, d, d, 90, 90);
-        p.CloseFigure();
-        return p;
     }
 
     /// <summary>What a click on a button of the window does: close, a step's GO!, More Setup, or the reward's OK.</summary>
