@@ -471,6 +471,9 @@ static class Program
       WindowStyle = ProcessWindowStyle.Hidden,
       WorkingDirectory = Path.GetDirectoryName(exe)
     };
+    // Mono hands a child started through the shell this process's own output, so whoever reads
+    // this verb's answer would wait for the worker too; it gets pipes of its own instead.
+    if (Type.GetType("Mono.Runtime") != null) { psi.UseShellExecute = false; psi.RedirectStandardInput = psi.RedirectStandardOutput = psi.RedirectStandardError = true; }
     var child = Process.Start(psi);
     if (child != null) child.Dispose();
   }
