@@ -114,7 +114,7 @@ internal static class Program
     }
 
     /// <summary>Opens the account page the way the installer does: the account script, with Python.</summary>
-    static void OpenAccount()
+    public static void OpenAccount()
     {
         Python(Path.Combine(ExeDir, "account", "zalrivia_account.py"), "open");
     }

@@ -75,6 +75,40 @@ public class ToolbarTests
     Assert.Equal("my life sidebar: no Claude settings file", output.Trim());
   }
 
+  /// <summary>Signs this computer in through the account stand-in, as a try does, into this process's own app data.</summary>
+  internal static void SignIn()
+  {
+    var psi = new ProcessStartInfo("python3", "\"" + Path.Combine(TestKit.Out, "account", "zalrivia_account.py") + "\" sign-in me@example.com") { UseShellExecute = false };
+    psi.EnvironmentVariables["APPDATA"] = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+    Process.Start(psi).WaitForExit();
+  }
+
+  internal static void SignOut()
+  {
+    File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "zalriVia", "account.json"));
+  }
+
+  [Fact]
+  public void TheButtonsLeadToSignInUntilThisComputerIsSignedIn()
+  {
+    TestKit.Home();
+    SignOut();
+    object locked = "unset", unlocked = null;
+    TestKit.RunForm(() => new ToolbarForm(), f =>
+    {
+      var bar = (ToolbarForm)f;
+      if (!"unset".Equals(locked)) return;
+      locked = bar.OpenGo();
+      SignIn();
+      Program.ShowTokens(bar.Footer);
+      unlocked = bar.OpenGo();
+      bar.Close();
+    });
+    SignOut();
+    Assert.Null(locked);
+    Assert.IsType<GoScreen>(unlocked);
+  }
+
   static T Field<T>(object o, string name) { return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o); }
 
   [Fact]
@@ -82,6 +116,7 @@ public class ToolbarTests
   {
     string home = TestKit.Home();
     string status = null, errorShown = null;
+    SignIn();
     TestKit.RunForm(() => new ToolbarForm(), f =>
     {
       var bar = f as ToolbarForm;
@@ -95,6 +130,7 @@ public class ToolbarTests
       status = Field<string>(go, "status");
       bar.Close();
     });
+    SignOut();
     Assert.Equal("Type or dictate what you'd like done first.", errorShown);
     Assert.Equal("Getting started on: Sort my photos by year", status);
     Assert.Equal("claude://claude.ai/new?q=Sort%20my%20photos%20by%20year%0Aand%20more", File.ReadAllText(Path.Combine(home, "opened.log")).Trim());
@@ -104,6 +140,7 @@ public class ToolbarTests
   public void OpensEachScreenOverTheFallbackBounds()
   {
     TestKit.Home();
+    SignIn();
     Type[] shown = new Type[3];
     System.Drawing.Rectangle fallback = System.Drawing.Rectangle.Empty, covered = System.Drawing.Rectangle.Empty;
     TestKit.RunForm(() => new ToolbarForm(), f =>
@@ -117,6 +154,7 @@ public class ToolbarTests
       covered = bar.Showing.Bounds;
       bar.Close();
     });
+    SignOut();
     Assert.Equal(new[] { typeof(GoScreen), typeof(AgentsScreen), typeof(FilesScreen) }, shown);
     Assert.Equal(fallback, covered);
     var wa = Screen.PrimaryScreen.WorkingArea;
