@@ -150,6 +150,17 @@ internal static class TestKit
     t.Join();
   }
 
+  /// <summary>Ends every process whose environment holds the marker (a scratch folder), such as a scheduler a program left running.</summary>
+  public static void KillByEnvironment(string marker)
+  {
+    foreach (string proc in Directory.GetDirectories("/proc"))
+      try
+      {
+        if (File.ReadAllText(proc + "/environ").Contains(marker)) Process.GetProcessById(int.Parse(Path.GetFileName(proc))).Kill();
+      }
+      catch { }
+  }
+
   /// <summary>The controls of a form of the given type, at any depth.</summary>
   public static IEnumerable<T> All<T>(Control c) where T : Control
   {

@@ -55,13 +55,7 @@ public class ToolbarTests
       for (int i = 0; i < 50 && !File.ReadAllText(log).Contains("launched zalrivia-agents.exe: scheduler"); i++) Thread.Sleep(100);
       bar.Kill();
       // The scheduler the toolbar started runs on its own: end it too, by the agents root it was given.
-      foreach (string proc in Directory.GetDirectories("/proc"))
-        try
-        {
-          if (File.ReadAllText(proc + "/cmdline").Contains("scheduler") && File.ReadAllText(proc + "/environ").Contains(root))
-            Process.GetProcessById(int.Parse(Path.GetFileName(proc))).Kill();
-        }
-        catch { }
+      TestKit.KillByEnvironment(root);
       Assert.Contains("launched zalrivia-agents.exe: scheduler", File.ReadAllText(log));
     }
   }

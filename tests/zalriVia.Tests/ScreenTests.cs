@@ -1,0 +1,104 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Web.Script.Serialization;
+using Xunit;
+
+/// <summary>
+/// The toolbar as a person uses it: the built zalriVia.exe on an X screen of its own (1600x1000),
+/// signed in through the account stand-in, clicked with xdotool. Positions are in the window's
+/// pixels; screens cover the fallback bounds, 1280x860 centred.
+/// </summary>
+public class ScreenTests : IDisposable
+{
+  readonly string home = TestKit.Home(), root = TestKit.Scratch(), temp = TestKit.Scratch();
+  readonly Process xvfb, bar;
+  readonly string display;
+
+  public ScreenTests()
+  {
+    xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 1600x1000x24 -nolisten tcp") { UseShellExecute = false, RedirectStandardOutput = true });
+    display = ":" + xvfb.StandardOutput.ReadLine().Trim();
+    var account = new ProcessStartInfo("python3", "\"" + Path.Combine(TestKit.Out, "account", "zalrivia_account.py") + "\" sign-in me@example.com") { UseShellExecute = false };
+    account.EnvironmentVariables["APPDATA"] = Path.Combine(home, ".config");
+    Process.Start(account).WaitForExit();
+    var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(TestKit.Out, "zalriVia.exe") + "\"") { UseShellExecute = false };
+    psi.EnvironmentVariables["DISPLAY"] = display;
+    psi.EnvironmentVariables["ZALRIVIA_AGENTS_ROOT"] = root;
+    psi.EnvironmentVariables["TMPDIR"] = temp;
+    bar = Process.Start(psi);
+    Window("^zalriVia$");
+  }
+
+  public void Dispose()
+  {
+    try { bar.Kill(); } catch { }
+    TestKit.KillByEnvironment(root);
+    try { xvfb.Kill(); } catch { }
+  }
+
+  string Xdo(string args)
+  {
+    var psi = new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true };
+    psi.EnvironmentVariables["DISPLAY"] = display;
+    using (Process p = Process.Start(psi)) { string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o.Trim(); }
+  }
+
+  /// <summary>The window of that title, waited for.</summary>
+  string Window(string title)
+  {
+    for (int i = 0; i < 100; i++)
+    {
+      string id = Xdo("search --name \"" + title + "\"").Split('\n')[0];
+      if (id.Length > 0) return id;
+      Thread.Sleep(100);
+    }
+    throw new TimeoutException("no window " + title);
+  }
+
+  void Click(string window, int x, int y) { Xdo("windowraise " + window); Xdo("mousemove --window " + window + " " + x + " " + y + " click 1"); Thread.Sleep(700); }
+
+  object[] Agents()
+  {
+    string file = Path.Combine(root, "agents.json");
+    return File.Exists(file) ? (object[])((System.Collections.Generic.Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(File.ReadAllText(file)))["agents"] : new object[0];
+  }
+
+  [Fact]
+  public void MyAgentsSetsUpAnAgentByItsQuestionsAndItsButtonsReachTheRunner()
+  {
+    Click(Window("^zalriVia$"), 110, 20);
+    string agents = Window("^My Agents$");
+    Click(agents, 318, 318);              // Downloads Tidy's GO!: its setup questions
+    Xdo("type \"Big videos\"");
+    Click(agents, 320, 386);              // How often should I look? Weekly
+    Click(agents, 968, 574);              // GO!
+    for (int i = 0; i < 100 && Agents().Length == 0; i++) Thread.Sleep(100);
+    var added = (System.Collections.Generic.Dictionary<string, object>)Agents().Single();
+    Assert.Equal("downloads-tidy", added["catalogId"]);
+    Assert.Equal("Weekly", added["frequency"]);
+    Assert.Contains("Which files matter most to you? Big videos", (string)added["request"]);
+    for (int i = 0; i < 100 && added["lastRunAt"] == null; i++) { Thread.Sleep(200); added = (System.Collections.Generic.Dictionary<string, object>)Agents().Single(); }
+    Click(agents, 1127, 504);             // Pause
+    Thread.Sleep(1500);
+    Assert.Equal(true, ((System.Collections.Generic.Dictionary<string, object>)Agents().Single())["paused"]);
+    Click(agents, 400, 504);              // the row: the agent's report window
+    Assert.NotNull(Window(" - zalriVia$"));
+  }
+
+  [Fact]
+  public void AnIdeaOnGoOpensItsSetupAndMyFilesOpensTheFolderInExplorer()
+  {
+    string toolbar = Window("^zalriVia$");
+    Click(toolbar, 30, 20);
+    Click(Window("^Go$"), 448, 528);       // the first idea's GO!: My Agents, at its setup
+    Assert.NotNull(Window("^My Agents$"));
+    Click(toolbar, 200, 20);
+    Click(Window("^My Files$"), 1050, 38); // Open in File Explorer
+    string opened = Path.Combine(home, "opened.log");
+    for (int i = 0; i < 30 && !File.Exists(opened); i++) Thread.Sleep(100);
+    Assert.EndsWith("Claude Files", File.ReadAllText(opened).Trim());
+  }
+}
