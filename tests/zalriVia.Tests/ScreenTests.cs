@@ -14,27 +14,41 @@ using Xunit;
 public class ScreenTests : IDisposable
 {
   readonly string home = TestKit.Home(), root = TestKit.Scratch(), temp = TestKit.Scratch();
-  readonly Process xvfb, bar;
+  readonly Process xvfb;
   readonly string display;
+
+  readonly Process reports;
+  readonly string received = TestKit.Scratch();
+  Process bar;
 
   public ScreenTests()
   {
     xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 1600x1000x24 -nolisten tcp") { UseShellExecute = false, RedirectStandardOutput = true });
     display = ":" + xvfb.StandardOutput.ReadLine().Trim();
+    reports = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(TestKit.Repo, "stubs", "servers", "reports.py") + "\" --dir \"" + received + "\"")
+      { UseShellExecute = false, RedirectStandardOutput = true });
+    Environment.SetEnvironmentVariable("ZALRIVIA_REPORTS_URL", reports.StandardOutput.ReadLine() + "reports");
     var account = new ProcessStartInfo("python3", "\"" + Path.Combine(TestKit.Out, "account", "zalrivia_account.py") + "\" sign-in me@example.com") { UseShellExecute = false };
     account.EnvironmentVariables["APPDATA"] = Path.Combine(home, ".config");
     Process.Start(account).WaitForExit();
+  }
+
+  /// <summary>Starts the built toolbar on this screen and waits for its window.</summary>
+  string Start()
+  {
     var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(TestKit.Out, "zalriVia.exe") + "\"") { UseShellExecute = false };
     psi.EnvironmentVariables["DISPLAY"] = display;
     psi.EnvironmentVariables["ZALRIVIA_AGENTS_ROOT"] = root;
     psi.EnvironmentVariables["TMPDIR"] = temp;
     bar = Process.Start(psi);
-    Window("^zalriVia$");
+    return Window("^zalriVia$");
   }
 
   public void Dispose()
   {
     try { bar.Kill(); } catch { }
+    try { reports.Kill(); } catch { }
+    Environment.SetEnvironmentVariable("ZALRIVIA_REPORTS_URL", null);
     TestKit.KillByEnvironment(root);
     try { xvfb.Kill(); } catch { }
   }
@@ -69,7 +83,7 @@ public class ScreenTests : IDisposable
   [Fact]
   public void MyAgentsSetsUpAnAgentByItsQuestionsAndItsButtonsReachTheRunner()
   {
-    Click(Window("^zalriVia$"), 110, 20);
+    Click(Start(), 110, 20);
     string agents = Window("^My Agents$");
     Click(agents, 318, 318);              // Downloads Tidy's GO!: its setup questions
     Xdo("type \"Big videos\"");
@@ -91,7 +105,7 @@ public class ScreenTests : IDisposable
   [Fact]
   public void AnIdeaOnGoOpensItsSetupAndMyFilesOpensTheFolderInExplorer()
   {
-    string toolbar = Window("^zalriVia$");
+    string toolbar = Start();
     Click(toolbar, 30, 20);
     Click(Window("^Go$"), 448, 528);       // the first idea's GO!: My Agents, at its setup
     Assert.NotNull(Window("^My Agents$"));
@@ -100,5 +114,40 @@ public class ScreenTests : IDisposable
     string opened = Path.Combine(home, "opened.log");
     for (int i = 0; i < 30 && !File.Exists(opened); i++) Thread.Sleep(100);
     Assert.EndsWith("Claude Files", File.ReadAllText(opened).Trim());
+  }
+
+  string Received()
+  {
+    string dir = Path.Combine(received, "reports");
+    for (int i = 0; i < 100 && !(Directory.Exists(dir) && Directory.GetFiles(dir).Length > 0); i++) Thread.Sleep(200);
+    return File.ReadAllText(Directory.GetFiles(dir).Single());
+  }
+
+  [Fact]
+  public void SendAReportFromTheToolbarReachesTheReportsServerThroughTheInstaller()
+  {
+    string toolbar = Start();
+    Xdo("mousemove --window " + toolbar + " 30 20 click 3");
+    Thread.Sleep(700);
+    Xdo("mousemove --window " + toolbar + " 121 33 click 1");   // Send a report
+    Thread.Sleep(1500);
+    Xdo("type \"The toolbar froze\"");
+    Xdo("mousemove 965 589 click 1");     // Send Report
+    string sent = Received();
+    Assert.Contains("The toolbar froze", sent);
+    Assert.Contains("zalrivia-toolbar.log", sent);
+  }
+
+  [Fact]
+  public void ACrashOnOneStartIsOfferedForSendingOnTheNext()
+  {
+    string crashes = Path.Combine(home, ".config", "zalriVia", "reports");
+    Directory.CreateDirectory(crashes);
+    File.WriteAllText(Path.Combine(crashes, "toolbar-crash.txt"), "2026-12-14 10:00:00\nSystem.InvalidOperationException: boom\n   at Somewhere()");
+    Start();
+    Thread.Sleep(1500);
+    Xdo("mousemove 965 485 click 1");     // Send Report on the offer
+    Assert.Contains("InvalidOperationException: boom", Received());
+    Assert.False(File.Exists(Path.Combine(crashes, "toolbar-crash.txt")));
   }
 }
