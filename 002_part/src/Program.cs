@@ -123,7 +123,7 @@ internal static class Program
     {
         try
         {
-            using (Process.Start(new ProcessStartInfo("pyw", "-3 \"" + script + "\" " + args) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Path.GetDirectoryName(script) })) { }
+            using (Process.Start(new ProcessStartInfo("pyw.exe", "-3 \"" + script + "\" " + args) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Path.GetDirectoryName(script) })) { }
             Log("launched " + Path.GetFileName(script) + ": " + args);
         }
         catch (Exception ex) { Log("couldn't launch " + Path.GetFileName(script) + ": " + ex.Message); }

@@ -150,4 +150,21 @@ public class ScreenTests : IDisposable
     Assert.Contains("InvalidOperationException: boom", Received());
     Assert.False(File.Exists(Path.Combine(crashes, "toolbar-crash.txt")));
   }
+
+  [Fact]
+  public void EachFooterItemOpensItsProgram()
+  {
+    Start();
+    string footer = Window("^zalriVia Footer$"), log = Path.Combine(temp, "ClaudeToolbar.log");
+    Click(footer, 1232, 15);              // Account
+    Click(footer, 89, 15);                // Continue Setup
+    Click(footer, 567, 15);               // Settings
+    Click(footer, 454, 15);               // User's Guide
+    Thread.Sleep(500);
+    string said = File.ReadAllText(log);
+    Assert.Contains("launched ZalriviaSetup.exe:  --claude-bounds", said);
+    Assert.Contains("launched ZalriviaSetup.exe: --settings --claude-bounds", said);
+    Assert.Contains("launched Learn.exe: --claude-bounds", said);
+    Assert.True(said.Contains("launched zalrivia_account.py: open"), said);
+  }
 }
