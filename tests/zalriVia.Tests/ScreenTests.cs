@@ -167,4 +167,19 @@ public class ScreenTests : IDisposable
     Assert.Contains("launched Learn.exe: --claude-bounds", said);
     Assert.True(said.Contains("launched zalrivia_account.py: open"), said);
   }
+
+  [Fact]
+  public void AReportTheServerCantTakeNowWaitsInTheQueue()
+  {
+    Environment.SetEnvironmentVariable("ZALRIVIA_REPORTS_URL", "http://127.0.0.1:" + PageServer.FreePort() + "/reports");
+    string toolbar = Start();
+    Xdo("mousemove --window " + toolbar + " 30 20 click 3");
+    Thread.Sleep(700);
+    Xdo("mousemove --window " + toolbar + " 121 33 click 1");   // Send a report
+    Thread.Sleep(1500);
+    Xdo("mousemove 965 589 click 1");     // Send Report
+    string queue = Path.Combine(home, ".config", "zalriVia", "reports", "queue");
+    for (int i = 0; i < 100 && !(Directory.Exists(queue) && Directory.GetFiles(queue).Length > 0); i++) Thread.Sleep(200);
+    Assert.Single(Directory.GetFiles(queue));
+  }
 }
