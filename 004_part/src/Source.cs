@@ -209,7 +209,7 @@ internal static class Program {
 
   static void Seed() {
     // settings.json and CLAUDE.md only, and only where the sandbox has none yet.
-    string real = Path.Combine(Environment.GetEnvironmentVariable("USERPROFILE"), ".claude");
+    string real = Path.Combine(Environment.GetEnvironmentVariable("USERPROFILE") ?? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".claude");
     string home = Path.Combine(Sys.Home, ".claude");
     Directory.CreateDirectory(home);
     // A file is never overwritten, so a sandbox seeded once keeps its own edits on later runs.

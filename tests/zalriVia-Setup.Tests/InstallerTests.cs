@@ -61,6 +61,16 @@ public class InstallerTests
   }
 
   [Fact]
+  public void SeedCopiesThisHomesClaudeSettingsIntoTheSandbox()
+  {
+    string sandbox = TestKit.Scratch(), output;
+    Directory.CreateDirectory(Path.Combine(home, ".claude"));
+    File.WriteAllText(Path.Combine(home, ".claude", "CLAUDE.md"), "Mine.");
+    Assert.Equal(0, Run("--sandbox \"" + sandbox + "\" --seed --eula-status", out output));
+    Assert.Equal("Mine.", File.ReadAllText(Path.Combine(sandbox, "home", ".claude", "CLAUDE.md")));
+  }
+
+  [Fact]
   public void ScanAndVerifyAnswerFromThisComputer()
   {
     string output;
