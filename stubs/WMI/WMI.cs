@@ -59,13 +59,13 @@ namespace System.Management
 
         static string ReadLink(string path)
         {
-            var buffer = new System.Text.StringBuilder(4096);
-            int n = readlink(path, buffer, buffer.Capacity);
-            return n > 0 ? buffer.ToString(0, n) : null;
+            var buffer = new byte[4096];
+            int n = readlink(path, buffer, buffer.Length);
+            return n > 0 ? System.Text.Encoding.UTF8.GetString(buffer, 0, n) : null;
         }
 
         [System.Runtime.InteropServices.DllImport("libc", SetLastError = true)]
-        static extern int readlink(string path, System.Text.StringBuilder buffer, int size);
+        static extern int readlink(string path, byte[] buffer, int size);
 
         public void Dispose() { }
     }

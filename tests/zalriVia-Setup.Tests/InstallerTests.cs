@@ -71,6 +71,16 @@ public class InstallerTests
   }
 
   [Fact]
+  public void TheWindowsPagesArePictured()
+  {
+    string sandbox = TestKit.Scratch(), shots = TestKit.Scratch(), output;
+    Assert.Equal(0, Run("--sandbox \"" + sandbox + "\" --shots \"" + shots + "\"", out output));
+    foreach (string page in new[] { "0-license", "1-permission", "3-finished" })
+      using (var picture = new System.Drawing.Bitmap(Path.Combine(shots, page + ".png")))
+        Assert.True(picture.Width > 300 && picture.Height > 300, page);
+  }
+
+  [Fact]
   public void ScanAndVerifyAnswerFromThisComputer()
   {
     string output;
