@@ -63,7 +63,7 @@ public class ScreenTests : IDisposable
   /// <summary>The window of that title, waited for.</summary>
   string Window(string title)
   {
-    for (int i = 0; i < 100; i++)
+    for (DateTime end = DateTime.Now.AddSeconds(40); DateTime.Now < end; )
     {
       string id = Xdo("search --name \"" + title + "\"").Split('\n')[0];
       if (id.Length > 0) return id;
