@@ -81,6 +81,18 @@ public class InstallerTests
   }
 
   [Fact]
+  public void MachineMicTurnsOnTheMainMicrophoneSwitch()
+  {
+    // Mono keeps the machine's registry where MONO_REGISTRY_PATH says: a scratch folder here.
+    string registry = TestKit.Scratch(), output;
+    Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
+    try { Assert.Equal(0, Run("--machine-mic", out output)); }
+    finally { Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", null); }
+    string values = Directory.GetFiles(registry, "values.xml", SearchOption.AllDirectories).Single(f => f.Contains("microphone"));
+    Assert.Contains("Allow", File.ReadAllText(values));
+  }
+
+  [Fact]
   public void ScanAndVerifyAnswerFromThisComputer()
   {
     string output;
