@@ -182,4 +182,23 @@ public class ScreenTests : IDisposable
     for (int i = 0; i < 100 && !(Directory.Exists(queue) && Directory.GetFiles(queue).Length > 0); i++) Thread.Sleep(200);
     Assert.Single(Directory.GetFiles(queue));
   }
+
+  [Fact]
+  public void TheEarnBoxOpensItsStepAndTheTokenNotesAreTold()
+  {
+    string state = Path.Combine(home, ".config", "zalriVia");
+    string now = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
+    File.WriteAllText(Path.Combine(state, "tokens.json"), "{\"tokens\": 0, \"used_at_sync\": 0, \"out_since\": \"" + now + "\"," +
+      " \"earn\": [{\"step\": \"files-folder\", \"tokens\": 50, \"label\": \"Make your files folder\", \"kind\": \"setup\"}]," +
+      " \"just_earned\": [{\"step\": \"claude-rules\", \"tokens\": 20, \"label\": \"Teach Claude\", \"at\": \"" + DateTime.UtcNow.AddMinutes(1).ToString("yyyy-MM-dd HH:mm:ss") + "\"}]}");
+    Start();
+    string footer = Window("^zalriVia Footer$"), log = Path.Combine(temp, "ClaudeToolbar.log");
+    Thread.Sleep(1000);
+    Click(footer, 860, 15);               // the earn box, after Settings
+    Thread.Sleep(500);
+    string said = File.ReadAllText(log);
+    Assert.Contains("launched ZalriviaSetup.exe: --go \"files-folder\"", said);
+    Assert.Contains("tokens: check-in 2 note(s)", said);
+    Assert.True(File.Exists(Path.Combine(state, "grace-shown.txt")));
+  }
 }
