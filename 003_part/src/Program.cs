@@ -23,6 +23,9 @@ internal static class Program {
 
     [STAThread]
     private static int Main(string[] args) {
+        // steps.json names folders under %USERPROFILE%, which Windows always sets and Mono doesn't.
+        if (Environment.GetEnvironmentVariable("USERPROFILE") == null)
+            Environment.SetEnvironmentVariable("USERPROFILE", Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
         string markDone = null, go = null, preview = null;
         bool statusOnly = false, payOnly = false, reset = false, ourSetting = false, growMore = false, bring = false;
         int pixW = 0, pixH = 0;
