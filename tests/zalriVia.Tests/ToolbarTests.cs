@@ -12,10 +12,11 @@ public class ToolbarTests
   static readonly string Exe = Path.Combine(TestKit.Out, "zalriVia.exe");
 
   /// <summary>Starts the built toolbar with its own TEMP (where its log goes) and waits for its first log line.</summary>
-  static Process StartToolbar(string temp)
+  static Process StartToolbar(string temp, string root = null)
   {
     var psi = new ProcessStartInfo("mono", "\"" + Exe + "\"") { UseShellExecute = false };
     psi.EnvironmentVariables["TMPDIR"] = temp;
+    psi.EnvironmentVariables["ZALRIVIA_AGENTS_ROOT"] = root ?? TestKit.Scratch();
     Process p = Process.Start(psi);
     string log = Path.Combine(temp, "ClaudeToolbar.log");
     for (int i = 0; i < 100 && !(File.Exists(log) && File.ReadAllText(log).Contains("reports: ")); i++) Thread.Sleep(100);
@@ -47,9 +48,8 @@ public class ToolbarTests
   {
     TestKit.Home();
     string temp = TestKit.Scratch(), root = TestKit.Scratch();
-    Environment.SetEnvironmentVariable("ZALRIVIA_AGENTS_ROOT", root);
     File.WriteAllText(Path.Combine(root, "agents.json"), "{\"agents\":[{\"id\":\"a1\",\"name\":\"Daily\",\"frequency\":\"Daily\",\"status\":\"active\"}]}");
-    using (Process bar = StartToolbar(temp))
+    using (Process bar = StartToolbar(temp, root))
     {
       string log = Path.Combine(temp, "ClaudeToolbar.log");
       for (int i = 0; i < 50 && !File.ReadAllText(log).Contains("launched zalrivia-agents.exe: scheduler"); i++) Thread.Sleep(100);
