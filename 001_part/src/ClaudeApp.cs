@@ -13,9 +13,8 @@ internal static class ClaudeApp
   /// </summary>
   public static string FindExe()
   {
-    foreach (string dir in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator))
-      foreach (string name in new[] { "claude.exe", "claude" })
-        try { string c = Path.Combine(dir.Trim(), name); if (dir.Trim().Length > 0 && File.Exists(c)) return c; } catch { }
+    string onPath = OnPath("claude.exe", "claude");
+    if (onPath != null) return onPath;
     string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
     string local = Path.Combine(home, ".local", "bin", "claude.exe");
     if (File.Exists(local)) return local;
@@ -30,6 +29,15 @@ internal static class ClaudeApp
       if (found.Count > 0) return found[found.Count - 1];
     }
     catch { }
+    return null;
+  }
+
+  /// <summary>The first of the names found in a PATH folder, in PATH's order; null when none is.</summary>
+  public static string OnPath(params string[] names)
+  {
+    foreach (string dir in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator))
+      foreach (string name in names)
+        try { string c = Path.Combine(dir.Trim(), name); if (dir.Trim().Length > 0 && File.Exists(c)) return c; } catch { }
     return null;
   }
 

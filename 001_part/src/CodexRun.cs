@@ -16,9 +16,8 @@ internal static class CodexRun
   /// <summary>codex.exe on PATH, or the one under the user's npm folder; null when there is none.</summary>
   public static string FindExe()
   {
-    foreach (string dir in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator))
-      foreach (string name in new[] { "codex.exe", "codex.cmd", "codex" })
-        try { string c = Path.Combine(dir.Trim(), name); if (dir.Trim().Length > 0 && File.Exists(c)) return c; } catch { }
+    string onPath = ClaudeApp.OnPath("codex.exe", "codex.cmd", "codex");
+    if (onPath != null) return onPath;
     string npm = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "npm", "codex.cmd");
     return File.Exists(npm) ? npm : null;
   }
