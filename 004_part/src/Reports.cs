@@ -263,10 +263,23 @@ internal static class Updater
         }
     }
 
+    /// <summary>Each argument in quotes, by the Windows rules: backslashes before a quote, or before the closing one, are doubled.</summary>
     static string Quote(List<string> args)
     {
-        var parts = new List<string>();
-        foreach (string a in args) parts.Add("\"" + a.Replace("\"", "\\\"") + "\"");
-        return string.Join(" ", parts.ToArray());
+        var sb = new StringBuilder();
+        foreach (string a in args)
+        {
+            if (sb.Length > 0) sb.Append(' ');
+            sb.Append('"');
+            int slashes = 0;
+            foreach (char c in a)
+            {
+                if (c == '\\') { slashes++; continue; }
+                sb.Append('\\', c == '"' ? slashes * 2 + 1 : slashes).Append(c);
+                slashes = 0;
+            }
+            sb.Append('\\', slashes * 2).Append('"');
+        }
+        return sb.ToString();
     }
 }
