@@ -395,7 +395,8 @@ class Installer {
     /// The install folder of the ChatGPT package when one is there.
     static string CodexPackage() {
         string outText;
-        string shell = Path.Combine(Environment.SystemDirectory, @"WindowsPowerShell\v1.0\powershell.exe");
+        // Mono names no system folder; there PowerShell is found on PATH.
+        string shell = Type.GetType("Mono.Runtime") != null ? "powershell.exe" : Path.Combine(Environment.SystemDirectory, @"WindowsPowerShell\v1.0\powershell.exe");
         if (RunQuiet(shell, "-NoProfile -NonInteractive -Command \"(Get-AppxPackage OpenAI.Codex).InstallLocation\"", 30, out outText) != 0) return null;
         // Gives the first output line that starts with a drive letter, so blank lines and any
         // PowerShell noise are skipped.

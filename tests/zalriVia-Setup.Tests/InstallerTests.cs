@@ -51,6 +51,29 @@ public class InstallerTests
   }
 
   [Fact]
+  public void TheCodexEditionInstallsOnlyOnceChatGptIsThereAndSignedIn()
+  {
+    string codex = Path.Combine(TestKit.Out, "codex", "zalriVia-Setup.exe"), sandbox = TestKit.Scratch(), output;
+    string args = "--sandbox \"" + sandbox + "\" --cli --no-chrome";
+    Assert.Equal(0, TestKit.Start(codex, args, out output, 180));
+    Assert.Contains("[codex] fix: This needs the new ChatGPT app", output);
+    Assert.Contains("[tools] Skipped: This waits for ChatGPT.", output);
+    // The package, and the copy of Codex that ChatGPT keeps in the user's folder.
+    Directory.CreateDirectory(Path.Combine(home, "WindowsApps", "OpenAI.Codex_26.1.0.0_x64__2p2nqsd0c76g0"));
+    string bin = Path.Combine(home, ".local", "share", "OpenAI", "Codex", "bin", "26.1");
+    Directory.CreateDirectory(bin);
+    File.Copy(Path.Combine(TestKit.Repo, "stubs", "bin", "codex"), Path.Combine(bin, "codex.exe"));
+    Assert.Equal(0, TestKit.Start(codex, args, out output, 180));
+    Assert.Contains("[codex] fix: ChatGPT isn't signed in.", output);
+    Directory.CreateDirectory(Path.Combine(home, ".codex"));
+    File.WriteAllText(Path.Combine(home, ".codex", "auth.json"), "{}");
+    Assert.Equal(0, TestKit.Start(codex, args, out output, 180));
+    Assert.Contains("[codex] Done: ChatGPT is here and you're signed in. Its Codex is 0.0.0 (stand-in)", output);
+    Assert.Contains("[tools] Done", output);
+    Assert.Equal("codex", File.ReadAllText(Path.Combine(sandbox, "LocalAppData", "Programs", "zalriVia", "host.txt")).Trim());
+  }
+
+  [Fact]
   public void ThePlanCheckAsksClaudeCodeThroughTheRunner()
   {
     string output;
