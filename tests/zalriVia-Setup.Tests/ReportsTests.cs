@@ -2,6 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 public class ReportsTests : IDisposable
@@ -63,6 +66,19 @@ public class ReportsTests : IDisposable
   }
 
   [Fact]
+  public void ABuildWithNoReportsServerSaysReportsAreOff()
+  {
+    var psi = new ProcessStartInfo("mono", "\"" + Exe + "\" --send-reports") { UseShellExecute = false, RedirectStandardOutput = true };
+    psi.EnvironmentVariables["ZALRIVIA_REPORTS_URL"] = "";
+    using (Process p = Process.Start(psi))
+    {
+      Assert.Equal("reports are off in this build", p.StandardOutput.ReadToEnd().Trim());
+      p.WaitForExit();
+      Assert.Equal(2, p.ExitCode);
+    }
+  }
+
+  [Fact]
   public void PreviewShowsWhatWouldGoAndSendsNothing()
   {
     StartServer();
@@ -82,5 +98,77 @@ public class ReportsTests : IDisposable
     Assert.Equal(0, Run("--first-start --after update", out output));
     Assert.Equal("install check sent", output.Trim());
     Assert.Contains("\"after\": \"update\"", File.ReadAllText(Directory.GetFiles(Path.Combine(received, "install-checks")).Single()));
+  }
+
+  [Fact]
+  public void TheSetupWindowOffersAReportOfAFailedStepAndAlwaysIsKeptOnlyWhenSent()
+  {
+    StartServer();
+    string sandbox = TestKit.Scratch(), output, status = null;
+    string settings = Path.Combine(sandbox, "home", ".claude", "settings.json");
+    Directory.CreateDirectory(Path.GetDirectoryName(settings));
+    File.WriteAllText(settings, "{ not json");
+    MethodInfo click = typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance);
+    MethodInfo go = typeof(SetupForm).GetMethod("OnGo", BindingFlags.NonPublic | BindingFlags.Instance);
+    int page = 0;
+    TestKit.RunMain(typeof(Program), new[] { "--sandbox", sandbox }, f =>
+    {
+      var labels = TestKit.All<Label>(f).Where(l => l.Visible).ToList();
+      if (page < 2) { if (page == 0) TestKit.All<CheckBox>(f).Single().Checked = true; page++; go.Invoke(f, null); return; }
+      var skip = labels.FirstOrDefault(l => l.Text == "Skip for now");
+      if (skip != null) { click.Invoke(skip, new object[] { EventArgs.Empty }); return; }
+      var ask = labels.FirstOrDefault(l => l.Text == "Send zalriVia a report?");
+      if (page == 2 && ask != null)
+      {
+        Assert.False(Reports.Always);
+        TestKit.All<CheckBox>(ask.Parent).Single().Checked = true;
+        Assert.False(Reports.Always);
+        page++;
+        click.Invoke(TestKit.All<GoButton>(ask.Parent).Single(), new object[] { EventArgs.Empty });
+        return;
+      }
+      status = labels.Select(l => l.Text).FirstOrDefault(t => t.StartsWith("Sent.") || t.StartsWith("zalriVia couldn't"));
+      if (status != null) f.Close();
+    }, out output, 120);
+    Assert.Equal("Sent. Thank you, it helps us fix it.", status);
+    string sent = File.ReadAllText(Directory.GetFiles(Path.Combine(received, "reports")).Single());
+    Assert.Contains("Setup: \\\"Claude's settings and your files folder\\\" failed", sent);
+    Assert.Contains("\"consent\": \"always\"", sent);
+    Assert.True(Reports.Always);
+  }
+
+  [Fact]
+  public void StoppingSetupPartWaySendsTheCheckAndForSomeoneWhoAlwaysSendsAReport()
+  {
+    StartServer();
+    string sandbox = TestKit.Scratch();
+    Directory.CreateDirectory(Path.Combine(sandbox, "AppData", "zalriVia", "reports"));
+    File.WriteAllText(Path.Combine(sandbox, "AppData", "zalriVia", "reports", "settings.json"), "{\"always\": true}");
+    using (var screen = new XScreen())
+    {
+      var psi = new ProcessStartInfo("mono", "\"" + Exe + "\" --sandbox \"" + sandbox + "\"") { UseShellExecute = false };
+      psi.EnvironmentVariables["DISPLAY"] = screen.Display;
+      using (Process setup = Process.Start(psi))
+      {
+        string window = screen.Window("^zalriVia Setup$");
+        screen.Xdo("windowfocus " + window);
+        screen.Xdo("key space");                 // I agree
+        screen.Click(window, 632, 862);           // GO! on the licence
+        screen.Click(window, 632, 862);           // GO! on the permission page
+        string log = Path.Combine(sandbox, "AppData", "zalriVia", "setup-log.txt");
+        for (DateTime end = DateTime.Now.AddSeconds(30); !File.ReadAllText(log).Contains("sandbox: would download") && DateTime.Now < end; ) Thread.Sleep(200);
+        screen.Close(window);                     // the close box, while Claude's step waits for sign-in
+        string ask = null;
+        for (DateTime end = DateTime.Now.AddSeconds(20); ask == null && DateTime.Now < end; Thread.Sleep(200))
+          ask = screen.Xdo("search --name \"^zalriVia Setup$\"").Split('\n').FirstOrDefault(w => w != window);
+        screen.Xdo("windowfocus " + ask);
+        screen.Xdo("key Tab space");              // the report box stands ticked; Stop now
+        Assert.True(setup.WaitForExit(30000));
+        Assert.Equal(1, setup.ExitCode);
+      }
+    }
+    string sent = File.ReadAllText(Directory.GetFiles(Path.Combine(received, "reports")).Single());
+    Assert.Contains("\"summary\": \"Setup stopped during \\\"Claude\\\"\"", sent);
+    Assert.Contains("closed part way", File.ReadAllText(Directory.GetFiles(Path.Combine(received, "install-checks")).Single()));
   }
 }

@@ -14,8 +14,7 @@ using Xunit;
 public class ScreenTests : IDisposable
 {
   readonly string home = TestKit.Home(), root = TestKit.Scratch(), temp = TestKit.Scratch();
-  readonly Process xvfb;
-  readonly string display;
+  readonly XScreen screen = new XScreen();
 
   readonly Process reports;
   readonly string received = TestKit.Scratch();
@@ -23,8 +22,6 @@ public class ScreenTests : IDisposable
 
   public ScreenTests()
   {
-    xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 1600x1000x24 -nolisten tcp") { UseShellExecute = false, RedirectStandardOutput = true });
-    display = ":" + xvfb.StandardOutput.ReadLine().Trim();
     reports = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(TestKit.Repo, "stubs", "servers", "reports.py") + "\" --dir \"" + received + "\"")
       { UseShellExecute = false, RedirectStandardOutput = true });
     Environment.SetEnvironmentVariable("ZALRIVIA_REPORTS_URL", reports.StandardOutput.ReadLine() + "reports");
@@ -37,7 +34,7 @@ public class ScreenTests : IDisposable
   string Start()
   {
     var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(TestKit.Out, "zalriVia.exe") + "\"") { UseShellExecute = false };
-    psi.EnvironmentVariables["DISPLAY"] = display;
+    psi.EnvironmentVariables["DISPLAY"] = screen.Display;
     psi.EnvironmentVariables["ZALRIVIA_AGENTS_ROOT"] = root;
     psi.EnvironmentVariables["TMPDIR"] = temp;
     bar = Process.Start(psi);
@@ -50,29 +47,12 @@ public class ScreenTests : IDisposable
     try { reports.Kill(); } catch { }
     Environment.SetEnvironmentVariable("ZALRIVIA_REPORTS_URL", null);
     TestKit.KillByEnvironment(root);
-    try { xvfb.Kill(); } catch { }
+    screen.Dispose();
   }
 
-  string Xdo(string args)
-  {
-    var psi = new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true };
-    psi.EnvironmentVariables["DISPLAY"] = display;
-    using (Process p = Process.Start(psi)) { string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o.Trim(); }
-  }
-
-  /// <summary>The window of that title, waited for.</summary>
-  string Window(string title)
-  {
-    for (DateTime end = DateTime.Now.AddSeconds(40); DateTime.Now < end; )
-    {
-      string id = Xdo("search --name \"" + title + "\"").Split('\n')[0];
-      if (id.Length > 0) return id;
-      Thread.Sleep(100);
-    }
-    throw new TimeoutException("no window " + title);
-  }
-
-  void Click(string window, int x, int y) { Xdo("windowraise " + window); Xdo("mousemove --window " + window + " " + x + " " + y + " click 1"); Thread.Sleep(700); }
+  string Xdo(string args) { return screen.Xdo(args); }
+  string Window(string title) { return screen.Window(title); }
+  void Click(string window, int x, int y) { screen.Click(window, x, y); }
 
   object[] Agents()
   {
