@@ -135,6 +135,8 @@ public class ReportsTests : IDisposable
     Assert.Contains("Setup: \\\"Claude's settings and your files folder\\\" failed", sent);
     Assert.Contains("\"consent\": \"always\"", sent);
     Assert.True(Reports.Always);
+    // The install check after the run says how it ended.
+    Assert.Contains("\"outcome\": \"finished with problems\"", File.ReadAllText(Directory.GetFiles(Path.Combine(received, "install-checks")).Single()));
   }
 
   [Fact]
