@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using DocumentFormat.OpenXml;
@@ -167,6 +168,7 @@ internal static class Gate
         return path != null && writeDirs.Any(d => Inside(path, d)) ? null : "Files can only be saved in " + string.Join(" or ", writeDirs) + ".";
       case "Read": case "Grep": case "Glob": case "LS": case "NotebookRead":
         if (path != null && Secret(path)) return "Sign-ins, keys and passwords are never readable.";
+        if (path != null && Regex.IsMatch(path, @"^[\\/]{2}")) return "Network locations are never opened.";
         readSomething = true;
         return null;
       case "WebSearch":
@@ -327,20 +329,21 @@ internal static class Gate
     return "Moved " + f + " to " + t;
   }
 
-  /// <summary>Moves the item into the run's recycled folder, from where the logged line says how to put it back.</summary>
+  /// <summary>Sends the item to the Recycle Bin, the Windows way, so it can be put back.</summary>
   static string Recycle(string path)
   {
     string f = Rooted(path);
-    if (runDir == null) throw new InvalidOperationException("There is no recycle bin for this run.");
-    string bin = Path.Combine(runDir, "recycled", DateTime.Now.ToString("HHmmssfff"));
-    Directory.CreateDirectory(bin);
-    string t = Path.Combine(bin, Path.GetFileName(f.TrimEnd(Path.DirectorySeparatorChar)));
-    if (Directory.Exists(f)) Directory.Move(f, t);
-    else if (File.Exists(f)) File.Move(f, t);
-    else throw new FileNotFoundException("There is nothing at " + f + ".");
-    Acted("recycle " + f + " -> " + t);
+    if (!Directory.Exists(f) && !File.Exists(f)) throw new FileNotFoundException("There is nothing at " + f + ".");
+    // FO_DELETE with FOF_ALLOWUNDO, and no confirmation, progress or error dialogs.
+    var op = new FileOp { func = 3, from = f + "\0", flags = 0x40 | 0x10 | 0x4 | 0x400 };
+    if (SHFileOperationW(ref op) != 0 || op.aborted) throw new IOException("The Recycle Bin didn't take " + f + ".");
+    Acted("recycle " + f);
     return "Sent " + f + " to the recycle bin.";
   }
+
+  [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+  struct FileOp { public IntPtr hwnd; public uint func; public string from, to; public ushort flags; public bool aborted; public IntPtr mappings; public string title; }
+  [DllImport("shell32.dll", CharSet = CharSet.Unicode)] static extern int SHFileOperationW(ref FileOp op);
 
   static string Rooted(string path)
   {

@@ -17,7 +17,6 @@ internal static class Import
                                                 "October", "November", "December" };
 
     private static string SeenFile { get { return Path.Combine(Store.Root, "imported-claude-tasks.txt"); } }
-    private static readonly Mutex Lock = new Mutex(false, @"Local\zalriVia.Agents.Import");
     // What the row says while Claude still runs the job.
     private const string Active = "Currently active in Claude. Click GO! to move it here.";
     // What it says while Claude has the job switched off and this list does not run it yet.
@@ -42,13 +41,13 @@ internal static class Import
             Console.Out.WriteLine(Store.Json().Serialize(new Dictionary<string, object> { { "ok", true }, { "imported", new object[0] }, { "skipped", 0 } }));
             return 0;
         }
-        bool gate = false;
-        // A mutex left by a process that died still grants ownership, so the import goes on rather
-        // than failing.
-        try { try { gate = Lock.WaitOne(15000); } catch (AbandonedMutexException) { gate = true; }
-            if (!gate) throw new IOException("The agents list is busy.");
-            return RunAlone(dryRun); }
-        finally { if (gate) Lock.ReleaseMutex(); }
+        // A lock left by a process that died is free again, so the import goes on rather than
+        // failing.
+        using (FileStream gate = Store.Hold("import.lock", 15000))
+        {
+            if (gate == null) throw new IOException("The agents list is busy.");
+            return RunAlone(dryRun);
+        }
     }
 
     // The GO! button. When Claude has already switched the job off, it runs here from now on; otherwise the row

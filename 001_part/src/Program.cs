@@ -70,12 +70,13 @@ static class Program
           string said = args.Count > 2 ? string.Join(" ", args.GetRange(2, args.Count - 2).ToArray()) : null;
           string w = Schedule.Normalize(said);
           if (w == null) return Fail("Unknown frequency.");
-          // The day and hour the phrase names set the anchor and run hour, as edit --frequency does.
+          // A day other than today or an hour other than 7 in the phrase moves the anchor and run
+          // hour; a plain frequency keeps them, as edit --frequency does.
           int at; DateTime when; Schedule.Details(said, DateTime.Now, out at, out when);
           // Once an imported agent is scheduled here, its cron is cleared so Reschedule goes by
           // the new frequency instead. A frequency with no schedule can never come around by
           // itself, so it is never left paused.
-          return Change(arg1, a => { a.anchorAt = when.ToString("yyyy-MM-ddTHH:mm:ss"); a.runHour = at; a.frequency = w; if (a.resumedHere) { a.cron = null; a.realSchedule = null; } if (!Schedule.IsScheduled(w)) a.paused = false; Reschedule(a); });
+          return Change(arg1, a => { if (when.Date != DateTime.Now.Date || at != 7) { a.anchorAt = when.ToString("yyyy-MM-ddTHH:mm:ss"); a.runHour = at; } else if (w != a.frequency) a.runHour = at; a.frequency = w; if (a.resumedHere) { a.cron = null; a.realSchedule = null; } if (!Schedule.IsScheduled(w)) a.paused = false; Reschedule(a); });
         }
         // Pinning is the default; only an explicit "off" unpins.
         case "pin":                { bool on = args.Count < 3 || args[2].ToLowerInvariant() != "off"; return Change(arg1, a => a.pinned = on); }

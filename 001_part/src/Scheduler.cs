@@ -1,13 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Threading;
 
 internal static class Scheduler
 {
     public const int MaxAtOnce = 2;
-    private const string MutexName = "Local\\zalriVia.Agents.Scheduler";
-    private const string StopName = "Local\\zalriVia.Agents.Scheduler.Stop";
+    // Files in the agents root: the lock a loop holds for its life, and the stop a loop looks for.
+    private const string LockName = "scheduler.lock";
+    private const string StopName = "scheduler.stop";
 
     public static int Loop(bool stop)
     {
@@ -15,64 +17,54 @@ internal static class Scheduler
         {
             return Stop();
         }
-        bool first;
-        // The named mutex is created already owned; only the process that created it runs the
-        // loop, any later caller returns 0 at once.
-        using (Mutex m = new Mutex(true, MutexName, out first))
+        // Only the process that holds the lock file runs the loop; any later caller returns 0 at
+        // once.
+        using (FileStream m = Store.Hold(LockName, 0))
         {
-            if (!first)
+            if (m == null)
             {
                 return 0;
             }
-            using (EventWaitHandle ask = new EventWaitHandle(false, EventResetMode.AutoReset, StopName))
+            string ask = Path.Combine(Store.Root, StopName);
+            File.Delete(ask);
+            do
             {
-                do
-                {
-                    // Errors in one tick are swallowed so a single failure never ends the loop.
-                    try { Tick(); } catch { }
-                } while (!ask.WaitOne(30000));
-                m.ReleaseMutex();
-                return 0;
-            }
+                // Errors in one tick are swallowed so a single failure never ends the loop.
+                try { Tick(); } catch { }
+            } while (!Asked(ask, 30000));
+            File.Delete(ask);
+            return 0;
         }
+    }
+
+    // Waits up to ms for the stop file; true once it is there.
+    private static bool Asked(string file, int ms)
+    {
+        for (DateTime until = DateTime.UtcNow.AddMilliseconds(ms); DateTime.UtcNow < until; Thread.Sleep(200))
+        {
+            if (File.Exists(file)) return true;
+        }
+        return File.Exists(file);
     }
 
     private static int Stop()
     {
-        bool was = false;
+        bool was;
         bool ok = true;
-        EventWaitHandle ask;
-        Mutex m;
-        // The stop event exists only while a loop holds it open, so finding it means a loop was
-        // running.
-        if (EventWaitHandle.TryOpenExisting(StopName, out ask))
+        // The lock file is held only while a loop runs, so a lock that can't be had means a loop
+        // was running.
+        using (FileStream m = Store.Hold(LockName, 0))
         {
-            was = true;
-            using (ask)
+            was = m == null;
+        }
+        if (was)
+        {
+            File.WriteAllText(Path.Combine(Store.Root, StopName), "");
+            // Holding the lock proves the loop has left; if it takes over 10 seconds the result
+            // reports ok false and exit code 1.
+            using (FileStream m = Store.Hold(LockName, 10000))
             {
-                ask.Set();
-            }
-            if (Mutex.TryOpenExisting(MutexName, out m))
-            {
-                using (m)
-                {
-                    try
-                    {
-                        // Acquiring the mutex proves the loop has left; if it takes over 10
-                        // seconds the result reports ok false and exit code 1.
-                        ok = m.WaitOne(10000);
-                        if (ok)
-                        {
-                            m.ReleaseMutex();
-                        }
-                    }
-                    catch (AbandonedMutexException)
-                    {
-                        // An abandoned mutex means the owner ended without releasing it, which
-                        // still counts as stopped.
-                        ok = true;
-                    }
-                }
+                ok = m != null;
             }
         }
         int busy = 0;

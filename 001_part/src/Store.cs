@@ -51,10 +51,20 @@ internal static class Store
         ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".zalrivia", "agents");
 
     /// <summary>
-    /// Named mutex shared by every process in this Windows session, so separate programs serialize
-    /// on the same agents.json.
+    /// A lock file in the agents root, held open unshared and locked by one process at a time, so
+    /// separate programs serialize on the same agents.json. Null when it stays busy past wait ms.
     /// </summary>
-    private static readonly Mutex Lock = new Mutex(false, @"Local\zalriVia.Agents.Store");
+    public static FileStream Hold(string name, int wait)
+    {
+        Directory.CreateDirectory(Root);
+        DateTime until = DateTime.UtcNow.AddMilliseconds(wait);
+        for (;;)
+        {
+            FileStream s = null;
+            try { s = new FileStream(Path.Combine(Root, name), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); s.Lock(0, 1); return s; }
+            catch (IOException) { if (s != null) s.Dispose(); if (DateTime.UtcNow >= until) return null; Thread.Sleep(50); }
+        }
+    }
 
     public static string FilePath { get { return Path.Combine(Root, "agents.json"); } }
     public static string AgentDir(string id) { return Path.Combine(Root, id); }
@@ -100,14 +110,12 @@ internal static class Store
     /// <summary>Read, change and write as one step. The lock spans the round trip so two writers cannot take turns stepping on each other.</summary>
     public static T Update<T>(Func<AgentFile, T> change)
     {
-        bool held = false;
+        FileStream held = null;
         try
         {
-            // An abandoned mutex means the last owner died while holding it; this thread owns it
-            // now, so the work goes ahead.
-            try { held = Lock.WaitOne(15000); }
-            catch (AbandonedMutexException) { held = true; }
-            if (!held) throw new IOException("The agents list is busy.");
+            // The lock goes with its owner, so one left by a process that died is free again.
+            held = Hold("agents.lock", 15000);
+            if (held == null) throw new IOException("The agents list is busy.");
             var f = Read();
             var result = change(f);
             // Status is always recomputed from the flags before writing, so a status set inside
@@ -116,7 +124,7 @@ internal static class Store
             Write(f);
             return result;
         }
-        finally { if (held) Lock.ReleaseMutex(); }
+        finally { if (held != null) held.Dispose(); }
     }
 
     public static string StatusOf(Agent a)

@@ -1,7 +1,7 @@
 /* Stand-in for the Windows DLL functions the suite P/Invokes (user32, kernel32, shell32, dwmapi).
  * It answers as a Windows desktop on which no Claude window is open: windows are not found,
  * attaching a console and the DPI calls report failure, SetWindowPos succeeds, SHAppBarMessage and
- * the DWM calls fail, keybd_event does nothing; the one monitor is the X display's screen. OpenProcess and QueryFullProcessImageName read this
+ * the DWM calls fail, keybd_event does nothing, the Recycle Bin is the desktop trash; the one monitor is the X display's screen. OpenProcess and QueryFullProcessImageName read this
  * machine's processes from /proc, naming a Mono process by the .exe it runs.
  * Built with gcc into libwin32.so beside each program; App.config maps each DLL to it. */
 #include <stdint.h>
@@ -12,6 +12,7 @@
 #include <limits.h>
 #include <strings.h>
 #include <dlfcn.h>
+#include <sys/stat.h>
 
 typedef int BOOL;
 typedef void *HWND;
@@ -93,6 +94,39 @@ int32_t DwmSetWindowAttribute(HWND h, int attr, void *v, int size) { (void)h; (v
 
 /* shell32: no app bars */
 uintptr_t SHAppBarMessage(uint32_t msg, void *data) { (void)msg; (void)data; return 0; }
+
+/* shell32: the Recycle Bin is the desktop trash, $HOME/.local/share/Trash (FO_DELETE with
+ * FOF_ALLOWUNDO moves each item of the double-null list there; anything else is refused) */
+typedef struct { HWND hwnd; uint32_t func; const uint16_t *from, *to; uint16_t flags; BOOL aborted; void *map; const uint16_t *title; } SHFILEOP;
+static void utf8(const uint16_t *w, char *out, size_t n)
+{
+  size_t o = 0;
+  for (; *w && o + 4 < n; w++) {
+    if (*w < 0x80) out[o++] = (char)*w;
+    else if (*w < 0x800) { out[o++] = (char)(0xC0 | *w >> 6); out[o++] = (char)(0x80 | (*w & 0x3F)); }
+    else { out[o++] = (char)(0xE0 | *w >> 12); out[o++] = (char)(0x80 | (*w >> 6 & 0x3F)); out[o++] = (char)(0x80 | (*w & 0x3F)); }
+  }
+  out[o] = 0;
+}
+int SHFileOperationW(SHFILEOP *op)
+{
+  static const char *levels[] = { "/.local", "/.local/share", "/.local/share/Trash", "/.local/share/Trash/files" };
+  char from[PATH_MAX], to[PATH_MAX];
+  const uint16_t *w;
+  const char *home = getenv("HOME"), *name;
+  int i;
+  if (!op || op->func != 3 || !(op->flags & 0x40) || !home) return 0x78;
+  for (i = 0; i < 4; i++) { snprintf(to, sizeof to, "%s%s", home, levels[i]); mkdir(to, 0700); }
+  for (w = op->from; w && *w; ) {
+    utf8(w, from, sizeof from);
+    while (*w++) ;
+    name = strrchr(from, '/') ? strrchr(from, '/') + 1 : from;
+    snprintf(to, sizeof to, "%s%s/%s", home, levels[3], name);
+    for (i = 2; access(to, F_OK) == 0; i++) snprintf(to, sizeof to, "%s%s/%s.%d", home, levels[3], name, i);
+    if (rename(from, to) != 0) { op->aborted = 1; return 0x7C; }
+  }
+  return 0;
+}
 
 /* kernel32 */
 BOOL AttachConsole(int pid) { (void)pid; return 0; }

@@ -64,8 +64,9 @@ public class GateTests
       Ask("mcp__gmail__archive_email", "{}"),
       Ask("PowerShell", "{\"command\":\"Get-ChildItem -Path 'C:\\\\x' | Sort-Object Length\"}"),
       Ask("PowerShell", "{\"command\":\"Remove-Item -Path 'C:\\\\x'\"}"),
-      Ask("Read", "{\"file_path\":\"/home/pat/.ssh/id_rsa\"}"));
-    Assert.Equal(new[] { "allow", "deny", "allow", "deny", "deny", "deny", "allow", "deny", "deny" }, r.Select(Behavior).ToArray());
+      Ask("Read", "{\"file_path\":\"/home/pat/.ssh/id_rsa\"}"),
+      Ask("Read", "{\"file_path\":\"\\\\\\\\server\\\\share\\\\a.txt\"}"));
+    Assert.Equal(new[] { "allow", "deny", "allow", "deny", "deny", "deny", "allow", "deny", "deny", "deny" }, r.Select(Behavior).ToArray());
     var late = Gate("", Ask("Read", "{\"file_path\":\"/tmp/x\"}"), Ask("WebFetch", "{\"url\":\"https://example.com\"}"));
     Assert.Equal("deny", Behavior(late[1]));
   }
@@ -97,7 +98,8 @@ public class GateTests
       "{\"name\":\"make_folder\",\"arguments\":{\"path\":\"/tmp/elsewhere-zalrivia\"}}");
     Assert.True(Directory.Exists(Path.Combine(root, "Sorted")));
     Assert.False(File.Exists(Path.Combine(root, "Sorted", "old.txt")));
-    Assert.Single(Directory.GetFiles(Path.Combine(run, "recycled"), "old.txt", SearchOption.AllDirectories));
+    // In the Recycle Bin, outside the run's folder that deleting the agent removes.
+    Assert.True(File.Exists(Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".local", "share", "Trash", "files", "old.txt")));
     Assert.Contains("only allowed inside", r[3]);
     Assert.Equal(3, File.ReadAllLines(Path.Combine(run, "actions.log")).Length);
   }

@@ -46,6 +46,20 @@ public class RunnerTests
     Assert.Equal(DayOfWeek.Monday, DateTime.Parse((string)a["anchorAt"]).DayOfWeek);
     Assert.Equal(DayOfWeek.Monday, DateTime.Parse((string)a["nextRunAt"]).DayOfWeek);
     Assert.Equal("Unknown frequency.", r.Do("frequency " + id + " whenever the moon is blue")["error"]);
+    // A plain word, as the toolbar's menu sends, keeps the day and hour.
+    r.Do("frequency " + id + " Weekly");
+    Assert.Equal(18, r.Agent(id)["runHour"]);
+    Assert.Equal(DayOfWeek.Monday, DateTime.Parse((string)r.Agent(id)["anchorAt"]).DayOfWeek);
+  }
+
+  [Fact]
+  public void RunnersChangingTheListAtOnceKeepEveryChange()
+  {
+    var r = new Runner();
+    string[] ids = Enumerable.Range(0, 6).Select(i => r.Add("Agent " + i)).ToArray();
+    var psis = ids.Select(id => new System.Diagnostics.ProcessStartInfo("mono", "\"" + r.Exe + "\" edit " + id + " --name Renamed" + id) { UseShellExecute = false, RedirectStandardOutput = true });
+    foreach (var p in psis.Select(System.Diagnostics.Process.Start).ToList()) { p.StandardOutput.ReadToEnd(); p.WaitForExit(); }
+    foreach (string id in ids) Assert.Equal("Renamed" + id, r.Agent(id)["name"]);
   }
 
   [Fact]
@@ -109,8 +123,6 @@ public class RunnerTests
     try
     {
       string[] ids = { r.Add("One"), r.Add("Two"), r.Add("Three") };
-      // Each worker is let take hold of its agent before the next press: the store's lock is a
-      // named mutex, which Mono keeps to one process.
       foreach (string id in ids)
       {
         r.Do("run " + id);
@@ -141,11 +153,19 @@ public class RunnerTests
     var psi = new System.Diagnostics.ProcessStartInfo("mono", "\"" + r.Exe + "\" scheduler") { UseShellExecute = false };
     using (var loop = System.Diagnostics.Process.Start(psi))
     {
-      try { Assert.Equal("I looked into look at my files.", r.Finished(id)["result"]); }
-      finally { loop.Kill(); }
+      try
+      {
+        Assert.Equal("I looked into look at my files.", r.Finished(id)["result"]);
+        // A second loop doesn't start while one runs, and --stop ends the one that runs.
+        using (var second = System.Diagnostics.Process.Start(psi)) Assert.True(second.WaitForExit(15000), "a second loop runs");
+        var stop = r.Do("scheduler --stop");
+        Assert.Equal(true, stop["ok"]);
+        Assert.Equal(true, stop["wasRunning"]);
+        Assert.True(loop.WaitForExit(5000), "the loop goes on after --stop");
+      }
+      finally { if (!loop.HasExited) loop.Kill(); }
     }
-    var stop = r.Do("scheduler --stop");
-    Assert.Equal(true, stop["ok"]);
+    Assert.Equal(false, r.Do("scheduler --stop")["wasRunning"]);
   }
 
   [Fact]
