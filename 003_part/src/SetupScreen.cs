@@ -78,8 +78,9 @@ internal class SetupScreen : Form
         base.OnShown(e);
         refresh.Start();
         if (TestVideoTo == null && TestRewardsTo == null && followed == IntPtr.Zero) return;
-        // The test entries run the window for a moment, write what they saw, and close.
-        var done = new Timer { Interval = 1500 };
+        // The test entries run the window for a moment (one refresh tick, when it follows a
+        // window), write what they saw, and close.
+        var done = new Timer { Interval = refresh.Interval + 500 };
         done.Tick += delegate
         {
             done.Stop();

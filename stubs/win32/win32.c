@@ -1,5 +1,6 @@
 /* Stand-in for the Windows DLL functions the suite P/Invokes (user32, kernel32, shell32, dwmapi).
- * It answers as a Windows desktop on which no Claude window is open: windows are not found,
+ * It answers as a Windows desktop on which no Claude window is open unless the Claude Desktop
+ * stand-in runs (then its one window is found, below): other windows are not found,
  * attaching a console and the DPI calls report failure, SetWindowPos succeeds, SHAppBarMessage and
  * the DWM calls fail, keybd_event does nothing, the Recycle Bin is the desktop trash; the one monitor is the X display's screen. OpenProcess and QueryFullProcessImageName read this
  * machine's processes from /proc, naming a Mono process by the .exe it runs.
@@ -22,18 +23,56 @@ typedef BOOL (*ENUMPROC)(HWND, intptr_t);
 
 #define E_FAIL ((int32_t)0x80004005)
 
-/* user32: no windows to find */
-BOOL EnumWindows(ENUMPROC cb, intptr_t l) { (void)cb; (void)l; return 1; }
-BOOL IsWindow(HWND h) { (void)h; return 0; }
-BOOL IsWindowVisible(HWND h) { (void)h; return 0; }
-BOOL IsIconic(HWND h) { (void)h; return 0; }
+/* user32: the one window there is to find is the Claude Desktop stand-in's (stubs/ClaudeDesktop),
+ * which keeps it in $HOME/.claude-desktop as "pid shown left top right bottom title" while that
+ * process lives; its handle is 0x7E000000 | pid. Hidden means minimized. */
+typedef struct { int pid, shown; RECT r; char title[256]; } CLAUDEWIN;
+static int claude_file(char *p, size_t n) { const char *home = getenv("HOME"); return home && snprintf(p, n, "%s/.claude-desktop", home) > 0; }
+static int claude_window(CLAUDEWIN *w)
+{
+  char p[PATH_MAX];
+  FILE *f;
+  int n;
+  if (!claude_file(p, sizeof p) || !(f = fopen(p, "r"))) return 0;
+  n = fscanf(f, "%d %d %d %d %d %d %255[^\n]", &w->pid, &w->shown, &w->r.left, &w->r.top, &w->r.right, &w->r.bottom, w->title);
+  fclose(f);
+  snprintf(p, sizeof p, "/proc/%d", w->pid);
+  return n == 7 && w->pid > 0 && access(p, F_OK) == 0;
+}
+#define CLAUDE_HWND(pid) ((HWND)(intptr_t)(0x7E000000 | (pid)))
+static int is_claude(HWND h, CLAUDEWIN *w) { return h && claude_window(w) && h == CLAUDE_HWND(w->pid); }
+static void claude_save(const CLAUDEWIN *w)
+{
+  char p[PATH_MAX], tmp[PATH_MAX + 8];
+  FILE *f;
+  if (!claude_file(p, sizeof p)) return;
+  snprintf(tmp, sizeof tmp, "%s.win32", p);
+  if (!(f = fopen(tmp, "w"))) return;
+  fprintf(f, "%d %d %d %d %d %d %s\n", w->pid, w->shown, w->r.left, w->r.top, w->r.right, w->r.bottom, w->title);
+  fclose(f);
+  rename(tmp, p);
+}
+BOOL EnumWindows(ENUMPROC cb, intptr_t l) { CLAUDEWIN w; if (cb && claude_window(&w)) cb(CLAUDE_HWND(w.pid), l); return 1; }
+BOOL IsWindow(HWND h) { CLAUDEWIN w; return is_claude(h, &w); }
+BOOL IsWindowVisible(HWND h) { CLAUDEWIN w; return is_claude(h, &w) && w.shown; }
+BOOL IsIconic(HWND h) { CLAUDEWIN w; return is_claude(h, &w) && !w.shown; }
 HWND GetWindow(HWND h, uint32_t cmd) { (void)h; (void)cmd; return 0; }
-uint32_t GetWindowThreadProcessId(HWND h, uint32_t *pid) { (void)h; if (pid) *pid = 0; return 0; }
-BOOL GetWindowRect(HWND h, RECT *r) { (void)h; if (r) memset(r, 0, sizeof *r); return 0; }
+uint32_t GetWindowThreadProcessId(HWND h, uint32_t *pid)
+{ CLAUDEWIN w; int c = is_claude(h, &w); if (pid) *pid = c ? (uint32_t)w.pid : 0; return c ? (uint32_t)w.pid : 0; }
+BOOL GetWindowRect(HWND h, RECT *r) { CLAUDEWIN w; int c = is_claude(h, &w); if (r) { if (c) *r = w.r; else memset(r, 0, sizeof *r); } return c; }
+/* Moving or sizing Claude's window moves the stand-in's. */
 BOOL SetWindowPos(HWND h, HWND after, int x, int y, int w, int hh, uint32_t flags)
-{ (void)h; (void)after; (void)x; (void)y; (void)w; (void)hh; (void)flags; return 1; }
-int GetWindowTextLength(HWND h) { (void)h; return 0; }
-int GetWindowTextLengthW(HWND h) { (void)h; return 0; }
+{
+  CLAUDEWIN c;
+  (void)after;
+  if (!is_claude(h, &c)) return 1;
+  if (!(flags & 2)) { c.r.right += x - c.r.left; c.r.bottom += y - c.r.top; c.r.left = x; c.r.top = y; }  /* SWP_NOMOVE */
+  if (!(flags & 1)) { c.r.right = c.r.left + w; c.r.bottom = c.r.top + hh; }                               /* SWP_NOSIZE */
+  claude_save(&c);
+  return 1;
+}
+int GetWindowTextLength(HWND h) { CLAUDEWIN w; return is_claude(h, &w) ? (int)strlen(w.title) : 0; }
+int GetWindowTextLengthW(HWND h) { return GetWindowTextLength(h); }
 intptr_t GetWindowLongPtrW(HWND h, int i) { (void)h; (void)i; return 0; }
 intptr_t SetWindowLongPtrW(HWND h, int i, intptr_t v) { (void)h; (void)i; (void)v; return 0; }
 intptr_t GetWindowLong(HWND h, int i) { (void)h; (void)i; return 0; }

@@ -18,7 +18,7 @@ public class ScreenTests : IDisposable
 
   readonly Process reports;
   readonly string received = TestKit.Scratch();
-  Process bar;
+  Process bar, desktop;
 
   public ScreenTests()
   {
@@ -41,9 +41,62 @@ public class ScreenTests : IDisposable
     return Window("^zalriVia$");
   }
 
+  /// <summary>The Claude Desktop window stand-in: opened at L,T,R,B, or told to move, hide or close.</summary>
+  void Desktop(string args)
+  {
+    var psi = new ProcessStartInfo(Path.Combine(TestKit.Repo, "stubs", "bin", "claude-desktop"), args) { UseShellExecute = false, RedirectStandardOutput = true };
+    if (char.IsDigit(args[0])) { desktop = Process.Start(psi); desktop.StandardOutput.ReadLine(); }
+    else Process.Start(psi).WaitForExit();
+  }
+
+  /// <summary>The window's left, top, right and bottom, once they are as wanted (or after 5 s).</summary>
+  int[] Placed(string window, Func<int[], bool> want)
+  {
+    int[] at = null;
+    for (int i = 0; i < 50 && (at == null || !want(at)); i++)
+    {
+      if (at != null) Thread.Sleep(100);
+      var g = Xdo("getwindowgeometry --shell " + window).Split('\n').Select(l => l.Split('=')).ToDictionary(l => l[0], l => int.Parse(l[1]));
+      at = new[] { g["X"], g["Y"], g["X"] + g["WIDTH"], g["Y"] + g["HEIGHT"] };
+    }
+    return at;
+  }
+
+  [Fact]
+  public void TheToolbarAndFooterFollowClaudesWindowAndHideWithIt()
+  {
+    Desktop("100,50,1100,750");
+    string toolbar = Start(), footer = Window("^zalriVia Footer$");
+    // The toolbar sits 200 px in from Claude's right edge and 8 below its top; the footer hangs below it.
+    Assert.Equal(new[] { 900, 58 }, Placed(toolbar, a => a[2] == 900 && a[1] == 58).Skip(1).Take(2).Reverse());
+    Assert.Equal(new[] { 100, 750, 1100, 780 }, Placed(footer, a => a[1] == 750));
+    Desktop("move 300,100,1300,800");
+    Assert.Equal(new[] { 1100, 108 }, Placed(toolbar, a => a[2] == 1100 && a[1] == 108).Skip(1).Take(2).Reverse());
+    Assert.Equal(new[] { 300, 800, 1300, 830 }, Placed(footer, a => a[1] == 800));
+    Desktop("hide");
+    for (int i = 0; i < 30 && Xdo("search --onlyvisible --name \"^zalriVia\"") != ""; i++) Thread.Sleep(100);
+    Assert.Equal("", Xdo("search --onlyvisible --name \"^zalriVia\""));
+  }
+
+  [Fact]
+  public void TheExplainerCardWaitsOverClaudesWindowUntilPlayed()
+  {
+    Desktop("100,50,1100,750");
+    Start();
+    string card = Window("^hitGO Explainer Video$");
+    Thread.Sleep(3000);
+    Assert.Equal(card, Xdo("search --onlyvisible --name \"^hitGO Explainer Video$\""));
+    Click(card, 150, 118);                // the play capsule
+    string log = Path.Combine(temp, "ClaudeToolbar.log");
+    for (int i = 0; i < 30 && !File.ReadAllText(log).Contains("launched Learn.exe"); i++) Thread.Sleep(100);
+    Assert.Contains("launched Learn.exe: --video \"explainer\" --claude-bounds 100,50,1100,750", File.ReadAllText(log));
+    Assert.True(File.Exists(Path.Combine(home, ".config", "zalriVia", "explainer-seen.txt")));
+  }
+
   public void Dispose()
   {
     try { bar.Kill(); } catch { }
+    try { desktop.Kill(); } catch { }
     try { reports.Kill(); } catch { }
     Environment.SetEnvironmentVariable("ZALRIVIA_REPORTS_URL", null);
     TestKit.KillByEnvironment(root);

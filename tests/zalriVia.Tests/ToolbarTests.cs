@@ -103,26 +103,6 @@ public class ToolbarTests
     Assert.IsType<GoScreen>(unlocked);
   }
 
-  [Fact]
-  public void TheExplainerCardShowsOnceAndPlayOpensTheGuide()
-  {
-    TestKit.Home();
-    string seen = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "zalriVia", "explainer-seen.txt");
-    if (File.Exists(seen)) File.Delete(seen);
-    bool first = false, second = true;
-    TestKit.RunForm(() => new ToolbarForm(), f =>
-    {
-      var bar = (ToolbarForm)f;
-      first = bar.Explainer != null;
-      if (first) bar.Explainer.Play();
-      bar.Close();
-    });
-    TestKit.RunForm(() => new ToolbarForm(), f => { second = ((ToolbarForm)f).Explainer != null; f.Close(); });
-    Assert.True(first);
-    Assert.True(File.Exists(seen));
-    Assert.False(second);
-  }
-
   static T Field<T>(object o, string name) { return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o); }
 
   [Fact]
