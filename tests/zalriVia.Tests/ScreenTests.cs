@@ -120,7 +120,7 @@ public class ScreenTests : IDisposable
     string agents = Window("^My Agents$");
     Click(agents, 318, 318);              // Downloads Tidy's GO!: its setup questions
     Xdo("type \"Big videos\"");
-    Click(agents, 320, 386);              // How often should I look? Weekly
+    Click(agents, 320, 474);              // How often should I look? Weekly
     Click(agents, 968, 574);              // GO!
     for (int i = 0; i < 100 && Agents().Length == 0; i++) Thread.Sleep(100);
     var added = (System.Collections.Generic.Dictionary<string, object>)Agents().Single();
@@ -128,11 +128,33 @@ public class ScreenTests : IDisposable
     Assert.Equal("Weekly", added["frequency"]);
     Assert.Contains("Which files matter most to you? Big videos", (string)added["request"]);
     for (int i = 0; i < 100 && added["lastRunAt"] == null; i++) { Thread.Sleep(200); added = (System.Collections.Generic.Dictionary<string, object>)Agents().Single(); }
+    Click(agents, 1181, 504);             // the pen: its questions again
+    Xdo("key ctrl+a");
+    Xdo("type \"Old installers\"");
+    Click(agents, 968, 574);              // GO!
+    for (int i = 0; i < 50 && !((string)added["request"]).Contains("Old installers"); i++) { Thread.Sleep(100); added = (System.Collections.Generic.Dictionary<string, object>)Agents().Single(); }
+    Assert.Contains("Which files matter most to you? Old installers", (string)added["request"]);
+    Assert.Equal("Weekly", added["frequency"]);
     Click(agents, 1127, 504);             // Pause
     Thread.Sleep(1500);
     Assert.Equal(true, ((System.Collections.Generic.Dictionary<string, object>)Agents().Single())["paused"]);
     Click(agents, 400, 504);              // the row: the agent's report window
     Assert.NotNull(Window(" - zalriVia$"));
+  }
+
+  [Fact]
+  public void TheCustomAgentTakesTheJobItIsGiven()
+  {
+    Click(Start(), 110, 20);
+    string agents = Window("^My Agents$");
+    Click(agents, 520, 318);              // Custom Agent's GO!
+    Xdo("type \"Find cheap flights to Rome\"");
+    Click(agents, 397, 474);              // How often should I do it? Weekly
+    Click(agents, 968, 574);              // GO!
+    for (int i = 0; i < 100 && Agents().Length == 0; i++) Thread.Sleep(100);
+    var added = (System.Collections.Generic.Dictionary<string, object>)Agents().Single();
+    Assert.Contains("What job should I do? Find cheap flights to Rome", (string)added["request"]);
+    Assert.Equal("Weekly", added["frequency"]);
   }
 
   [Fact]

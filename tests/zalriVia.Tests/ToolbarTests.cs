@@ -163,8 +163,9 @@ public class CatalogTests
   {
     var list = Catalog.Load(Path.Combine(TestKit.Out, "catalog.json"));
     var inbox = list.Single(s => s.Id == "inbox-helper");
-    Assert.Equal("frequency", inbox.Questions[0].Kind);
-    Assert.Equal(1, inbox.Questions[0].Default);
+    Assert.Equal(1, inbox.Questions.Last().Default);
+    // The screens take a repeating agent's schedule from its last answer.
+    Assert.All(list.Where(s => s.Repeats), s => Assert.Equal("frequency", s.Questions.Last().Kind));
     Assert.Equal("inbox-helper", Catalog.Resolve("email-sorter"));
     Assert.Equal("downloads-tidy", Catalog.Resolve("downloads-tidy"));
     Assert.Empty(Catalog.Load(Path.Combine(TestKit.Scratch(), "catalog.json")));
