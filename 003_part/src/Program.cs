@@ -26,6 +26,8 @@ internal static class Program {
         // steps.json names folders under %USERPROFILE%, which Windows always sets and Mono doesn't.
         if (Environment.GetEnvironmentVariable("USERPROFILE") == null)
             Environment.SetEnvironmentVariable("USERPROFILE", Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
+        // The Codex edition has host.txt at the install root, one folder up.
+        Host.Codex = Host.FileSaysCodex(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ".."));
         string markDone = null, go = null, preview = null;
         bool statusOnly = false, payOnly = false, reset = false, ourSetting = false, growMore = false, bring = false;
         int pixW = 0, pixH = 0;

@@ -134,7 +134,7 @@ internal class SetupScreen : Form
 
         if (reward.HasValue || PreviewCard)
         {
-            string text = reward.HasValue ? "You earned " + reward.Value.Value + " tokens for " + StepName(reward.Value.Key) + "." : setup.RewardCard ?? "Finish a step to earn tokens.";
+            string text = reward.HasValue ? string.Format(setup.RewardEarned ?? "You earned {0} tokens for {1}.", reward.Value.Value, StepName(reward.Value.Key)) : setup.RewardCard ?? "Finish a step to earn tokens.";
             int cardH = Px(64);
             Box(g, new Rectangle(x, y, w, cardH), Yellow, YellowEdge);
             TextRenderer.DrawText(g, text, bold, new Rectangle(x + Px(16), y, w - Px(140), cardH), Ink, TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak);

@@ -44,12 +44,34 @@ public class SetupTests
     Assert.True(done["connect-email"]);
     Assert.False(done["claude-rules"]);
     Assert.False(done.ContainsKey("phone-app"));   // a step for another platform is left out
+    Assert.False(done["chrome-extension"]);
+    Directory.CreateDirectory(Path.Combine(home, ".local", "share", "Google", "Chrome", "User Data", "Default", "Extensions", "fcoeoabgfenejglbffodgkkbkcdhcgfn", "1.0"));
+    Assert.True(Done()["chrome-extension"]);
     Assert.Equal(0, Run("--mark-done claude-rules", out output));
     Assert.True(Done()["claude-rules"]);
     Assert.Equal(0, Run("--reset", out output));
     Assert.False(Done()["claude-rules"]);
     Assert.Equal(2, Run("--mark-done nope", out output));
     Assert.Equal(2, Run("--go nope", out output));
+  }
+
+  [Fact]
+  public void TheCodexEditionsSecurityPageShowsCodexsSettings()
+  {
+    // host.txt at the install root, one folder above the program: here, above the test's own folder.
+    string hostTxt = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "host.txt"), page = null, output;
+    File.WriteAllText(hostTxt, "codex");
+    try
+    {
+      TestKit.RunMain(typeof(Program), new[] { "--security" }, f =>
+      {
+        var web = f.Controls.OfType<Microsoft.Web.WebView2.WinForms.WebView2>().FirstOrDefault();
+        if (web != null && web.CoreWebView2 != null && web.CoreWebView2.Document != null) { page = web.CoreWebView2.Document; f.Close(); }
+      }, out output);
+    }
+    finally { File.Delete(hostTxt); Host.Codex = false; }
+    Assert.Contains("What Codex may do on this computer", page);
+    Assert.Contains("networkAccess", page);
   }
 
   [Fact]
@@ -114,7 +136,7 @@ public class SetupTests
     Assert.True(doneAfter);
     Assert.True(File.Exists(Path.Combine(home, "opened.log")));
     string output;
-    Assert.Equal(0, Run("--test-video \"" + Path.Combine(home, "video.txt") + "\" --test-follow 0", out output));
+    Assert.Equal(0, Run("--test-video \"" + Path.Combine(home, "video.txt") + "\"", out output));
     Assert.Equal("video: none", File.ReadAllText(Path.Combine(home, "video.txt")));
   }
 }
