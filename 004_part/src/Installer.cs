@@ -510,7 +510,11 @@ class Installer {
         string uninstaller = Path.Combine(Sys.InstallDir, "zalriVia-Setup.exe");
         // When the setup is already running from the install folder, it is not copied onto itself.
         if (!string.Equals(Path.GetFullPath(self), Path.GetFullPath(uninstaller), StringComparison.OrdinalIgnoreCase))
+        {
             Files.CopyOverBusy(self, uninstaller);
+            // Its .config goes with it: under Mono that maps the Windows DLLs it calls.
+            if (File.Exists(self + ".config")) Files.CopyOverBusy(self + ".config", uninstaller + ".config");
+        }
         // Runs after the copy, which can move busy files aside to put the new ones in.
         Files.DeleteMovedAside(Sys.InstallDir);
         Record.Add(new Dictionary<string, object> { { "type", "dir" }, { "path", Sys.InstallDir } });

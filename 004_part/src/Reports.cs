@@ -95,7 +95,14 @@ internal static class Reports
     public static void ShowPreview(Dictionary<string, object> report)
     {
         string path = WritePreview(report);
-        try { using (Process.Start(new ProcessStartInfo("notepad.exe", "\"" + path + "\"") { UseShellExecute = false })) { } }
+        // In the default program for its kind, as the toolbar's report box opens it; Mono reaches
+        // the shell's handler only as xdg-open by name.
+        try
+        {
+            using (Process.Start(Type.GetType("Mono.Runtime") != null
+                ? new ProcessStartInfo("xdg-open", "\"" + path + "\"") { UseShellExecute = false }
+                : new ProcessStartInfo(path) { UseShellExecute = true })) { }
+        }
         catch (Exception e) { Sys.Note("report preview didn't open: " + e.Message); }
     }
 

@@ -34,9 +34,19 @@ internal static class Audio
     /// <summary>Listens to one microphone so the window can show how loud it hears the person.</summary>
     public sealed class Listener : IDisposable
     {
+        [StructLayout(LayoutKind.Sequential)]
+        struct WAVEHDR { public IntPtr lpData; public uint dwBufferLength, dwBytesRecorded; public IntPtr dwUser; public uint dwFlags, dwLoops; public IntPtr lpNext, reserved; }
         [DllImport("winmm.dll")] static extern uint waveInOpen(out IntPtr handle, UIntPtr id, byte[] format, IntPtr callback, IntPtr instance, uint flags);
         [DllImport("winmm.dll")] static extern uint waveInClose(IntPtr handle);
+        [DllImport("winmm.dll")] static extern uint waveInPrepareHeader(IntPtr handle, IntPtr header, uint size);
+        [DllImport("winmm.dll")] static extern uint waveInUnprepareHeader(IntPtr handle, IntPtr header, uint size);
+        [DllImport("winmm.dll")] static extern uint waveInAddBuffer(IntPtr handle, IntPtr header, uint size);
+        [DllImport("winmm.dll")] static extern uint waveInStart(IntPtr handle);
+        [DllImport("winmm.dll")] static extern uint waveInReset(IntPtr handle);
+        const int WHDR_DONE = 1, Bytes = 1600;   // a buffer holds 50 ms
+        static readonly int HeaderSize = Marshal.SizeOf(typeof(WAVEHDR)), FlagsAt = (int)Marshal.OffsetOf(typeof(WAVEHDR), "dwFlags");
         readonly IntPtr handle;
+        readonly IntPtr[] headers = new IntPtr[4];
 
         public Listener(string id)
         {
@@ -44,12 +54,43 @@ internal static class Audio
             byte[] format = { 1, 0, 1, 0, 0x80, 0x3E, 0, 0, 0, 0x7D, 0, 0, 2, 0, 16, 0, 0, 0 };
             uint r = waveInOpen(out handle, (UIntPtr)uint.Parse(id), format, IntPtr.Zero, IntPtr.Zero, 0);
             if (r != 0) throw new IOException("That microphone didn't open (error " + r + ").");
+            // The buffers take turns: the microphone fills them, Peak reads each filled one and hands it back.
+            for (int i = 0; i < headers.Length; i++)
+            {
+                headers[i] = Marshal.AllocHGlobal(HeaderSize);
+                Marshal.StructureToPtr(new WAVEHDR { lpData = Marshal.AllocHGlobal(Bytes), dwBufferLength = Bytes }, headers[i], false);
+                waveInPrepareHeader(handle, headers[i], (uint)HeaderSize);
+                waveInAddBuffer(handle, headers[i], (uint)HeaderSize);
+            }
+            waveInStart(handle);
         }
 
-        /// <summary>The loudest level heard lately, 0 to 1.</summary>
-        public float Peak() { return 0f; }
+        /// <summary>The loudest level heard since the last call, 0 to 1.</summary>
+        public float Peak()
+        {
+            int peak = 0;
+            foreach (IntPtr h in headers)
+            {
+                if ((Marshal.ReadInt32(h, FlagsAt) & WHDR_DONE) == 0) continue;
+                var hdr = (WAVEHDR)Marshal.PtrToStructure(h, typeof(WAVEHDR));
+                for (int i = 0; i + 1 < hdr.dwBytesRecorded; i += 2) peak = Math.Max(peak, Math.Abs((int)Marshal.ReadInt16(hdr.lpData, i)));
+                waveInAddBuffer(handle, h, (uint)HeaderSize);
+            }
+            return Math.Min(1f, peak / 32767f);
+        }
 
-        public void Dispose() { if (handle != IntPtr.Zero) waveInClose(handle); }
+        public void Dispose()
+        {
+            if (handle == IntPtr.Zero) return;
+            waveInReset(handle);
+            foreach (IntPtr h in headers)
+            {
+                waveInUnprepareHeader(handle, h, (uint)HeaderSize);
+                Marshal.FreeHGlobal(((WAVEHDR)Marshal.PtrToStructure(h, typeof(WAVEHDR))).lpData);
+                Marshal.FreeHGlobal(h);
+            }
+            waveInClose(handle);
+        }
     }
 }
 
@@ -63,11 +104,15 @@ internal static class UpdateTask
     public static void Ensure(string exe, string name)
     {
         if (Sys.Sandbox) { Sys.Note("  sandbox: would add the scheduled task \"" + name + "\" for " + exe); return; }
-        if (Run("/Create /F /SC DAILY /ST 12:00 /TN \"" + name + "\" /TR \"\\\"" + exe + "\\\" --update\"") == 0)
-            Record.Add(new Dictionary<string, object> { { "type", "task" }, { "name", name } });
+        // The installer records the task itself.
+        Run("/Create /F /SC DAILY /ST 12:00 /TN \"" + name + "\" /TR \"\\\"" + exe + "\\\" --update\"");
     }
 
-    public static void Remove(string name) { Run("/Delete /F /TN \"" + name + "\""); }
+    public static void Remove(string name)
+    {
+        if (Sys.Sandbox) { Sys.Note("  sandbox: would delete the scheduled task \"" + name + "\""); return; }
+        Run("/Delete /F /TN \"" + name + "\"");
+    }
 
     static int Run(string args)
     {

@@ -226,6 +226,7 @@ internal static class Uninstall {
     if (self.StartsWith(Sys.InstallDir, StringComparison.OrdinalIgnoreCase) && !Sys.Sandbox) {
       string copy = Path.Combine(Path.GetTempPath(), "hitGO-uninstall.exe");
       File.Copy(self, copy, true);
+      if (File.Exists(self + ".config")) File.Copy(self + ".config", copy + ".config", true);
       Process.Start(new ProcessStartInfo(copy, "--uninstall" + (quiet ? " --quiet" : "")) { UseShellExecute = false });
       return 0;   // the copy takes over once this program has closed
     }

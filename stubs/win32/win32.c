@@ -2,7 +2,8 @@
  * It answers as a Windows desktop on which no Claude window is open unless the Claude Desktop
  * stand-in runs (then its one window is found, below): other windows are not found,
  * attaching a console and the DPI calls report failure, SetWindowPos succeeds, SHAppBarMessage and
- * the DWM calls fail, keybd_event does nothing, the Recycle Bin is the desktop trash; the one monitor is the X display's screen. OpenProcess and QueryFullProcessImageName read this
+ * the DWM calls fail, keybd_event does nothing, the Recycle Bin is the desktop trash, a
+ * microphone only where MICROPHONE_PCM names a sound file; the one monitor is the X display's screen. OpenProcess and QueryFullProcessImageName read this
  * machine's processes from /proc, naming a Mono process by the .exe it runs.
  * Built with gcc into libwin32.so beside each program; App.config maps each DLL to it. */
 #include <stdint.h>
@@ -14,6 +15,7 @@
 #include <strings.h>
 #include <dlfcn.h>
 #include <sys/stat.h>
+#include <pthread.h>
 
 typedef int BOOL;
 typedef void *HWND;
@@ -222,12 +224,98 @@ BOOL QueryFullProcessImageNameW(HWND h, int flags, uint16_t *name, int *size)
 }
 BOOL QueryFullProcessImageName(HWND h, int flags, uint16_t *name, int *size) { return QueryFullProcessImageNameW(h, flags, name, size); }
 
-/* winmm: no microphones */
-uint32_t waveInGetNumDevs(void) { return 0; }
-uint32_t waveInGetDevCapsW(uintptr_t id, void *caps, uint32_t size) { (void)id; (void)caps; (void)size; return 2; /* MMSYSERR_BADDEVICEID */ }
+/* winmm: no microphones, unless MICROPHONE_PCM names a raw 16 kHz mono 16-bit PCM file: then one
+ * microphone, which "hears" that file over and over at its real pace, filling each buffer it is
+ * handed in turn and marking it done. */
+typedef struct WAVEHDR { char *data; uint32_t length, recorded; uintptr_t user; uint32_t flags, loops; struct WAVEHDR *next; uintptr_t reserved; } WAVEHDR;
+typedef struct { FILE *f; WAVEHDR *queue[32]; int count, running; pthread_t thread; pthread_mutex_t lock; } WAVEIN;
+#define WHDR_DONE 1
+#define WHDR_PREPARED 2
+uint32_t waveInGetNumDevs(void) { return getenv("MICROPHONE_PCM") ? 1 : 0; }
+uint32_t waveInGetDevCapsW(uintptr_t id, void *caps, uint32_t size)
+{
+  static const char name[] = "Microphone (stand-in)";
+  uint16_t *pname = (uint16_t *)((char *)caps + 8);
+  size_t i;
+  if (id != 0 || !getenv("MICROPHONE_PCM") || !caps || size < 80) return 2; /* MMSYSERR_BADDEVICEID */
+  memset(caps, 0, size);
+  for (i = 0; i < sizeof name; i++) pname[i] = (uint16_t)name[i];
+  *(uint16_t *)((char *)caps + 76) = 1;  /* wChannels */
+  return 0;
+}
 uint32_t waveInOpen(HWND *h, uintptr_t id, void *format, void *cb, void *inst, uint32_t flags)
-{ (void)id; (void)format; (void)cb; (void)inst; (void)flags; if (h) *h = 0; return 2; }
-uint32_t waveInClose(HWND h) { (void)h; return 0; }
+{
+  const char *file = getenv("MICROPHONE_PCM");
+  WAVEIN *w;
+  (void)format; (void)cb; (void)inst; (void)flags;
+  if (h) *h = 0;
+  if (id != 0 || !file) return 2;
+  w = calloc(1, sizeof *w);
+  if (!w || !(w->f = fopen(file, "rb"))) { free(w); return 1; } /* MMSYSERR_ERROR */
+  pthread_mutex_init(&w->lock, NULL);
+  *h = w;
+  return 0;
+}
+uint32_t waveInPrepareHeader(HWND h, WAVEHDR *hdr, uint32_t size) { (void)h; (void)size; hdr->flags |= WHDR_PREPARED; return 0; }
+uint32_t waveInUnprepareHeader(HWND h, WAVEHDR *hdr, uint32_t size) { (void)h; (void)size; hdr->flags &= ~WHDR_PREPARED; return 0; }
+uint32_t waveInAddBuffer(HWND h, WAVEHDR *hdr, uint32_t size)
+{
+  WAVEIN *w = h;
+  (void)size;
+  if (!w) return 5; /* MMSYSERR_INVALHANDLE */
+  pthread_mutex_lock(&w->lock);
+  hdr->flags &= ~WHDR_DONE; hdr->recorded = 0;
+  if (w->count < 32) w->queue[w->count++] = hdr;
+  pthread_mutex_unlock(&w->lock);
+  return 0;
+}
+static void *hear(void *arg)
+{
+  WAVEIN *w = arg;
+  while (w->running) {
+    WAVEHDR *hdr = NULL;
+    size_t n;
+    pthread_mutex_lock(&w->lock);
+    if (w->count) { hdr = w->queue[0]; memmove(w->queue, w->queue + 1, --w->count * sizeof *w->queue); }
+    pthread_mutex_unlock(&w->lock);
+    if (!hdr) { usleep(10000); continue; }
+    usleep(hdr->length * 1000000u / 32000u);  /* 32000 bytes a second */
+    n = fread(hdr->data, 1, hdr->length, w->f);
+    if (n < hdr->length) { rewind(w->f); n += fread(hdr->data + n, 1, hdr->length - n, w->f); }
+    hdr->recorded = (uint32_t)n;
+    __atomic_or_fetch(&hdr->flags, WHDR_DONE, __ATOMIC_RELEASE);
+  }
+  return NULL;
+}
+uint32_t waveInStart(HWND h)
+{
+  WAVEIN *w = h;
+  if (!w) return 5;
+  if (!w->running) { w->running = 1; pthread_create(&w->thread, NULL, hear, w); }
+  return 0;
+}
+uint32_t waveInReset(HWND h)
+{
+  WAVEIN *w = h;
+  int i;
+  if (!w) return 5;
+  if (w->running) { w->running = 0; pthread_join(w->thread, NULL); }
+  pthread_mutex_lock(&w->lock);
+  for (i = 0; i < w->count; i++) w->queue[i]->flags |= WHDR_DONE;
+  w->count = 0;
+  pthread_mutex_unlock(&w->lock);
+  return 0;
+}
+uint32_t waveInClose(HWND h)
+{
+  WAVEIN *w = h;
+  if (!w) return 0;
+  waveInReset(h);
+  fclose(w->f);
+  pthread_mutex_destroy(&w->lock);
+  free(w);
+  return 0;
+}
 
 /* wintrust: no file here carries a signature Windows trusts */
 int32_t WinVerifyTrust(HWND h, void *action, void *data) { (void)h; (void)action; (void)data; return (int32_t)0x800B0100; /* TRUST_E_NOSIGNATURE */ }

@@ -28,12 +28,18 @@ public class InstallerTests
     string claudeMd = Path.Combine(sandbox, "home", ".claude", "CLAUDE.md");
     Directory.CreateDirectory(Path.GetDirectoryName(claudeMd));
     File.WriteAllText(claudeMd, "My notes.\n");
+    // This computer's own update task, which a sandbox leaves alone.
+    string task = Path.Combine(home, ".schtasks", "zalriVia Update");
+    Directory.CreateDirectory(Path.GetDirectoryName(task));
+    File.WriteAllText(task, "real");
     Assert.Equal(0, Run("--sandbox \"" + sandbox + "\" --cli --no-chrome --mode default", out output));
     Assert.Contains("[tools] Done", output);
     string install = Path.Combine(sandbox, "LocalAppData", "Programs", "zalriVia");
     Assert.True(File.Exists(Path.Combine(install, "zalriVia.exe")));
     Assert.True(File.Exists(Path.Combine(install, "setup", "ZalriviaSetup.exe")));
     Assert.False(File.Exists(Path.Combine(install, "host.txt")));
+    // The installed copy runs its own modes.
+    Assert.Equal(0, TestKit.Start(Path.Combine(install, "zalriVia-Setup.exe"), "--eula-status", out output, 60));
     Assert.Contains("zalriVia", File.ReadAllText(Path.Combine(sandbox, "registry.json")));
     Assert.Contains("Claude asks default;", File.ReadAllText(Directory.GetFiles(sandbox, "*install report*.md").Single()));
     // A second install replaces its CLAUDE.md block rather than adding another.
@@ -48,6 +54,7 @@ public class InstallerTests
     Assert.False(Directory.Exists(install));
     Assert.Equal("My notes.\n", File.ReadAllText(claudeMd));
     Assert.DoesNotContain("zalriVia\"", File.ReadAllText(Path.Combine(sandbox, "registry.json")));
+    Assert.Equal("real", File.ReadAllText(task));
   }
 
   [Fact]
@@ -101,6 +108,40 @@ public class InstallerTests
     foreach (string page in new[] { "0-license", "1-permission", "3-finished" })
       using (var picture = new System.Drawing.Bitmap(Path.Combine(shots, page + ".png")))
         Assert.True(picture.Width > 300 && picture.Height > 300, page);
+    // The progress rows are drawn: dark text inside the rows card, in the top half of the page.
+    using (var picture = new System.Drawing.Bitmap(Path.Combine(shots, "2-progress-microphone.png")))
+    {
+      int dark = 0;
+      for (int x = picture.Width / 10; x < picture.Width * 8 / 10; x += 2)
+        for (int y = picture.Height / 8; y < picture.Height / 2; y += 2)
+        { var c = picture.GetPixel(x, y); if (c.R + c.G + c.B < 300) dark++; }
+      Assert.True(dark > 500, "the rows card is blank");
+    }
+  }
+
+  [Fact]
+  public void TheMicrophoneMeterMovesForALoudVoiceAndNotForSilence()
+  {
+    var tone = new byte[32000];
+    for (int i = 0; i < tone.Length / 2; i++) { short v = (short)(20000 * Math.Sin(i * 0.1)); tone[2 * i] = (byte)v; tone[2 * i + 1] = (byte)(v >> 8); }
+    Assert.True(Level(tone) > 0.5f);
+    Assert.Equal(0f, Level(new byte[32000]));
+  }
+
+  /// <summary>The loudest the meter's listener hears in half a second, from a microphone that hears this sound.</summary>
+  static float Level(byte[] sound)
+  {
+    string file = Path.Combine(TestKit.Scratch(), "mic.pcm");
+    File.WriteAllBytes(file, sound);
+    Environment.SetEnvironmentVariable("MICROPHONE_PCM", file);
+    try
+    {
+      float peak = 0;
+      using (var listener = new Audio.Listener(Audio.List().Single().Id))
+        for (int i = 0; i < 10; i++) { System.Threading.Thread.Sleep(50); peak = Math.Max(peak, listener.Peak()); }
+      return peak;
+    }
+    finally { Environment.SetEnvironmentVariable("MICROPHONE_PCM", null); }
   }
 
   [Fact]

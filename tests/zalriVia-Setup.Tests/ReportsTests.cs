@@ -123,6 +123,7 @@ public class ReportsTests : IDisposable
         Assert.False(Reports.Always);
         TestKit.All<CheckBox>(ask.Parent).Single().Checked = true;
         Assert.False(Reports.Always);
+        click.Invoke(TestKit.All<LinkButton>(ask.Parent).Single(l => l.Text == "What's in it"), new object[] { EventArgs.Empty });
         page++;
         click.Invoke(TestKit.All<GoButton>(ask.Parent).Single(), new object[] { EventArgs.Empty });
         return;
@@ -135,6 +136,8 @@ public class ReportsTests : IDisposable
     Assert.Contains("Setup: \\\"Claude's settings and your files folder\\\" failed", sent);
     Assert.Contains("\"consent\": \"always\"", sent);
     Assert.True(Reports.Always);
+    // "What's in it" opened the report's preview in its default program.
+    Assert.Contains("preview-", File.ReadAllText(Path.Combine(Environment.GetEnvironmentVariable("HOME"), "opened.log")));
     // The install check after the run says how it ended.
     Assert.Contains("\"outcome\": \"finished with problems\"", File.ReadAllText(Directory.GetFiles(Path.Combine(received, "install-checks")).Single()));
   }
