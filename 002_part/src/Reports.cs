@@ -439,8 +439,7 @@ class ReportBox : Form {
           if (preview) {
             // A preview puts the buttons back and opens the file in its default program; nothing
             // is sent and the status line stays as it was.
-            // Mono reaches the shell's handler only as xdg-open by name.
-            if (path != null) { try { Process.Start(Type.GetType("Mono.Runtime") != null ? new ProcessStartInfo("xdg-open", "\"" + path + "\"") { UseShellExecute = false } : new ProcessStartInfo(path) { UseShellExecute = true }); } catch { } }
+            if (path != null) ClaudeLauncher.Open(path);
             return;
           }
           status.Text = r == Reports.Result.Sent ? "Sent. Thank you, it helps us fix it."
