@@ -157,7 +157,7 @@ internal static class Import
         // rather than being cleared.
         string last = gone ? a.claudeLastRunAt : Local(Str(now, "lastRunAt")) ?? a.claudeLastRunAt;
         DateTime? next = on && cron != null ? NextRun(cron, DateTime.Now) : null;
-        string nextAt = next.HasValue ? next.Value.ToString("yyyy-MM-ddTHH:mm:ss") : null;
+        string nextAt = next.HasValue ? next.Value.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture) : null;
         bool changed = on != a.claudeActive || last != a.claudeLastRunAt || nextAt != a.claudeNextRunAt;
         a.claudeActive = on; a.claudeLastRunAt = last; a.claudeNextRunAt = nextAt;
         // Once the job runs here, its schedule and wording are left alone.
@@ -177,7 +177,7 @@ internal static class Import
     {
         DateTimeOffset at;
         if (!DateTimeOffset.TryParse(utc, CultureInfo.InvariantCulture, DateTimeStyles.None, out at)) return null;
-        return at.LocalDateTime.ToString("yyyy-MM-ddTHH:mm:ss");
+        return at.LocalDateTime.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
     }
 
     // The first moment strictly after `after` that a five-field cron expression fires on, looking up to nine
@@ -282,7 +282,7 @@ internal static class Import
                 var a = new Agent {
                     id = "a" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N").Substring(0, 4),
                     name = f.name, request = f.request, frequency = f.frequency, paused = true, askedChoice = true,
-                    addedAt = Store.Now(), anchorAt = f.anchor.ToString("yyyy-MM-ddTHH:mm:ss"), runHour = f.hour,
+                    addedAt = Store.Now(), anchorAt = f.anchor.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture), runHour = f.hour,
                     result = Active, importedFrom = f.id, realSchedule = f.schedule
                 };
                 // Fills in Claude's state before the row is saved, so it starts with the right

@@ -76,7 +76,7 @@ static class Program
           // Once an imported agent is scheduled here, its cron is cleared so Reschedule goes by
           // the new frequency instead. A frequency with no schedule can never come around by
           // itself, so it is never left paused.
-          return Change(arg1, a => { if (when.Date != DateTime.Now.Date || at != 7) { a.anchorAt = when.ToString("yyyy-MM-ddTHH:mm:ss"); a.runHour = at; } else if (w != a.frequency) a.runHour = at; a.frequency = w; if (a.resumedHere) { a.cron = null; a.realSchedule = null; } if (!Schedule.IsScheduled(w)) a.paused = false; Reschedule(a); });
+          return Change(arg1, a => { if (when.Date != DateTime.Now.Date || at != 7) { a.anchorAt = when.ToString("yyyy-MM-ddTHH:mm:ss", System.Globalization.CultureInfo.InvariantCulture); a.runHour = at; } else if (w != a.frequency) a.runHour = at; a.frequency = w; if (a.resumedHere) { a.cron = null; a.realSchedule = null; } if (!Schedule.IsScheduled(w)) a.paused = false; Reschedule(a); });
         }
         // Pinning is the default; only an explicit "off" unpins.
         case "pin":                { bool on = args.Count < 3 || args[2].ToLowerInvariant() != "off"; return Change(arg1, a => a.pinned = on); }
@@ -210,7 +210,7 @@ static class Program
       request = request.Trim(),
       frequency = freq,
       addedAt = Store.Now(),
-      anchorAt = firstRun.ToString("yyyy-MM-ddTHH:mm:ss"),
+      anchorAt = firstRun.ToString("yyyy-MM-ddTHH:mm:ss", System.Globalization.CultureInfo.InvariantCulture),
       runHour = runAt,
       result = "Just added. I haven't run yet.",
     goAhead = ask == 1,
@@ -272,7 +272,7 @@ static class Program
           // frequency itself changed.
           if (said2 != null && (when.Date != DateTime.Now.Date || at != 7))
           {
-            a.anchorAt = when.ToString("yyyy-MM-ddTHH:mm:ss");
+            a.anchorAt = when.ToString("yyyy-MM-ddTHH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
             a.runHour = at;
           }
           else if (f != a.frequency) a.runHour = at;
@@ -541,7 +541,7 @@ static class Program
     else
       next = Import.NextRun(a.cron, DateTime.Now);
     // A paused agent, or one with no next time, keeps no next run.
-    a.nextRunAt = next.HasValue && !a.paused ? next.Value.ToString("yyyy-MM-ddTHH:mm:ss") : null;
+    a.nextRunAt = next.HasValue && !a.paused ? next.Value.ToString("yyyy-MM-ddTHH:mm:ss", System.Globalization.CultureInfo.InvariantCulture) : null;
   }
 
   static int List()

@@ -31,7 +31,7 @@ internal static class Schedule
         if (s.Contains("weekday") || s.Contains("weeknight") || s.Contains("monday to friday") || s.Contains("work day") || s.Contains("workday"))
             return "Weekdays";
         // Two-week phrases are checked before "week", or they would fall to Weekly.
-        if (s.Contains("2 weeks") || s.Contains("two weeks") || s.Contains("other week")) return "Every 2 weeks";
+        if (s.Contains("2 weeks") || s.Contains("two weeks") || s.Contains("other week") || s.Contains("fortnight")) return "Every 2 weeks";
         // Any weekday name means Weekly, so "every monday" stays weekly.
         if (s.Contains("week") || DayOf(s) >= 0) return "Weekly";
         if (s.Contains("twice a year") || s.Contains("half year") || s.Contains("6 months") || s.Contains("six months")) return "Every 6 months";
@@ -53,7 +53,7 @@ internal static class Schedule
     public static void Details(string answer, DateTime now, out int hour, out DateTime anchor)
     {
         string s = (answer ?? "").ToLowerInvariant();
-        hour = s.Contains("evening") || s.Contains("night") || s.Contains("before bed") ? 18
+        hour = s.Contains("evening") || s.Replace("fortnight", "").Contains("night") || s.Contains("before bed") ? 18
              : s.Contains("lunch") || s.Contains("midday") || s.Contains("noon") ? 12 : RunHour;
         anchor = now;
         int day = DayOf(s);

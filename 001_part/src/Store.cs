@@ -74,7 +74,7 @@ internal static class Store
     public static string Now()
     {
         // Local time with no offset, in a form Parse reads back with the invariant culture.
-        return DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
+        return DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
     }
 
     public static DateTime? Parse(string iso)

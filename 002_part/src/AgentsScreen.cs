@@ -183,6 +183,7 @@ internal class AgentsScreen : ClaudeOverlay
 
         rotateTimer = new Timer { Interval = RotateMs };
         rotateTimer.Tick += delegate { RotateOne(); };
+        rotateTimer.Start();
         fadeTimer = new Timer { Interval = 30 };
         // Keeps repainting while any card is within its fade, then stops. ReplaceSlot starts the
         // timer again.
@@ -228,6 +229,8 @@ internal class AgentsScreen : ClaudeOverlay
         fadeTimer.Stop(); fadeTimer.Dispose();
         pulseTimer.Stop(); pulseTimer.Dispose();
         agentsTimer.Stop(); agentsTimer.Dispose();
+        foreach (Font f in new[] { titleFont, subFont, tabFont, headFont, nameFont, resultFont, cellFont, pillFont, actionFont, noteFont, cardFont, quoteFont,
+                                   galTitleFont, galDescFont, tipFont, setupHeadFont, cardNameFont, setupQFont, choiceFont }) f.Dispose();
         base.OnFormClosed(e);
     }
 
@@ -2087,11 +2090,11 @@ internal class AgentsScreen : ClaudeOverlay
         string a = answer.ToLowerInvariant();
         if (a.StartsWith("only when") || a.Contains("as needed") || a.Contains("when i ask")) return "As needed";
         if (a.Contains("weekday")) return "Weekdays";
-        if (a.Contains("2 weeks") || a.Contains("two weeks") || a.Contains("other week")) return "Every 2 weeks";
+        if (a.Contains("2 weeks") || a.Contains("two weeks") || a.Contains("other week") || a.Contains("fortnight")) return "Every 2 weeks";
         if (a.Contains("week") || a.Contains("monday") || a.Contains("friday") || a.Contains("sunday") || a.Contains("saturday")) return "Weekly";
         // For example, "every three months" gives "Every 3 months". A number over 6, such as "12
-        // months", is passed through as digits, and only the first digit is captured.
-        Match months = Regex.Match(a, "(\\d|two|three|four|five|six)\\s+months");
+        // months", is passed through as digits.
+        Match months = Regex.Match(a, "(\\d+|two|three|four|five|six)\\s+months");
         if (months.Success)
         {
             string n = months.Groups[1].Value;

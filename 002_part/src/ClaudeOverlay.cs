@@ -64,6 +64,11 @@ class ClaudeOverlay : Form {
   bool closeHover, closePressed;
   protected readonly Font closeFont;
 
+  protected override void Dispose(bool disposing) {
+    if (disposing) closeFont.Dispose();
+    base.Dispose(disposing);
+  }
+
   protected override void OnResize(EventArgs e) {
     base.OnResize(e);
     // The Close button sits 24 pixels from the right edge and 20 from the top, 104 by 38, all

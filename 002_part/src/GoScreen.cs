@@ -684,7 +684,8 @@ class GoScreen : ClaudeOverlay
     // Send the task off and get going on it; once it has started, the screen closes shortly after
     private void Go()
     {
-        // A second Enter or click during the synchronous Submit call is ignored.
+        // A second Enter or click during the synchronous Submit call, or once the task has started,
+        // is ignored.
         if (working) return;
         string task = box.Text.Trim();
         if (task.Length == 0)
@@ -713,7 +714,8 @@ class GoScreen : ClaudeOverlay
         // Null means started; any other string is shown as the error and the text and files stay
         // as they are so the person can try again.
         string message = Submit != null ? Submit(full) : "Not connected to Claude yet.";
-        working = false;
+        // Started, it stays working until the screen closes.
+        working = message == null;
         if (message == null)
         {
             // Started: stay open for a moment so they can see it kicked off, then close

@@ -380,6 +380,7 @@ static class Icons
         // Restoring the saved matrix keeps the tilt and scale from leaking into the strokes drawn
         // after the pencil.
         g.Transform = saved;
+        saved.Dispose();
     }
 
     // Mona Lisa — a framed portrait: a dark figure with a lit face, clipped to the
@@ -913,6 +914,7 @@ static class Icons
         public void EndClip()
         {
             G.Clip = savedClip;
+            savedClip.Dispose();
             Svg.EndClip();
         }
 

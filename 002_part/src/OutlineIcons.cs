@@ -139,7 +139,7 @@ internal static class OutlineIcons {
                 }
                 case "duet": {          // Two overlapping speech bubbles with tails.
                     using (var behind = new GraphicsPath()) {
-                        behind.AddPath(RR(9.5f, 9f, 21.5f, 17.5f, 2f), false);
+                        using (var back = RR(9.5f, 9f, 21.5f, 17.5f, 2f)) behind.AddPath(back, false);
                         g.DrawPath(pen, behind);
                     }
                     L(new[] { 18.5f, 17.5f, 20f, 21f, 15f, 17.5f });

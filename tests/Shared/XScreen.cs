@@ -27,6 +27,20 @@ public sealed class XScreen : IDisposable
     using (Process p = Process.Start(psi)) { string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o.Trim(); }
   }
 
+  /// <summary>A fingerprint of what the window shows now (its xwd dump), to tell whether it changed.</summary>
+  public string Picture(string window)
+  {
+    var psi = new ProcessStartInfo("xwd", "-silent -id " + window) { UseShellExecute = false, RedirectStandardOutput = true };
+    psi.EnvironmentVariables["DISPLAY"] = Display;
+    using (Process p = Process.Start(psi))
+    using (var sha = System.Security.Cryptography.SHA256.Create())
+    {
+      string hash = Convert.ToBase64String(sha.ComputeHash(p.StandardOutput.BaseStream));
+      p.WaitForExit();
+      return hash;
+    }
+  }
+
   /// <summary>The window of that title, waited for.</summary>
   public string Window(string title)
   {

@@ -143,6 +143,17 @@ public class ScreenTests : IDisposable
   }
 
   [Fact]
+  public void MyAgentsSwapsASuggestionCardWhileThePointerIsAway()
+  {
+    Click(Start(), 110, 20);              // the pointer stays on the toolbar, off the cards
+    string agents = Window("^My Agents$");
+    Thread.Sleep(2000);
+    string before = screen.Picture(agents);
+    Thread.Sleep(9000);                   // one 8 s turn, and the new card's fade
+    Assert.NotEqual(before, screen.Picture(agents));
+  }
+
+  [Fact]
   public void TheCustomAgentTakesTheJobItIsGiven()
   {
     Click(Start(), 110, 20);

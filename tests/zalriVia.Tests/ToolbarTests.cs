@@ -122,6 +122,8 @@ public class ToolbarTests
       Field<TextBox>(go, "box").Text = "Sort my photos by year\nand more";
       submit.Invoke(go, null);
       status = Field<string>(go, "status");
+      // A second Enter before the screen closes starts nothing more.
+      submit.Invoke(go, null);
       bar.Close();
     });
     SignOut();

@@ -10,8 +10,13 @@ public class RunnerTests
   public void VerbsChangeTheAgentAndPrintOneJsonLine()
   {
     var r = new Runner();
-    string id = r.Add("Jo's files", "--frequency Daily");
+    // Times are kept in one form whatever the culture: the Thai calendar's year would put the run
+    // centuries off.
+    Environment.SetEnvironmentVariable("LC_ALL", "th_TH.UTF-8");
+    string id;
+    try { id = r.Add("Jo's files", "--frequency Daily"); } finally { Environment.SetEnvironmentVariable("LC_ALL", null); }
     Assert.Equal("Daily", r.Agent(id)["frequency"]);
+    Assert.InRange(DateTime.Parse((string)r.Agent(id)["nextRunAt"]), DateTime.Now, DateTime.Now.AddDays(1));
     Assert.Equal(true, r.Do("edit " + id + " --name Tidy --go-ahead")["ok"]);
     Assert.Equal("Tidy", r.Agent(id)["name"]);
     Assert.Equal(true, r.Agent(id)["goAhead"]);
@@ -50,6 +55,10 @@ public class RunnerTests
     r.Do("frequency " + id + " Weekly");
     Assert.Equal(18, r.Agent(id)["runHour"]);
     Assert.Equal(DayOfWeek.Monday, DateTime.Parse((string)r.Agent(id)["anchorAt"]).DayOfWeek);
+    // A fortnight is two weeks, and names no evening.
+    r.Do("frequency " + id + " every fortnight");
+    Assert.Equal("Every 2 weeks", r.Agent(id)["frequency"]);
+    Assert.Equal(7, r.Agent(id)["runHour"]);
   }
 
   [Fact]
