@@ -87,9 +87,11 @@ internal static class Program {
         Setup setup;
         try { setup = Setup.Load(); }
         catch (Exception ex) {
-            // Headless mode must never pop a dialog over the session.
-            if (markDone != null || statusOnly || payOnly || go != null) {
+            // Headless mode must never pop a dialog over the session. A preview's failure also goes
+            // to its file beside the output image.
+            if (markDone != null || statusOnly || payOnly || go != null || preview != null) {
                 Console.Error.WriteLine("Could not read steps.json: " + ex.Message);
+                if (preview != null) File.WriteAllText(preview + ".error.txt", ex.ToString());
                 return 3;
             }
             MessageBox.Show((ourSetting ? "Settings" : "Continue Setup")

@@ -33,7 +33,7 @@ internal static class InstallFolderProcesses
                 var i = new Info { Pid = Convert.ToInt32(p["ProcessId"]), Name = name, Exe = path, Cmd = cmd };
                 // StartTime can also throw on access denied, which drops the process from the list
                 // just as an exit does.
-                try { i.Started = Process.GetProcessById(i.Pid).StartTime; }
+                try { using (var proc = Process.GetProcessById(i.Pid)) i.Started = proc.StartTime; }
                 catch { continue; } // it closed between the two reads: there is nothing to shut down
                 found.Add(i);
             }

@@ -1079,8 +1079,11 @@ class Installer {
         try {
             ProcessStartInfo psi = new ProcessStartInfo(tool, "find-claude") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true };
             using (Process p = Process.Start(psi)) {
-                string outText = p.StandardOutput.ReadToEnd();
+                // Read while the wait runs, so a program that hangs with its output open is still
+                // stopped after 20 seconds.
+                var read = p.StandardOutput.ReadToEndAsync();
                 if (!p.WaitForExit(20000)) { try { p.Kill(); } catch { } return null; }
+                string outText = read.Result;
                 var obj = Json.Parse(outText.Trim()) as Dictionary<string, object>;
                 object ok, path;
                 if (obj != null && obj.TryGetValue("ok", out ok) && ok is bool && (bool)ok
@@ -1133,11 +1136,14 @@ class Installer {
         if (!File.Exists(ToolbarPath) || ClaudeProcesses().Count > 0) return;
         try {
             ProcessStartInfo psi = new ProcessStartInfo(ToolbarPath, "/file-my-life") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true };
-            Process p = Process.Start(psi);
-            // Only the first output line is read before the wait, capped at 30 seconds.
-            string said = p.StandardOutput.ReadLine();
-            p.WaitForExit(30000);
-            Sys.Note("  My Life chats: " + (said ?? "(nothing printed)"));
+            using (Process p = Process.Start(psi)) {
+                // Only the first output line is kept; it is read while the wait runs, capped at 30
+                // seconds.
+                var first = p.StandardOutput.ReadLineAsync();
+                p.WaitForExit(30000);
+                string said = first.Wait(1000) ? first.Result : null;
+                Sys.Note("  My Life chats: " + (said ?? "(nothing printed)"));
+            }
         } catch (Exception e) { Sys.Note("  My Life filing didn't run: " + e.Message); }
     }
 
@@ -1273,10 +1279,11 @@ class Installer {
 
     /// Runs the file and waits, capped at a number of minutes; -2 on that timeout.
     internal static int RunAndWait(string exe, string args, int minutes) {
-        Process p = Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, CreateNoWindow = true });
-        // After a timeout the installer is left running, and -2 is returned.
-        if (!p.WaitForExit(minutes * 60000)) return -2;
-        return p.ExitCode;
+        using (Process p = Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, CreateNoWindow = true })) {
+            // After a timeout the installer is left running, and -2 is returned.
+            if (!p.WaitForExit(minutes * 60000)) return -2;
+            return p.ExitCode;
+        }
     }
 
     // WM_SETTINGCHANGE to every top window (HWND_BROADCAST), SMTO_ABORTIFHUNG.

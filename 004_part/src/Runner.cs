@@ -47,7 +47,7 @@ internal static class Runner
                 // Output is read to the end before waiting, so a full pipe can't block the helper;
                 // ReadToEnd already waits for the helper to close its output, so waitMs bounds
                 // little beyond that.
-                try { var o = p.StandardOutput.ReadToEnd(); p.WaitForExit(waitMs); return o; }
+                try { using (p) { var o = p.StandardOutput.ReadToEnd(); p.WaitForExit(waitMs); return o; } }
                 catch (Exception e) { Sys.Note("  runner: scheduler --stop didn't answer: " + e.Message); return null; }
             }
         EndProcesses(file, waitMs);

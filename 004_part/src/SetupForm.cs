@@ -466,7 +466,8 @@ internal class SetupForm : Form, IProgress
         thread = new Thread(new ThreadStart(delegate
         {
             try { Worker.Run(); }
-            catch (Exception e) { Sys.Note("installer failed: " + e); }
+            // A run that throws counts as stopped, so the last screen doesn't call it ready.
+            catch (Exception e) { Sys.Note("installer failed: " + e); Worker.Stopped = true; }
             // Runs after Run returns or throws, so the last screen always comes up. BeginInvoke
             // hands it to the UI thread without waiting.
             BeginInvoke(new Action(ShowFinished));
@@ -1006,9 +1007,9 @@ internal class SetupForm : Form, IProgress
         working = false;
         finished = true;
         bool canReport = Reports.On && Worker != null && Worker.Problems.Count > 0;
-        // With nothing to fix and nothing to report, there is no last page. The heading changes,
-        // and once Claude has settled, sign-in or More Setup takes over.
-        if (!ShotMode && fixes.Count == 0 && !canReport)
+        // With nothing to fix, nothing to report and no stop, there is no last page. The heading
+        // changes, and once Claude has settled, sign-in or More Setup takes over.
+        if (!ShotMode && fixes.Count == 0 && !canReport && !(Worker != null && Worker.Stopped))
         {
             Sys.Note("nothing needs them, so no last screen");
             if (progressHeading != null) progressHeading.Text = "zalriVia is ready.";
@@ -1253,7 +1254,7 @@ internal class SetupForm : Form, IProgress
         // The report is written to disk before any upload, so a failed upload can be retried later
         // from disk.
         try { Reports.Save(report); }
-        catch (Exception e) { Sys.Note("reports: couldn't keep the report: " + e.Message); return; }
+        catch (Exception e) { Sys.Note("reports: couldn't keep the report: " + e.Message); status.Text = "zalriVia couldn't make the report this time."; return; }
         string id = (string)report["id"];
         new Thread(new ThreadStart(delegate
         {

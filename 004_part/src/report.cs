@@ -97,7 +97,7 @@ internal static class Report
         // from another folder doesn't show as running. MainModule can throw for processes this one
         // may not open, and those are skipped.
         foreach (Process p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension("zalriVia.exe")))
-            try { if (string.Equals(p.MainModule.FileName, exePath, StringComparison.OrdinalIgnoreCase)) running = true; } catch { }
+            using (p) try { if (string.Equals(p.MainModule.FileName, exePath, StringComparison.OrdinalIgnoreCase)) running = true; } catch { }
         b.Add("Toolbar running: " + YN(running));
         b.Add("Claude running: " + YN(Process.GetProcessesByName("Claude").Length > 0));
         b.Add("Start at login: " + (Reg.GetString(@"HKCU", @"Software\Microsoft\Windows\CurrentVersion\Run", "zalriVia") ?? "not set"));

@@ -179,7 +179,8 @@ class LearnForm : Form
 
     readonly WebView2 web = new WebView2();
     readonly string appDir;
-    readonly string startVideo;
+    // A video handed over before the web view is ready replaces this one.
+    string startVideo;
     readonly System.Windows.Forms.Timer follow = new System.Windows.Forms.Timer();
 
     // The window we dock into, and its bounds as we last saw them.
@@ -350,7 +351,8 @@ class LearnForm : Form
             var text = Native.ReadCopyData(m.LParam);
             if (text != null && text.StartsWith("video ")) {
                 var name = text.Substring(6).Trim();
-                if (name.Length > 0 && web.CoreWebView2 != null)
+                if (name.Length > 0 && web.CoreWebView2 == null) startVideo = name;
+                else if (name.Length > 0)
                     web.CoreWebView2.ExecuteScriptAsync("window.learnShow && window.learnShow(" + Json(name) + ")");
                 if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
                 Activate();

@@ -134,6 +134,8 @@ public class SetupTests
     });
     Assert.Equal(Program.SetupTitle, caption);
     Assert.True(doneAfter);
+    // The Explorer stand-in runs on its own, so its log is waited for.
+    for (int i = 0; i < 30 && !File.Exists(Path.Combine(home, "opened.log")); i++) System.Threading.Thread.Sleep(100);
     Assert.True(File.Exists(Path.Combine(home, "opened.log")));
     string output;
     Assert.Equal(0, Run("--test-video \"" + Path.Combine(home, "video.txt") + "\"", out output));

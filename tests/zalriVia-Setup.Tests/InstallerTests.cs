@@ -193,6 +193,24 @@ public class EulaTests
   }
 
   [Fact]
+  public void ARunThatFailsBeforeItsStepsEndsOnTheNotSetUpPage()
+  {
+    TestKit.Home();
+    string sandbox = TestKit.Scratch(), output, heading = null;
+    // The agreement can't be kept: a folder stands where its file goes.
+    Directory.CreateDirectory(Path.Combine(sandbox, "AppData", "zalriVia", "eula.txt"));
+    var go = typeof(SetupForm).GetMethod("OnGo", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+    int page = 0;
+    TestKit.RunMain(typeof(Program), new[] { "--sandbox", sandbox }, f =>
+    {
+      if (page < 2) { if (page == 0) TestKit.All<System.Windows.Forms.CheckBox>(f).Single().Checked = true; page++; go.Invoke(f, null); return; }
+      heading = heading ?? TestKit.All<System.Windows.Forms.Label>(f).Select(l => l.Text).FirstOrDefault(t => t == "zalriVia is ready." || t == "zalriVia isn't set up yet.");
+      if (heading != null) f.Close();
+    }, out output, 60);
+    Assert.Equal("zalriVia isn't set up yet.", heading);
+  }
+
+  [Fact]
   public void TheUpdateTaskIsMadeThroughSchtasks()
   {
     string home = TestKit.Home(), output;
