@@ -281,7 +281,7 @@ internal static class Tokens
         try { if (File.Exists(path)) cursor = File.ReadAllText(path).Trim(); }
         catch { return opened; }
         // First run: count from the last few minutes only.
-        if (string.IsNullOrEmpty(cursor)) cursor = DateTime.UtcNow.AddMinutes(-10).ToString("yyyy-MM-dd HH:mm:ss");
+        if (string.IsNullOrEmpty(cursor)) cursor = DateTime.UtcNow.AddMinutes(-10).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
         string newest = cursor;
         foreach (Offer o in Offers(ReadState(), "just_earned"))
         {
