@@ -1007,9 +1007,11 @@ internal class SetupForm : Form, IProgress
         working = false;
         finished = true;
         bool canReport = Reports.On && Worker != null && Worker.Problems.Count > 0;
+        // Stopped is read from the worker. It leads to the "isn't set up" page with only Close.
+        bool stopped = Worker != null && Worker.Stopped;
         // With nothing to fix, nothing to report and no stop, there is no last page. The heading
         // changes, and once Claude has settled, sign-in or More Setup takes over.
-        if (!ShotMode && fixes.Count == 0 && !canReport && !(Worker != null && Worker.Stopped))
+        if (!ShotMode && fixes.Count == 0 && !canReport && !stopped)
         {
             Sys.Note("nothing needs them, so no last screen");
             if (progressHeading != null) progressHeading.Text = "zalriVia is ready.";
@@ -1030,8 +1032,6 @@ internal class SetupForm : Form, IProgress
         });
         body.Controls.Clear();
         int x = Look.Px(28), y = Look.Px(24), w = Width0;
-        // Stopped is read from the worker. It leads to the "isn't set up" page with only Close.
-        bool stopped = Worker != null && Worker.Stopped;
         AddLabel(body, stopped ? "zalriVia isn't set up yet." : "zalriVia is ready.", Look.Semibold(24), Look.Ink, x, ref y, w);
         y += Look.Px(4);
         AddLabel(body, stopped ? "Setup stopped here and installed nothing." : SetupDoneLine(),
