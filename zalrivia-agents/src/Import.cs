@@ -43,9 +43,9 @@ internal static class Import
         }
         // A lock left by a process that died is free again, so the import goes on rather than
         // failing.
-        using (FileStream gate = Store.Hold("import.lock", 15000))
+        using (FileStream held = Store.Hold("import.lock", 15000))
         {
-            if (gate == null) throw new IOException("The agents list is busy.");
+            if (held == null) throw new IOException("The agents list is busy.");
             return RunAlone(dryRun);
         }
     }
@@ -228,8 +228,7 @@ internal static class Import
         foreach (var t in tasks) {
             // Only the first copy of an id among new jobs is imported.
             string id = Str(t, "id"); if (id == null || fresh.Any(x => x.id == id)) continue;
-            // Same test as IsOn: a missing or non-boolean "enabled" counts as off.
-            string cron = Str(t, "cronExpression"); bool on = t.ContainsKey("enabled") && t["enabled"] is bool && (bool)t["enabled"];
+            string cron = Str(t, "cronExpression"); bool on = IsOn(t);
             string skill = Str(t, "filePath"); Found f = null;
             if (cron != null && skill != null && File.Exists(skill)) f = Describe(id, Str(t, "displayName"), cron, skill, Str(t, "cwd"));
             // One already in the list: refreshed below, and never imported again.
@@ -390,8 +389,7 @@ internal static class Import
         // "every day" is dropped before an "every ..." phrase: "every 30 minutes" rather than
         // "every day, every 30 minutes".
         string phrase = when == "every day" && between.StartsWith("every") ? between : when + (between.StartsWith("every") ? ", " : " ") + between;
-        string sched = Upper(phrase);
-        return new Found { id = id, name = name, request = request, frequency = freq, schedule = sched, hour = hs[0], anchor = anchor };
+        return new Found { id = id, name = name, request = request, frequency = freq, schedule = Upper(phrase), hour = hs[0], anchor = anchor };
     }
 
     private static List<int> Field(string f, int lo, int hi)

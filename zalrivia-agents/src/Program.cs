@@ -76,7 +76,7 @@ static class Program
           // Once an imported agent is scheduled here, its cron is cleared so Reschedule goes by
           // the new frequency instead. A frequency with no schedule can never come around by
           // itself, so it is never left paused.
-          return Change(arg1, a => { if (when.Date != DateTime.Now.Date || at != 7) { a.anchorAt = when.ToString("yyyy-MM-ddTHH:mm:ss", System.Globalization.CultureInfo.InvariantCulture); a.runHour = at; } else if (w != a.frequency) a.runHour = at; a.frequency = w; if (a.resumedHere) { a.cron = null; a.realSchedule = null; } if (!Schedule.IsScheduled(w)) a.paused = false; Reschedule(a); });
+          return Change(arg1, a => { if (when.Date != DateTime.Now.Date || at != Schedule.RunHour) { a.anchorAt = when.ToString("yyyy-MM-ddTHH:mm:ss", System.Globalization.CultureInfo.InvariantCulture); a.runHour = at; } else if (w != a.frequency) a.runHour = at; a.frequency = w; if (a.resumedHere) { a.cron = null; a.realSchedule = null; } if (!Schedule.IsScheduled(w)) a.paused = false; Reschedule(a); });
         }
         // Pinning is the default; only an explicit "off" unpins.
         case "pin":                { bool on = args.Count < 3 || args[2].ToLowerInvariant() != "off"; return Change(arg1, a => a.pinned = on); }
@@ -89,7 +89,7 @@ static class Program
           // The account page remembers it, because that's where the person
           // signed in. The agents only see files.
           string e = (arg1 ?? "").Trim();
-          if (e.Length > 0 && !System.Text.RegularExpressions.Regex.IsMatch(e, @"^[^@\s]+@[^@\s]+\.[^@\s]+$"))
+          if (e.Length > 0 && !Regex.IsMatch(e, @"^[^@\s]+@[^@\s]+\.[^@\s]+$"))
             return Fail("That isn't an email address.");
           Directory.CreateDirectory(Store.Root);
           if (e.Length == 0) { if (File.Exists(SelfEmailNote)) File.Delete(SelfEmailNote); }
@@ -106,7 +106,7 @@ static class Program
         case "move":
           return Import.Move(arg1);
         case "gate":
-          Console.Out.WriteLine(Store.Json().Serialize(new System.Collections.Generic.Dictionary<string, object> { {"ok", true}, {"gate", Tokens.Gate(arg1 ?? "")} }));
+          Console.Out.WriteLine(Store.Json().Serialize(new Dictionary<string, object> { {"ok", true}, {"gate", Tokens.Gate(arg1 ?? "")} }));
           return 0;
         case "list":               return List();
         case "show":
@@ -120,7 +120,7 @@ static class Program
           float s; float.TryParse(Option(args, "--scale") ?? "", System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out s);
           var w = new ReportWindow(arg1, ParseBounds(Option(args, "--claude-bounds")), s > 0f ? s : 0f) { SnapshotPath = Option(args, "--snapshot") };
           Application.Run(w);
-          Console.Out.WriteLine(Store.Json().Serialize(new System.Collections.Generic.Dictionary<string, object> { {"ok", true}, {"opened", w.Opened} }));
+          Console.Out.WriteLine(Store.Json().Serialize(new Dictionary<string, object> { {"ok", true}, {"opened", w.Opened} }));
           return 0;
         }
         case "talk":
@@ -143,7 +143,7 @@ static class Program
           // so it can decide whether a group still needs its own one.
           string exe = ClaudeApp.FindExe();
           if (exe == null) return Fail("I couldn't find Claude on this computer.");
-          Console.Out.WriteLine(Store.Json().Serialize(new System.Collections.Generic.Dictionary<string, object> { {"ok", true}, {"path", exe}, {"model", Worker.Model()} }));
+          Console.Out.WriteLine(Store.Json().Serialize(new Dictionary<string, object> { {"ok", true}, {"path", exe}, {"model", Worker.Model()} }));
           return 0;
         }
         case "context":
@@ -152,7 +152,7 @@ static class Program
           if (a == null) return Fail("No such agent.");
           string written = ReportWindow.ContextFile(a, a.lastRunFolder, args.Count > 2 ? args[2] : "");
           if (written == null) return Fail("Couldn't write the context.");
-          Console.Out.WriteLine(Store.Json().Serialize(new System.Collections.Generic.Dictionary<string, object> { {"ok", true}, {"path", written} }));
+          Console.Out.WriteLine(Store.Json().Serialize(new Dictionary<string, object> { {"ok", true}, {"path", written} }));
           return 0;
         }
         default:
@@ -179,7 +179,7 @@ static class Program
     // An agent that will run every hour costs an hour of tokens until it
     // is gone, so making it is the part people should be stopped at.
     if (Tokens.Gate("agents.create") == "stop")
-      return Fail("You're out of tokens. Get more on your account page to create an agent.");
+      return Fail(Tokens.NoCreateLine);
 
     // Where the agent asks how often, that answer decides, not what the
     // caller typed. The caller usually has no agent and "as needed" is
@@ -263,14 +263,14 @@ static class Program
       // --frequency.
       if (freqArg != null || !string.IsNullOrEmpty(req))
       {
-        string f; string said2;
-        if (HowOften(a.catalogId, a.request, freqArg ?? a.frequency, out f, out said2))
+        string f; string said;
+        if (HowOften(a.catalogId, a.request, freqArg ?? a.frequency, out f, out said))
         {
-          int at; DateTime when; Schedule.Details(said2, DateTime.Now, out at, out when);
+          int at; DateTime when; Schedule.Details(said, DateTime.Now, out at, out when);
           // The anchor only moves when the phrase named a day other than today, or an hour other
           // than 7. A plain frequency keeps the old anchor, and only changes the hour when the
           // frequency itself changed.
-          if (said2 != null && (when.Date != DateTime.Now.Date || at != 7))
+          if (said != null && (when.Date != DateTime.Now.Date || at != Schedule.RunHour))
           {
             a.anchorAt = when.ToString("yyyy-MM-ddTHH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
             a.runHour = at;
@@ -319,7 +319,7 @@ static class Program
     {
       if (GoAheadAnswer(request)) return 1;
       // A request word for word as first written carries the answer too.
-      return System.Text.RegularExpressions.Regex.IsMatch(request ?? "", "go ahead on my own", System.Text.RegularExpressions.RegexOptions.IgnoreCase) ? 0 : -1;
+      return Regex.IsMatch(request ?? "", "go ahead on my own", RegexOptions.IgnoreCase) ? 0 : -1;
     }
     string question = (string)q["question"];
     var choices = (object[])q["choices"];
@@ -409,8 +409,7 @@ static class Program
   {
     foreach (var line in (request ?? "").Replace("\r", "").Split('\n'))
     {
-      var m = System.Text.RegularExpressions.Regex.Match(line, @"go ahead on my own.*?\?\s*(.*)$",
-                                                          System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+      var m = Regex.Match(line, @"go ahead on my own.*?\?\s*(.*)$", RegexOptions.IgnoreCase);
       if (m.Success) return m.Groups[1].Value.Trim().StartsWith("Go ahead", StringComparison.OrdinalIgnoreCase);
     }
     return false;
@@ -426,7 +425,7 @@ static class Program
     // is counted once.
     bool charge = !a.running && !a.queued;
     if (charge && Tokens.Gate("agents.run") == "stop")
-      return Fail("This agent is paused because you're out of tokens. Get more on your account page and it will start again.");
+      return Fail(Tokens.NoRunLine);
     StartRun(id, charge ? "agents.run" : null);
     return Ok(id);
   }
@@ -451,7 +450,7 @@ static class Program
       foreach (var x in f.agents) if (x.running) running++;
       // The third and later agents are queued, not started. A running agent is never started
       // twice.
-      if (running >= 2) { a.queued = true; return false; }
+      if (running >= Scheduler.MaxAtOnce) { a.queued = true; return false; }
       a.queued = false;
       a.running = true;
       // Pid 0 means not started yet; ClearDead gives it a minute before giving up.
@@ -482,13 +481,13 @@ static class Program
   static int Delete(string id)
   {
     int pid = 0;
-    string counts = null;
+    string chargeKey = null;
     bool ok = Store.Update<bool>(f =>
     {
       var a = Store.Find(f, id ?? "");
       if (a == null) return false;
       // The pid and charge key are read inside the lock, before the agent is gone from the file.
-      if (a.running) { pid = a.runningPid; counts = a.chargeKey; }
+      if (a.running) { pid = a.runningPid; chargeKey = a.chargeKey; }
       f.agents.Remove(a);
       return true;
     });
@@ -500,7 +499,7 @@ static class Program
     {
       Worker.KillTree(pid);
       // Charged only when a live worker was really stopped.
-      if (counts != null) Tokens.Charge(counts);
+      if (chargeKey != null) Tokens.Charge(chargeKey);
     }
     // The agent's folder may be missing or in use; the delete already counts as done.
     try { Directory.Delete(Store.AgentDir(id), true); } catch { }
@@ -531,12 +530,9 @@ static class Program
     DateTime? next;
     if (a.cron == null)
     {
-      string f = a.frequency;
-      DateTime anchor;
-      var at = Store.Parse(a.anchorAt);
       // An anchor that is missing or unreadable counts from now.
-      anchor = at.HasValue ? at.Value : DateTime.Now;
-      next = Schedule.Next(f, anchor, DateTime.Now, a.runHour);
+      DateTime anchor = Store.Parse(a.anchorAt) ?? DateTime.Now;
+      next = Schedule.Next(a.frequency, anchor, DateTime.Now, a.runHour);
     }
     else
       next = Import.NextRun(a.cron, DateTime.Now);

@@ -19,20 +19,20 @@ internal static class Scheduler
         }
         // Only the process that holds the lock file runs the loop; any later caller returns 0 at
         // once.
-        using (FileStream m = Store.Hold(LockName, 0))
+        using (FileStream held = Store.Hold(LockName, 0))
         {
-            if (m == null)
+            if (held == null)
             {
                 return 0;
             }
-            string ask = Path.Combine(Store.Root, StopName);
-            File.Delete(ask);
+            string stopFile = Path.Combine(Store.Root, StopName);
+            File.Delete(stopFile);
             do
             {
                 // Errors in one tick are swallowed so a single failure never ends the loop.
                 try { Tick(); } catch { }
-            } while (!Asked(ask, 30000));
-            File.Delete(ask);
+            } while (!Asked(stopFile, 30000));
+            File.Delete(stopFile);
             return 0;
         }
     }
@@ -49,22 +49,22 @@ internal static class Scheduler
 
     private static int Stop()
     {
-        bool was;
+        bool wasRunning;
         bool ok = true;
         // The lock file is held only while a loop runs, so a lock that can't be had means a loop
         // was running.
-        using (FileStream m = Store.Hold(LockName, 0))
+        using (FileStream held = Store.Hold(LockName, 0))
         {
-            was = m == null;
+            wasRunning = held == null;
         }
-        if (was)
+        if (wasRunning)
         {
             File.WriteAllText(Path.Combine(Store.Root, StopName), "");
             // Holding the lock proves the loop has left; if it takes over 10 seconds the result
             // reports ok false and exit code 1.
-            using (FileStream m = Store.Hold(LockName, 10000))
+            using (FileStream held = Store.Hold(LockName, 10000))
             {
-                ok = m != null;
+                ok = held != null;
             }
         }
         int busy = 0;
@@ -84,7 +84,7 @@ internal static class Scheduler
             catch { }
             p.Dispose();
         }
-        Console.Out.WriteLine(Store.Json().Serialize(new Dictionary<string, object> { { "ok", ok }, { "wasRunning", was }, { "runsInProgress", busy } }));
+        Console.Out.WriteLine(Store.Json().Serialize(new Dictionary<string, object> { { "ok", ok }, { "wasRunning", wasRunning }, { "runsInProgress", busy } }));
         return ok ? 0 : 1;
     }
 

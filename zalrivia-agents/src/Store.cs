@@ -13,27 +13,27 @@ internal class Agent
     public string id, catalogId;            // catalogId non-empty when this runs a library catalogue item
     public string name, request, frequency;
     public bool paused, running, queued, pinned, unread;
-    public bool goAhead;                    // let zalriVia.exe overwrite files in place at the end of a run
-    public bool askedChoice;                // it has fired a question via zalriVia-ask.exe at least once
+    public bool goAhead;                    // the customer chose "Go ahead on your own": the run may change files under its roots
+    public bool askedChoice;                // the customer has made the "Ask me first" / "Go ahead" choice
     public string status;                   // ready | queued | running | paused | active
     public string result, needsYou, lastError;   // what it found · what to do · why it stopped
     public string addedAt, anchorAt, lastRunAt, nextRunAt;
     public string runStartedAt;             // when the current run began - drives the stuck watchdog
     public List<string> lastFiles = new List<string>();
-    public List<string> answers = new List<string>();   // what you replied to a timeout question
+    public List<string> answers = new List<string>();   // the customer's answers to the agent's setup questions
     public int runHour;
     public string lastRunFolder, lastGoodRunFolder;   // report + exact files of the run behind `result`
     public string lastSessionId;            // claude session id - the next run resumes this one
     public string importedFrom, realSchedule;   // where it was imported from, and its original timing
-    public bool resumedHere;                // rehydrate sessions on this machine before running
-    public string cron;                     // day-level schedule from the scheduled task, e.g. MON,THU,SUN
-    public bool claudeActive;               // the Claude account that makes this call is in use here
+    public bool resumedHere;                // an imported agent that now runs here, not in Claude
+    public string cron;                     // the imported task's five-field cron expression
+    public bool claudeActive;               // Claude still runs the task it was imported from
     public string claudeLastRunAt, claudeNextRunAt;
-    public string moveStartedAt;            // set while an edited agent is waiting for hitTODO to release it
+    public string moveStartedAt;            // set while a moved agent waits for Claude to switch its task off
     public bool heldForTokens;              // paused because the tokens ran out
-    public string chargeKey;                // the model key of the last run
+    public string chargeKey;                // the token price key the current run owes
     public int runCount;                    // how many times it has run
-    public int runningPid;                  // the zalriVia.exe running this agent right now - 0 when it is not running
+    public int runningPid;                  // the worker process running this agent right now - 0 when it is not running
 }
 
 internal class AgentFile

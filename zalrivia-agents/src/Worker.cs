@@ -103,20 +103,19 @@ static class Worker {
                 // Output that is not one JSON object leaves parsed null, and the run is then
                 // treated as an error.
                 try { parsed = Store.Json().DeserializeObject((stdout ?? "").Trim()) as Dictionary<string, object>; } catch {}
-                string report2 = parsed != null && parsed.ContainsKey("result") ? parsed["result"] as string : null;
+                string resultText = parsed != null && parsed.ContainsKey("result") ? parsed["result"] as string : null;
                 bool errorFlag = parsed == null || (parsed.ContainsKey("is_error") && parsed["is_error"] is bool && (bool)parsed["is_error"]);
                 // Lowercased so the plain lowercase patterns below match any casing. The report
                 // text is included because failures can come back as a normal result.
-                string hay = ((report2 ?? "") + " " + (stdout ?? "") + " " + (stderr ?? "")).ToLowerInvariant();
+                string hay = ((resultText ?? "") + " " + (stdout ?? "") + " " + (stderr ?? "")).ToLowerInvariant();
 
                 // A timeout wins over any partial output, even if a report came back.
                 if (timedOut) { outcome = "I ran out of time before I finished."; detail = "timed out after " + TimeoutMinutes + " min"; }
-                else if (!errorFlag && !String.IsNullOrEmpty(report2)) {
+                else if (!errorFlag && !String.IsNullOrEmpty(resultText)) {
                     /* Items to carry into a reminder tool: clean any block out of the report
                        and save it where the tool can read it, before the report is split up. */
-                    string cleaned = TakeName(a, TakeItems(report2, runDir), out newName);
-                    string res, needsTxt, body; SplitReport(cleaned, out res, out needsTxt, out body);
-                    outcome = res; needs = needsTxt; report = body;
+                    string cleaned = TakeName(a, TakeItems(resultText, runDir), out newName);
+                    SplitReport(cleaned, out outcome, out needs, out report);
                 }
                 else if (Regex.IsMatch(hay, @"not logged in|please run /login|/login|invalid api key|oauth token|authentication_error|unauthorized")) {
                     outcome = "Claude needs you to sign in before I can work.";
@@ -152,13 +151,13 @@ static class Worker {
         // Every failure path sets detail, so a null detail means the run worked.
         bool worked = detail == null;
         /* The run's plan-usage key, charged only if the run worked or left work behind. */
-        string counts = null;
+        string chargeKey = null;
         Store.Update<int>(delegate(AgentFile f) {
             Agent x = Store.Find(f, id);
             if (x == null) return 0;
             // The key is taken and cleared inside the update, so the plan is charged at most once
             // per key even if two runs finish.
-            counts = x.chargeKey; x.chargeKey = null;
+            chargeKey = x.chargeKey; x.chargeKey = null;
             x.running = false; x.runningPid = 0; x.lastRunAt = Store.Now();
             x.result = outcome; x.needsYou = needs; x.lastError = detail;
             x.unread = true; x.lastRunFolder = runDir;
@@ -174,10 +173,10 @@ static class Worker {
             Program.Reschedule(x);
             return 0;
         });
-        if (counts != null) {
+        if (chargeKey != null) {
             // Charged after the store update has finished, so charging never runs inside it. A
             // failed run that still changed something is charged too.
-            if (worked || LeftWork(runDir, made)) Tokens.Charge(counts);
+            if (worked || LeftWork(runDir, made)) Tokens.Charge(chargeKey);
         }
 
         Prune(Path.Combine(agentDir, "runs"));
@@ -208,9 +207,8 @@ static class Worker {
         if (r.Text == null) { outcome = r.Outcome; needs = r.Needs; detail = r.Detail; return; }
 
         // No items block is taken out here, because the Codex rules never ask for one.
-        string cleaned = TakeName(a, r.Text, out newName), res, needsTxt, body;
-        SplitReport(cleaned, out res, out needsTxt, out body);
-        outcome = res; needs = needsTxt; report = body;
+        string cleaned = TakeName(a, r.Text, out newName);
+        SplitReport(cleaned, out outcome, out needs, out report);
     }
 
     /* Work counts only if it left something behind: a file it made, a recorded
