@@ -190,7 +190,7 @@ internal class AgentsScreen : ClaudeOverlay
         fadeTimer.Tick += delegate
         {
             bool any = false;
-            foreach (System.DateTime s in shownSince)
+            foreach (DateTime s in shownSince)
                 if ((DateTime.Now - s).TotalMilliseconds < FadeMs) any = true;
             if (!any) fadeTimer.Stop();
             Invalidate();
@@ -572,7 +572,7 @@ internal class AgentsScreen : ClaudeOverlay
     }
 
     /// <summary>
-    /// Runs hitgo-agents.exe with the given arguments on a background thread, then hands the parsed
+    /// Runs zalrivia-agents.exe with the given arguments on a background thread, then hands the parsed
     /// JSON reply to done on the UI thread. The reply is null when the process fails to start, or
     /// when its output is not a JSON object. Every call finishes with a forced reload of the agents
     /// file, so the list always reflects what the runner wrote.
@@ -594,7 +594,7 @@ internal class AgentsScreen : ClaudeOverlay
             // handlers, or stay silent, so the extra message box is skipped for them.
             if (!RunnerCheck.Ok())
             {
-                reply = new Dictionary<string, object> { { "ok", false }, { "error", "My Agents is updating; try again shortly." } };
+                reply = new Dictionary<string, object> { { "ok", false }, { "error", RunnerCheck.Updating } };
                 // The form may have closed while the check ran. BeginInvoke on a disposed form
                 // would throw.
                 if (IsDisposed) return;
@@ -604,7 +604,7 @@ internal class AgentsScreen : ClaudeOverlay
                     {
                         done(reply);
                         if (command != "add" && command != "run" && command != "move" && command != "import-claude-tasks" && !IsDisposed)
-                            MessageBox.Show(this, "My Agents is updating; try again shortly.", "hitGO");
+                            MessageBox.Show(this, RunnerCheck.Updating, "hitGO");
                         if (!IsDisposed) ReloadAgents(true);
                     });
                 }
@@ -1022,7 +1022,6 @@ internal class AgentsScreen : ClaudeOverlay
     private void BuildGalleryHits()
     {
         string back = openCategory != null ? "←  More Agents" : "←  My Agents";
-        // closeFont and closeRect are used here but not defined in this class.
         int backW = TextRenderer.MeasureText(back, closeFont, Size.Empty, TextFormatFlags.NoPadding).Width + Px(44);
         hits.Add(new Hit { R = new Rectangle(closeRect.X - Px(12) - backW, closeRect.Y, backW, closeRect.Height), Kind = "back", Label = back });
         int gap = Px(14);

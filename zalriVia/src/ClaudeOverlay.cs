@@ -96,10 +96,10 @@ class ClaudeOverlay : Form {
     Color fill = closePressed ? Color.FromArgb(226, 226, 228) : closeHover ? Color.FromArgb(240, 240, 242) : Color.FromArgb(253, 253, 253);
     Ui.Button(g, closeRect, Px(6), fill, Color.FromArgb(205, 205, 210));
     float d = Px(5f);
-    float x = closeRect.X + Px(24f), cy2 = closeRect.Y + closeRect.Height / 2f;
+    float cx = closeRect.X + Px(24f), cy = closeRect.Y + closeRect.Height / 2f;
     using (Pen p = new Pen(Ink, Math.Max(1.2f, 1.6f * scale)) { StartCap = LineCap.Round, EndCap = LineCap.Round }) {
-      g.DrawLine(p, x - d, cy2 - d, x + d, cy2 + d);
-      g.DrawLine(p, x - d, cy2 + d, x + d, cy2 - d);
+      g.DrawLine(p, cx - d, cy - d, cx + d, cy + d);
+      g.DrawLine(p, cx - d, cy + d, cx + d, cy - d);
     }
     TextRenderer.DrawText(g, "Close", closeFont, new Rectangle(closeRect.X + Px(38f), closeRect.Y, closeRect.Width - Px(44f), closeRect.Height),
                           Ink, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);

@@ -34,7 +34,7 @@ internal class FooterForm : Form
 	private FooterItem hover = null, down = null;
 	public string BalanceText = null;
 	public bool Locked = false;
-	public Func<System.Drawing.Color> MoreSetupDot = delegate { return Color.Empty; };
+	public Func<Color> MoreSetupDot = delegate { return Color.Empty; };
 	public Action OpenAccount = delegate { };
 	// Where the chat's own Account selector and Add button stand, in screen space. -1 when absent.
 	private int accountX = -1, addX = -1;
@@ -119,7 +119,7 @@ internal class FooterForm : Form
 			(paidTools ? "\nPaid tools still use tokens for the job itself." : "") +
 			"\nClick to see them on your account page.";
 		if (earnLines.Count > 1) earnTimer.Start(); else earnTimer.Stop();
-		Layout2();
+		LayoutItems();
 		Invalidate();
 	}
 
@@ -180,7 +180,7 @@ internal class FooterForm : Form
 			lastBounds = bounds;
 			// The search field moves with the footer, so an open search entry would be left behind.
 			CloseSearchEntry();
-			Layout2();
+			LayoutItems();
 			Invalidate();
 			Probe();
 		}
@@ -215,7 +215,7 @@ internal class FooterForm : Form
 		sizer.Limit = delegate { Native.RECT cb; Native.GetWindowRect(claude, out cb);
 			// The limit is the work area's bottom less the footer's height, plus whatever part of
 			// the host window stands below its visible bounds.
-			return WorkArea(claude).Bottom - Px(FooterForm.HEIGHT) + (cb.Bottom - ToolbarForm.VisibleBounds(claude).Bottom); };
+			return WorkArea(claude).Bottom - Px(HEIGHT) + (cb.Bottom - ToolbarForm.VisibleBounds(claude).Bottom); };
 	}
 
 	protected override bool ShowWithoutActivation { get { return true; } }
@@ -317,9 +317,9 @@ internal class FooterForm : Form
 					if (!r.IsEmpty && r.Bottom <= w.Bottom && r.Bottom > w.Bottom - 400) { add = (int)r.Left; break; }
 				}
 				Condition feedback = new AndCondition(button, new PropertyCondition(AutomationElement.NameProperty, "Send feedback"));
-				AutomationElement e2 = root.FindFirst(TreeScope.Descendants, feedback);
-				if (e2 != null) {
-					AutomationElement prev = TreeWalker.ControlViewWalker.GetPreviousSibling(e2);
+				AutomationElement feedbackButton = root.FindFirst(TreeScope.Descendants, feedback);
+				if (feedbackButton != null) {
+					AutomationElement prev = TreeWalker.ControlViewWalker.GetPreviousSibling(feedbackButton);
 					System.Windows.Rect r = prev != null ? prev.Current.BoundingRectangle : System.Windows.Rect.Empty;
 					// The toggle's whole slot, not its menu: the menu opens upward from it and is not in the tree while closed.
 					if (!r.IsEmpty && r.Bottom <= w.Bottom + 1 && r.Bottom > w.Bottom - 200) acc = (int)r.Left;
@@ -333,7 +333,7 @@ internal class FooterForm : Form
 						probing = false;
 						// Layout only changes when a position actually moved, so the three-second
 						// probe does not repaint an unchanged footer.
-						if (acc != accountX || add != addX) { accountX = acc; addX = add; Layout2(); Invalidate(); }
+						if (acc != accountX || add != addX) { accountX = acc; addX = add; LayoutItems(); Invalidate(); }
 					});
 				} else probing = false;
 			} catch { probing = false; }
@@ -352,10 +352,10 @@ internal class FooterForm : Form
 		return TextRenderer.MeasureText(EarnTag(n), earnFont, Size.Empty, TextFormatFlags.NoPadding).Width + Px(10);
 	}
 
-	private void Layout2()
+	private void LayoutItems()
 	{
-		int H = ClientSize.Height, pad = Px(3), gap = Px(8);
-		int boxH = H - Px(6);
+		int height = ClientSize.Height, pad = Px(3), gap = Px(8);
+		int boxH = height - Px(6);
 		// Probed positions are in screen space, and lastBounds.X is the footer's screen left, so
 		// subtracting it gives client coordinates.
 		int offset = lastBounds.X, x = Px(12);
@@ -395,12 +395,12 @@ internal class FooterForm : Form
 		if (earnLines.Count > 0 && !Locked)
 		{
 			// Every offer that fits takes its turn, six seconds each; the box is as wide as the widest.
-			int room = bx - gap - x, w2 = 0;
+			int room = bx - gap - x, boxW = 0;
 			for (int i = 0; i < earnLines.Count; i++) {
-				int ww = TextRenderer.MeasureText(earnLines[i], earnFont, Size.Empty, TextFormatFlags.NoPadding).Width + Px(24);
-				if (ww <= room) { earnFit.Add(i); w2 = Math.Max(w2, ww); }
+				int lineW = TextRenderer.MeasureText(earnLines[i], earnFont, Size.Empty, TextFormatFlags.NoPadding).Width + Px(24);
+				if (lineW <= room) { earnFit.Add(i); boxW = Math.Max(boxW, lineW); }
 			}
-			if (earnFit.Count > 0) EarnBox.Rect = new Rectangle(x, pad, w2, boxH);
+			if (earnFit.Count > 0) EarnBox.Rect = new Rectangle(x, pad, boxW, boxH);
 			// Keeps earnIndex on an offer that fits, so neither the click nor the paint shows a
 			// line that was dropped for lack of room.
 			if (earnFit.IndexOf(earnIndex) < 0) earnIndex = earnFit.Count > 0 ? earnFit[0] : 0;
@@ -410,7 +410,7 @@ internal class FooterForm : Form
 	protected override void OnResize(EventArgs e)
 	{
 		base.OnResize(e);
-		Layout2();
+		LayoutItems();
 		Invalidate();
 	}
 
@@ -558,7 +558,7 @@ internal class FooterForm : Form
 	{
 		if (text == BalanceText) return;
 		BalanceText = text;
-		Layout2();
+		LayoutItems();
 		// Refreshes the tooltip under the mouse, since the Balance text just changed.
 		if (hover != null) tip.SetToolTip(this, Locked && hover != Balance ? "Sign in to zalriVia to use this." : hover.Tip);
 		Invalidate();

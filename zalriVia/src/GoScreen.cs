@@ -37,12 +37,12 @@ class GoScreen : ClaudeOverlay
         {
             string path = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "go-ideas.txt");
             int n;
-            if (File.Exists(path) && int.TryParse(File.ReadAllText(path).Trim(), out n) && n > 0) return Math.Min(IdeaCount_MAX, n);
+            if (File.Exists(path) && int.TryParse(File.ReadAllText(path).Trim(), out n) && n > 0) return Math.Min(MaxIdeaCount, n);
         }
         catch { }
         return 6;
     }
-    private const int IdeaCount_MAX = 12;
+    private const int MaxIdeaCount = 12;
 
     public Action<Suggestion> OpenAgentSetup;            // opens the setup for the idea itself
     private Rectangle ideasHeadRect;                     // "Here are some ready-made agents for you."
@@ -208,10 +208,10 @@ class GoScreen : ClaudeOverlay
 
     private void LayOut()
     {
-        int W = ClientSize.Width, H = ClientSize.Height;
+        int width = ClientSize.Width;
         // The content is at most 900 px wide and keeps 40 px on each side; a window narrower than
         // 80 px gives a negative width.
-        int contentWidth = Math.Min(W - Px(80), Px(900)), left = (W - contentWidth) / 2;
+        int contentWidth = Math.Min(width - Px(80), Px(900)), left = (width - contentWidth) / 2;
         topY = Px(40);
         // This must match the heading steps in PaintContent: 52 for the heading, 10 gap, 26 for
         // the first line, 4 gap, 26 for the second, then 20 before the panel. Changing one side
@@ -332,8 +332,6 @@ class GoScreen : ClaudeOverlay
 
     protected override void PaintContent(Graphics g)
     {
-        int W = ClientSize.Width, H = ClientSize.Height;
-
         // The heading and the line under it sit above the panel, starting where it does.
         int left = panelRect.X, top = topY, wid = panelRect.Width;
         Ui.Text(g, "What do you want me to do?", headFont, new Rectangle(left, top, wid, Px(52)), Ink, TextFormatFlags.EndEllipsis | TextFormatFlags.HorizontalCenter);

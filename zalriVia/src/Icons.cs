@@ -585,36 +585,36 @@ static class Icons
     // "More Setup" — a big gear with a smaller one meshed against it, up to the right.
     static void Gears(D d, IconPalette p)
     {
-        float L1x = 9, L1y = 13.8f, ro1 = 7.6f, ri1 = 5.7f; int n1 = 10;
-        float d2x = 4.7f, ri2 = 3.4f; int n2 = 7;
+        float bigX = 9, bigY = 13.8f, bigOuter = 7.6f, bigInner = 5.7f; int bigTeeth = 10;
+        float smallOuter = 4.7f, smallInner = 3.4f; int smallTeeth = 7;
         // This is -20°. Screen y grows downward, so a negative angle puts the small gear up and to
         // the right.
         double a = -20 * Math.PI / 180;
         // The centre distance is the mean radius of each gear plus a 0.35 gap: (7.6+5.7)/2 +
         // (4.7+3.4)/2 + 0.35 = 11.05 units.
-        float dist = (ro1 + ri1) / 2f + (d2x + ri2) / 2f + 0.35f;
-        float sx = L1x + dist * (float)Math.Cos(a);
-        float sy = L1y + dist * (float)Math.Sin(a);
+        float dist = (bigOuter + bigInner) / 2f + (smallOuter + smallInner) / 2f + 0.35f;
+        float smallX = bigX + dist * (float)Math.Cos(a);
+        float smallY = bigY + dist * (float)Math.Sin(a);
 
         // The big gear is turned by the same angle, so one of its teeth points straight at the
         // small gear.
-        using (GraphicsPath pts = Gear(d, L1x, L1y, ro1, ri1, n1, a))
+        using (GraphicsPath big = Gear(d, bigX, bigY, bigOuter, bigInner, bigTeeth, a))
         {
             // The paper stroke goes down before the fill, so only the half outside the outline
             // stays visible. That leaves a light halo that separates the two meshing gears.
-            d.Stroke(pts, p.Paper, 1.2f);
-            d.Fill(pts, p.Mid);
+            d.Stroke(big, p.Paper, 1.2f);
+            d.Fill(big, p.Mid);
         }
-        d.Circle(p.Ink, L1x, L1y, 3f);
-        d.Circle(p.Paper, L1x, L1y, 1.6f);
+        d.Circle(p.Ink, bigX, bigY, 3f);
+        d.Circle(p.Paper, bigX, bigY, 1.6f);
 
         // The small gear, turned so its teeth sit between the big gear's.
-        using (GraphicsPath pTop = Gear(d, sx, sy, d2x, ri2, n2, a + Math.PI - Math.PI / n2))
+        using (GraphicsPath small = Gear(d, smallX, smallY, smallOuter, smallInner, smallTeeth, a + Math.PI - Math.PI / smallTeeth))
         {
-            d.Stroke(pTop, p.Paper, 1.2f);
-            d.Fill(pTop, p.Ink);
+            d.Stroke(small, p.Paper, 1.2f);
+            d.Fill(small, p.Ink);
         }
-        d.Circle(p.Paper, sx, sy, 1.3f);
+        d.Circle(p.Paper, smallX, smallY, 1.3f);
     }
 
     // Ink bounds per icon id, in design units: each icon is drawn once on a 288px

@@ -157,7 +157,7 @@ internal static class LifeSidebar {
                     if (template == null && (sec["kind"] as string) == "manual") template = sec;
                 }
                 if (!exists) {
-                    Dictionary<string, object> neo = new Dictionary<string, object> {
+                    Dictionary<string, object> newSection = new Dictionary<string, object> {
                         { "id", groupId }, { "kind", "manual" }, { "v", 2 },
                         { "name", SectionName }, { "order", maxOrder + 1 },
                         { "sortBy", "recency" }, { "ascending", false },
@@ -169,9 +169,9 @@ internal static class LifeSidebar {
                     // section does not set itself. Explicit values win.
                     if (template != null)
                         foreach (KeyValuePair<string, object> kvp in template)
-                            if (!neo.ContainsKey(kvp.Key)) neo[kvp.Key] = kvp.Value;
+                            if (!newSection.ContainsKey(kvp.Key)) newSection[kvp.Key] = kvp.Value;
                     List<object> sl = new List<object>(sectionList);
-                    sl.Add(neo);
+                    sl.Add(newSection);
                     scope["sections"] = sl.ToArray();
                     dirty = true;
                 }
@@ -216,17 +216,17 @@ internal static class LifeSidebar {
             // The original copy is written only once, so later runs never overwrite the first
             // config that was seen.
             if (!File.Exists(backup)) File.WriteAllText(backup, raw, new UTF8Encoding(false));
-            string neoFile = configFile + ".hitgo-new";
-            File.WriteAllText(neoFile, json, new UTF8Encoding(false));
+            string newFile = configFile + ".hitgo-new";
+            File.WriteAllText(newFile, json, new UTF8Encoding(false));
             // Claude is checked a second time just before the swap, because it may have started
             // while the new file was being built.
             if (checkClaude && ClaudeRunning()) {
-                File.Delete(neoFile);
+                File.Delete(newFile);
                 return "my life sidebar: Claude started meanwhile, not now";
             }
             // File.Replace swaps the new file in and keeps the replaced config as the
             // ".hitgo-backup" copy, overwriting any earlier backup of that name.
-            File.Replace(neoFile, configFile, configFile + ".hitgo-backup");
+            File.Replace(newFile, configFile, configFile + ".hitgo-backup");
             return "my life sidebar: filed " + filed + " chat(s) under \"" + SectionName + "\"";
         } catch (Exception e) {
             return "my life sidebar: skipped (" + e.Message + ")";

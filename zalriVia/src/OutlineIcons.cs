@@ -246,13 +246,13 @@ internal static class OutlineIcons {
                 case "bulb": {          // Brainstorm bulb.
                     using (var hood = new GraphicsPath()) {
                         hood.AddLine(P(9.6f, 16.4f), P(7.3338f, 14.2662f));
-                        var dcm = P(5.4f, 3.0000005f);
+                        var arcCorner = P(5.4f, 3f);
                         // The arc's bounding square is 13.2 units from (5.4,3), which gives centre
                         // (12,9.6) and radius 6.6. Its start at 135° falls at about (7.333,14.267)
                         // and its end at 45° at about (16.667,14.267). These match the neck line
                         // endpoints, so the outline stays joined. Moving the centre or radius
                         // means recomputing both lines.
-                        hood.AddArc(dcm.X, dcm.Y, 13.2f * u, 13.2f * u, 135, 270);
+                        hood.AddArc(arcCorner.X, arcCorner.Y, 13.2f * u, 13.2f * u, 135, 270);
                         hood.AddLine(P(16.6662f, 14.2662f), P(14.4f, 16.4f));
                         hood.CloseFigure(); g.DrawPath(pen, hood);
                     }
@@ -261,13 +261,13 @@ internal static class OutlineIcons {
                     break;
                 }
                 case "wordsmith": {     // Pen.
-                    using (var pen2 = new GraphicsPath()) {
-                        pen2.AddLine(P(6.5f, 17.5f), P(6.5f, 11.3f));
-                        pen2.AddLine(P(6.5f, 11.3f), P(12f, 5.8f));
-                        pen2.AddBezier(P(12f, 5.8f), P(15f, 2.8f), P(19.6f, 3.6f), P(20.2f, 5.4f));
-                        pen2.AddBezier(P(20.2f, 5.4f), P(21f, 7.6f), P(20.4f, 10.4f), P(18.4f, 12.4f));
-                        pen2.AddLine(P(18.4f, 12.4f), P(13.3f, 17.5f));
-                        pen2.CloseFigure(); g.DrawPath(pen, pen2);
+                    using (var nib = new GraphicsPath()) {
+                        nib.AddLine(P(6.5f, 17.5f), P(6.5f, 11.3f));
+                        nib.AddLine(P(6.5f, 11.3f), P(12f, 5.8f));
+                        nib.AddBezier(P(12f, 5.8f), P(15f, 2.8f), P(19.6f, 3.6f), P(20.2f, 5.4f));
+                        nib.AddBezier(P(20.2f, 5.4f), P(21f, 7.6f), P(20.4f, 10.4f), P(18.4f, 12.4f));
+                        nib.AddLine(P(18.4f, 12.4f), P(13.3f, 17.5f));
+                        nib.CloseFigure(); g.DrawPath(pen, nib);
                     }
                     L(new[] { 16f, 8f, 2.5f, 21.5f });
                     L(new[] { 17f, 13.8f, 10f, 13.8f });

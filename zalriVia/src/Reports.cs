@@ -211,11 +211,11 @@ static class Reports {
   // they will go; log says what it found.
   public static void Start(Action<bool> ready, Action<string> log) {
     ThreadPool.QueueUserWorkItem(delegate {
-      string ignored;
+      string output;
       int code = -1;
       // Exit code 2 means reports are off in this build, and -1 means no helper or a timeout; any
       // other code counts as on.
-      try { code = Run("--send-reports", out ignored); log("reports: " + (code == -1 ? "no zalriVia-Setup.exe" : code == 2 ? "off in this build" : "on, " + FirstLine(ignored))); }
+      try { code = Run("--send-reports", out output); log("reports: " + (code == -1 ? "no zalriVia-Setup.exe" : code == 2 ? "off in this build" : "on, " + FirstLine(output))); }
       catch (Exception ex) { log("reports: couldn't check (" + ex.GetType().Name + ")"); }
       // Set even when the check threw, in which case code is still -1 and reports stay off.
       On = (code != -1 && code != 2);
@@ -333,8 +333,8 @@ class ReportBox : Form {
     // A crash says what already happened, so it asks rather than tells.
     var note = new Label {
       Text = crash != null
-        ? "Send zalriVia a report so we can fix it? It has zalriVia's own logs and which Windows and Claude this is, never your files, chats or passwords."
-        : "It helps us fix what went wrong. It has zalriVia's own logs and which Windows and Claude this is, never your files, chats or passwords.",
+        ? "Send zalriVia a report so we can fix it? " + Reports.HasSentence
+        : "It helps us fix what went wrong. " + Reports.HasSentence,
       ForeColor = Color.FromArgb(60, 60, 64), AutoSize = false,
       Location = new Point(pad, y)
     };
@@ -425,7 +425,7 @@ class ReportBox : Form {
       if (alwaysOn) Reports.Always = true;
     }
     foreach (Button b in new[] { send, cancel, peek }) b.Enabled = false;
-    if (!preview) status.Text = "Sending the report...";
+    if (!preview) status.Text = Reports.Sending;
     ThreadPool.QueueUserWorkItem(delegate {
       string path;
       Reports.Result r;
@@ -442,9 +442,9 @@ class ReportBox : Form {
             if (path != null) ClaudeLauncher.Open(path);
             return;
           }
-          status.Text = r == Reports.Result.Sent ? "Sent. Thank you, it helps us fix it."
-            : r == Reports.Result.Later ? "zalriVia couldn't reach its server just now, so it will send the report the next time zalriVia starts."
-            : "zalriVia couldn't make the report this time.";
+          status.Text = r == Reports.Result.Sent ? Reports.Sent
+            : r == Reports.Result.Later ? Reports.Later
+            : Reports.Failed;
           // After a real attempt only Close is left, so the same report cannot go twice from one
           // dialog.
           send.Enabled = peek.Enabled = false;
