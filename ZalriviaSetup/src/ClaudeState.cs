@@ -170,9 +170,9 @@ static class ClaudeState
                         foreach (var o in arr)
                         {
                             var t = o as Dictionary<string, object>;
-                            var en = Bool(t, "enabled");
+                            var enabled = Bool(t, "enabled");
                             // Non-object entries and tasks with enabled set to false are skipped.
-                            if (t == null || (en != null && !(bool)en)) continue;
+                            if (t == null || (enabled != null && !(bool)enabled)) continue;
                             tasks++;
                         }
                     }
@@ -194,8 +194,8 @@ static class ClaudeState
                 if (a == null) continue;
                 agents++;
                 // Only an explicit true marks an agent paused.
-                var pz = Bool(a, "paused"); // absent = running
-                if (pz == null || !(bool)pz) agentsRunning++;
+                var paused = Bool(a, "paused"); // absent = running
+                if (paused == null || !(bool)paused) agentsRunning++;
             }
         }
         catch { }

@@ -61,14 +61,14 @@ static class CodexState
             {
                 var root = new JavaScriptSerializer { MaxJsonLength = int.MaxValue }
                     .DeserializeObject(File.ReadAllText(Path.Combine(Home, file))) as Dictionary<string, object>;
-                var px = root != null && root.ContainsKey("electron-persisted-atom-state")
+                var persisted = root != null && root.ContainsKey("electron-persisted-atom-state")
                     ? root["electron-persisted-atom-state"] as Dictionary<string, object> : null;
-                if (px == null) continue;
+                if (persisted == null) continue;
                 // Set only after a usable state object is found, so agentMode stays null when
                 // neither file yields one.
                 agentMode = "auto"; // absent selection means the product default
                 object sel;
-                if (px.TryGetValue("permission-selection-by-host-id:local", out sel) && sel is Dictionary<string, object>)
+                if (persisted.TryGetValue("permission-selection-by-host-id:local", out sel) && sel is Dictionary<string, object>)
                 {
                     var s = (Dictionary<string, object>)sel;
                     var kind = s.ContainsKey("kind") ? s["kind"] as string : null;
@@ -77,13 +77,13 @@ static class CodexState
                     agentMode = kind == "agent-mode" && s.ContainsKey("agentMode") ? s["agentMode"] as string
                         : (kind == "custom" || kind == "profile") ? "custom" : null;
                 }
-                else if (px.TryGetValue("agent-mode-by-host-id", out sel) && sel is Dictionary<string, object>
+                else if (persisted.TryGetValue("agent-mode-by-host-id", out sel) && sel is Dictionary<string, object>
                     && ((Dictionary<string, object>)sel).ContainsKey("local"))
                 {
                     agentMode = ((Dictionary<string, object>)sel)["local"] as string; // legacy
                 }
                 object ap;
-                approvedApp = px.TryGetValue("has-approved-computer-use-app", out ap) && ap is bool && (bool)ap;
+                approvedApp = persisted.TryGetValue("has-approved-computer-use-app", out ap) && ap is bool && (bool)ap;
             }
             catch { continue; }
             // Reached only after a file parsed with a state object, so the first usable file wins.

@@ -29,7 +29,7 @@ internal static class Program {
         // The Codex edition has host.txt at the install root, one folder up.
         Host.Codex = Host.FileSaysCodex(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ".."));
         string markDone = null, go = null, preview = null;
-        bool statusOnly = false, payOnly = false, reset = false, ourSetting = false, growMore = false, bring = false;
+        bool statusOnly = false, payOnly = false, reset = false, settings = false, more = false, bottom = false;
         int pixW = 0, pixH = 0;
         Rectangle claudeBounds = Rectangle.Empty;
         float scale = 0f; // 0 = ask the OS
@@ -42,10 +42,10 @@ internal static class Program {
             else if (a == "--go" && next != null) { go = next; i++; }
             else if (a == "--status") { statusOnly = true; }
             else if (a == "--pay") { payOnly = true; }
-            else if (a == "--settings") { ourSetting = true; }
+            else if (a == "--settings") { settings = true; }
             else if (a == "--preview" && next != null) { preview = next; i++; }
-            else if (a == "--more") { growMore = true; }
-            else if (a == "--bottom") { bring = true; }
+            else if (a == "--more") { more = true; }
+            else if (a == "--bottom") { bottom = true; }
             else if (a == "--size" && next != null) {
                 string[] s = next.ToLowerInvariant().Split('x');
                 // A malformed size leaves the width or height at 0, and the preview then falls
@@ -94,7 +94,7 @@ internal static class Program {
                 if (preview != null) File.WriteAllText(preview + ".error.txt", ex.ToString());
                 return 3;
             }
-            MessageBox.Show((ourSetting ? "Settings" : "Continue Setup")
+            MessageBox.Show((settings ? "Settings" : "Continue Setup")
                 + " couldn't start because its list of steps is missing or damaged. "
                 + "Please reinstall zalriVia.", "zalriVia");
             return 3;
@@ -127,14 +127,14 @@ internal static class Program {
         if (ti >= 0 && ti + 1 < args.Length) {
             try { Native.SetProcessDpiAwarenessContext((IntPtr)(-4)); } catch { }
             // The window is placed far off-screen so test runs never show on the desktop.
-            Application.Run(new SetupScreen(setup, new Rectangle(-32000, -32000, 1300, 800), scale > 0 ? scale : 1.5f, ourSetting) { TestVideoTo = args[ti + 1] });
+            Application.Run(new SetupScreen(setup, new Rectangle(-32000, -32000, 1300, 800), scale > 0 ? scale : 1.5f, settings) { TestVideoTo = args[ti + 1] });
             return 0;
         }
 
         int fi = Array.IndexOf(args, "--test-follow");
         if (fi >= 0 && fi + 1 < args.Length) {
             try { Native.SetProcessDpiAwarenessContext((IntPtr)(-4)); } catch { }
-            var f = new SetupScreen(setup, new Rectangle(-32000, -32000, 1300, 800), scale > 0 ? scale : 1.5f, ourSetting);
+            var f = new SetupScreen(setup, new Rectangle(-32000, -32000, 1300, 800), scale > 0 ? scale : 1.5f, settings);
             // The argument is parsed as a hexadecimal window handle. Invalid text throws out of
             // Main.
             f.FollowForTest(new IntPtr(Convert.ToInt64(args[fi + 1], 16)));
@@ -145,7 +145,7 @@ internal static class Program {
         int ri = Array.IndexOf(args, "--test-rewards");
         if (ri >= 0 && ri + 1 < args.Length) {
             try { Native.SetProcessDpiAwarenessContext((IntPtr)(-4)); } catch { }
-            Application.Run(new SetupScreen(setup, new Rectangle(-32000, -32000, 1300, 800), scale > 0 ? scale : 1.5f, ourSetting) { TestRewardsTo = args[ri + 1] });
+            Application.Run(new SetupScreen(setup, new Rectangle(-32000, -32000, 1300, 800), scale > 0 ? scale : 1.5f, settings) { TestRewardsTo = args[ri + 1] });
             return 0;
         }
 
@@ -154,10 +154,10 @@ internal static class Program {
             float s = scale > 0 ? scale : 1.5f;
             int totalW = pixW > 0 ? pixW : (int)(1300 * s), totalH = pixH > 0 ? pixH : (int)(900 * s);
             try {
-                using (var scr = new SetupScreen(setup, new Rectangle(-30000, -30000, totalW, totalH), s, ourSetting)) {
+                using (var scr = new SetupScreen(setup, new Rectangle(-30000, -30000, totalW, totalH), s, settings)) {
                     scr.PreviewCard = Array.IndexOf(args, "--card") >= 0;
                     scr.PreviewEarned = Array.IndexOf(args, "--earned") >= 0;
-                    scr.RenderTo(preview, totalW, totalH, growMore, bring);
+                    scr.RenderTo(preview, totalW, totalH, more, bottom);
                 }
             } catch (Exception ex) {
                 // Preview failures go to a file beside the output image, since there is no console
@@ -183,17 +183,17 @@ internal static class Program {
 
         // "--settings" has its own mutex and window title, so it never takes over Continue Setup.
         bool firstRun;
-        using (var guard = new Mutex(true, ourSetting ? "zalriVia.Settings" : "zalriVia.ContinueSetup", out firstRun)) {
+        using (var guard = new Mutex(true, settings ? "zalriVia.Settings" : "zalriVia.ContinueSetup", out firstRun)) {
             if (!firstRun) {
                 // The existing window is found by its exact title, so SetupTitle and SettingsTitle
                 // must match the window captions.
-                IntPtr other = Native.FindWindow(null, ourSetting ? SettingsTitle : SetupTitle);
+                IntPtr other = Native.FindWindow(null, settings ? SettingsTitle : SetupTitle);
                 if (other != IntPtr.Zero) { Native.ShowWindow(other, 5 /* SW_SHOW */); Native.SetForegroundWindow(other); }
                 return 0;
             }
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new SetupScreen(setup, claudeBounds, scale, ourSetting));
+            Application.Run(new SetupScreen(setup, claudeBounds, scale, settings));
             // The mutex is released only after the window closes, so a second launch during that
             // time activates the existing window.
             guard.ReleaseMutex();
@@ -368,7 +368,7 @@ internal class Setup {
                     // Registry.GetValue needs full hive names, so the short HKCU and HKLM prefixes
                     // from steps.json are expanded first.
                     string full = c.Key.Replace("HKCU\\", "HKEY_CURRENT_USER\\").Replace("HKLM\\", "HKEY_LOCAL_MACHINE\\");
-                    object v = Microsoft.Win32.Registry.GetValue(full, c.Name, null);
+                    object v = Registry.GetValue(full, c.Name, null);
                     // The value is compared as text, ignoring case. For example, a DWORD 1 matches
                     // equals "1".
                     return v != null && string.Equals(v.ToString(), c.EqualsValue, StringComparison.OrdinalIgnoreCase);
@@ -380,10 +380,10 @@ internal class Setup {
                     string userData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Google\Chrome\User Data");
                     if (!Directory.Exists(userData)) return false;
                     foreach (string profile in Directory.GetDirectories(userData)) {
-                        string cop = Path.Combine(profile, "Extensions", c.Id);
+                        string extensionDir = Path.Combine(profile, "Extensions", c.Id);
                         // A profile counts only if the extension folder holds at least one version
                         // subfolder. An empty folder is not enough.
-                        if (Directory.Exists(cop) && Directory.GetDirectories(cop).Length > 0) return true;
+                        if (Directory.Exists(extensionDir) && Directory.GetDirectories(extensionDir).Length > 0) return true;
                     }
                     return false;
                 }
@@ -397,9 +397,9 @@ internal class Setup {
         var places = new List<string>();
         // Folder is the executable's directory, so this looks in its parent.
         places.Add(Path.Combine(Path.GetDirectoryName(Folder), file));
-        string override_ = Environment.GetEnvironmentVariable("ZALRIVIA_VIDEOS_DIR");
-        if (!string.IsNullOrWhiteSpace(override_)) {
-            var p = new DirectoryInfo(override_.Trim());
+        string videosDir = Environment.GetEnvironmentVariable("ZALRIVIA_VIDEOS_DIR");
+        if (!string.IsNullOrWhiteSpace(videosDir)) {
+            var p = new DirectoryInfo(videosDir.Trim());
             // Three parents must exist. A path too shallow for that adds no second place.
             if (p.Parent != null && p.Parent.Parent != null && p.Parent.Parent.Parent != null)
                 places.Add(Path.Combine(p.Parent.Parent.Parent.FullName, file));
@@ -411,9 +411,9 @@ internal class Setup {
     /// What the toolbar's own connectors.json lists as connected.
     /// </summary>
     private static HashSet<string> ConnectedKinds() {
-        foreach (string places in ToolbarPlaces("connectors.json")) {
+        foreach (string place in ToolbarPlaces("connectors.json")) {
             try {
-                var d = new JavaScriptSerializer().DeserializeObject(File.ReadAllText(places, Encoding.UTF8)) as Dictionary<string, object>;
+                var d = new JavaScriptSerializer().DeserializeObject(File.ReadAllText(place, Encoding.UTF8)) as Dictionary<string, object>;
                 var connected = d != null && d.ContainsKey("connected") ? d["connected"] as object[] : null;
                 // A file without a "connected" array is skipped and the next place is tried. The
                 // first readable list wins, and no places at all yield an empty set.
@@ -537,9 +537,9 @@ internal static class Rewards {
     }
 
     public static void PayIfDue(Setup setup) {
-        var set = Listed();
+        var listed = Listed();
         // An unreadable tokens file (null) starts no sweep, the same as nothing being due.
-        if (set == null || Due(setup, set).Count == 0) return;
+        if (listed == null || Due(setup, listed).Count == 0) return;
         PayInBackground();
     }
 
@@ -562,9 +562,9 @@ internal static class Rewards {
             // A second sweep just quits rather than waiting, so overlapping --pay launches never
             // claim the same step twice at once.
             if (!first) return; // another process is already settling this
-            var set = Listed();
-            if (set != null) {
-                foreach (string id in Due(setup, set)) {
+            var listed = Listed();
+            if (listed != null) {
+                foreach (string id in Due(setup, listed)) {
                     int t = Claim(id);
                     // Only claims that earned a positive amount are noted for the window to show.
                     if (t > 0) Note(id, t);
@@ -577,8 +577,8 @@ internal static class Rewards {
     private static int Claim(string id) {
         string tokens = null;
         string py = Python();
-        foreach (string places in Setup.ToolbarPlaces(@"account\zalrivia_tokens.py")) {
-            if (File.Exists(places)) { tokens = places; break; }
+        foreach (string place in Setup.ToolbarPlaces(@"account\zalrivia_tokens.py")) {
+            if (File.Exists(place)) { tokens = place; break; }
         }
         if (tokens == null || py == null) return 0;
         try {
