@@ -65,12 +65,12 @@ internal static class InstallFolderProcesses
         public bool Visible;
         public DateTime Started;
         // The toolbar, under its current name or an old one.
-        public bool IsToolbar { get { return Is("zalriVia.exe") || Array.Exists(Config.OldToolbarExes, Is); } }
+        public bool IsToolbar { get { return Is(Config.ToolbarExe) || Array.Exists(Config.OldToolbarExes, Is); } }
         /// <summary>
         /// The current process always counts as setup, whatever its name, so the installer never
         /// lists itself as something to stop.
         /// </summary>
-        public bool IsSetup { get { return Is("zalriVia-Setup.exe") || Pid == Process.GetCurrentProcess().Id || (Name ?? "").StartsWith("zalriVia-Setup", StringComparison.OrdinalIgnoreCase); } }
+        public bool IsSetup { get { return Is(Config.SetupExe) || Pid == Process.GetCurrentProcess().Id || (Name ?? "").StartsWith("zalriVia-Setup", StringComparison.OrdinalIgnoreCase); } }
         public bool IsAgents { get { return Is("zalrivia-agents.exe"); } }
         public bool IsWarm
         {

@@ -14,8 +14,8 @@ using System.Management;
 using System.IO.Compression;
 using Microsoft.Win32;
 
-/// The set-up run: each step in turn, for Claude or, when the tap is the Codex
-/// tap, for ChatGPT's Codex. When something goes wrong the step is skipped,
+/// The set-up run: each step in turn, for Claude or, in the Codex edition,
+/// for ChatGPT's Codex. When something goes wrong the step is skipped,
 /// the failure is kept in the install log and reported at the end, and the
 /// steps still to come go on.
 class Installer {
@@ -44,13 +44,13 @@ class Installer {
 
 	public Installer(IProgress ui, Answers a) { this.ui = tap = new Tap(ui); this.a = a; }
 
-	string ToolbarPath { get { return Path.Combine(Sys.InstallDir, "zalriVia.exe"); } }
+	string ToolbarPath { get { return Path.Combine(Sys.InstallDir, Config.ToolbarExe); } }
 
 	public void Run() {
-		Sys.Note("zalriVia installer 0.1.135" + (Sys.Sandbox ? " (sandbox " + Sys.SandboxRoot + (Sys.Fresh ? ", fresh" : "") + ")" : ""));
+		Sys.Note("zalriVia installer " + Program.Version + (Sys.Sandbox ? " (sandbox " + Sys.SandboxRoot + (Sys.Fresh ? ", fresh" : "") + ")" : ""));
 		Sys.Note("answers: mode=" + a.Mode + " files=" + a.FilesDir + " chrome=" + a.InstallChrome + " license=" + (a.EulaVersion ?? "not shown (test)"));
 		if (a.EulaVersion != null) EulaAgreement.Save(a.EulaVersion);
-        // The Codex tap uses its own short list of rows and still ends with the report and the
+        // The Codex edition uses its own short list of rows and still ends with the report and the
         // check.
         if (Host.Codex) { RunForCodex(); Finish(); return; }
         ui.Row("look", "Looking over this computer.");
@@ -98,12 +98,12 @@ class Installer {
         var rows = new List<KeyValuePair<string, string>>();
         // This runs on its own thread while the UI may still change rows. The order is copied with
         // ToArray, and any error leaves the list partly filled rather than stopping the check.
-        try { foreach (string id in tap.Order.ToArray()) rows.Add(new KeyValuePair<string, string>(id, ((RowState)tap.States[id]).ToString())); } catch { }
+        try { foreach (string id in tap.Order.ToArray()) rows.Add(new KeyValuePair<string, string>(id, tap.States[id].ToString())); } catch { }
         InstallCheck.SendSetup(outcome, rows, S.CodexVersion, waitSeconds);
     }
 
-    /// The Codex tap's run: ChatGPT needs to be installed and signed in before
-    /// anything else, and once there the rest is the same work, with the tap.
+    /// The Codex edition's run: ChatGPT needs to be installed and signed in before
+    /// anything else, and once there the rest is the same work, for the Codex edition.
     void RunForCodex() {
         ui.Row("look", "Looking over this computer.");
         ui.Row("codex", "ChatGPT.");
@@ -153,8 +153,8 @@ class Installer {
 		S.Mics = PretendMissing.Contains("mics") ? new List<Mic>() : Audio.List();
 		// A null value here means the machine switch is unset, which the mic step treats as
 		// allowed.
-		S.MachineMic = PretendMissing.Contains("machinemic") ? "Deny" : Reg.GetString("HKLM", @"Software\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\microphone", "Value");
-		object pol = Reg.Get("HKLM", @"SOFTWARE\Policies\Microsoft\Windows\AppPrivacy", "LetAppsAccessMicrophone");
+		S.MachineMic = PretendMissing.Contains("machinemic") ? "Deny" : Reg.GetString("HKLM", Config.MicKey, "Value");
+		object pol = Reg.Get("HKLM", Config.MicPolicyKey, "LetAppsAccessMicrophone");
 		// A policy value of 2 locks the microphone off for apps, so the mic step does not try to
 		// change it.
 		S.MicPolicyLocked = pol != null && Convert.ToInt32(pol) == 2;
@@ -168,14 +168,14 @@ class Installer {
 
 	// Claude is installed when its package folder or its unpackaged program is there.
 	static bool ClaudeInstalled() {
-		return Directory.Exists(Path.Combine(Sys.RealLocalAppData, @"Packages\Claude_pzs8sxrjxfjjc")) ||
+		return Directory.Exists(Path.Combine(Sys.RealLocalAppData, @"Packages\" + Config.ClaudePfn)) ||
 		       File.Exists(Path.Combine(Sys.RealLocalAppData, @"AnthropicClaude\claude.exe"));
 	}
 
 	/// Claude's data folders: an unpackaged install's, and the packaged install's.
 	static IEnumerable<string> ClaudeDataDirs() {
 		yield return Path.Combine(Sys.RealAppData, "Claude");
-		yield return Path.Combine(Sys.RealLocalAppData, @"Packages\Claude_pzs8sxrjxfjjc\LocalCache\Roaming\Claude");
+		yield return Path.Combine(Sys.RealLocalAppData, @"Packages\" + Config.ClaudePfn + @"\LocalCache\Roaming\Claude");
 	}
 
 	/// "Signed in" is not just "has logged in once". Claude's config.json keeps the
@@ -271,13 +271,13 @@ class Installer {
     /// the user's own hive.
     public static bool WebView2Installed() {
         foreach (string p in new[] {
-            @"SOFTWARE\WOW6432Node\Microsoft\EdgeUpdate\Clients\{F3017226-FE2A-4295-8BDF-00C3A9A7E4C5}",
-            @"SOFTWARE\Microsoft\EdgeUpdate\Clients\{F3017226-FE2A-4295-8BDF-00C3A9A7E4C5}" }) {
+            @"SOFTWARE\WOW6432Node\" + Config.WebView2Client,
+            @"SOFTWARE\" + Config.WebView2Client }) {
             using (RegistryKey k = Registry.LocalMachine.OpenSubKey(p))
                 if (k != null && GoodVersion(k.GetValue("pv"))) return true;
         }
         using (RegistryKey k = Registry.CurrentUser.OpenSubKey(
-            @"Software\Microsoft\EdgeUpdate\Clients\{F3017226-FE2A-4295-8BDF-00C3A9A7E4C5}"))
+            @"Software\" + Config.WebView2Client))
             if (k != null && GoodVersion(k.GetValue("pv"))) return true;
         return false;
     }
@@ -330,7 +330,7 @@ class Installer {
 			ui.State("claude", RowState.Working, "Downloading Claude.");
 			if (Sys.Sandbox) { Sys.Note("  sandbox: would download https://claude.ai/api/desktop/win32/x64/exe/latest/redirect and run it"); }
 			else {
-				string exe = Download("https://claude.ai/api/desktop/win32/x64/exe/latest/redirect", "Claude-Setup.exe", "Anthropic");
+				string exe = Download(Config.ClaudeDownload, "Claude-Setup.exe", "Anthropic");
 				if (exe == null) { NeedsYou("claude", "Claude didn't download. GO! opens Claude's download page.", "https://claude.ai/download"); return; }
 				ui.State("claude", RowState.Working, "Installing Claude.");
 				Process.Start(new ProcessStartInfo(exe) { UseShellExecute = true });
@@ -378,7 +378,7 @@ class Installer {
         Sys.Note("codex version: " + version);
         S.CodexVersion = version.Length > 40 ? version.Substring(0, 40) : version;
         Record.Add(new Dictionary<string, object> { { "type", "codex" }, { "version", version } });
-        string extra = version == "0.164.0-alpha.11.1" ? "" : " Its Codex is " + version + ", not the 0.164.0-alpha.11.1 zalriVia was tested with.";
+        string extra = version == Config.CodexTested ? "" : " Its Codex is " + version + ", not the 0.164.0-alpha.11.1 zalriVia was tested with.";
         // The sandbox test runs a harmless command through Codex. A failure here does not stop the
         // run; the row is only marked as needing the person.
         code = PretendMissing.Contains("codexsandbox") ? 1 : RunQuiet(exe, "sandbox powershell.exe -NoProfile -Command Get-Date", 30, out said);
@@ -418,8 +418,8 @@ class Installer {
             }
         } catch (Exception e) { Sys.Note("  couldn't look in Codex's folder: " + e.Message); }
         if (best != null) return best;
-        string incoded = Path.Combine(package, @"app\resources\codex.exe");
-        return File.Exists(incoded) ? incoded : null;
+        string packaged = Path.Combine(package, @"app\resources\codex.exe");
+        return File.Exists(packaged) ? packaged : null;
     }
 
     /// A program run quietly, with every OPENAI_ and CODEX_ variable taken out
@@ -456,7 +456,7 @@ class Installer {
     static void LaunchClaude() {
         string exe = Path.Combine(Sys.RealLocalAppData, @"AnthropicClaude\claude.exe");
         if (File.Exists(exe)) { Process.Start(new ProcessStartInfo(exe) { UseShellExecute = true }); return; }
-        Process.Start(new ProcessStartInfo("explorer.exe", @"shell:AppsFolder\Claude_pzs8sxrjxfjjc!Claude") { UseShellExecute = true });
+        Process.Start(new ProcessStartInfo("explorer.exe", @"shell:AppsFolder\" + Config.ClaudeAumid) { UseShellExecute = true });
     }
 
     // --- tools + files ---
@@ -467,10 +467,10 @@ class Installer {
             if (Sys.Sandbox) {
                 Sys.Note("  sandbox: would download https://www.python.org/ftp/python/3.13.12/python-3.13.12-amd64.exe and run it with /quiet InstallAllUsers=0 PrependPath=1 Include_launcher=1 InstallLauncherAllUsers=0 Include_test=0 Shortcuts=0");
             } else {
-                string exe = Download("https://www.python.org/ftp/python/3.13.12/python-3.13.12-amd64.exe", "python-setup.exe", "Python Software Foundation");
+                string exe = Download(Config.PythonDownload, "python-setup.exe", "Python Software Foundation");
                 // The setup is per user (InstallAllUsers=0), which puts the launcher under
                 // LocalAppData where PythonLauncher looks. A download that fails shows as -1.
-                int code = exe == null ? -1 : RunAndWait(exe, "/quiet InstallAllUsers=0 PrependPath=1 Include_launcher=1 InstallLauncherAllUsers=0 Include_test=0 Shortcuts=0", 15);
+                int code = exe == null ? -1 : RunAndWait(exe, Config.PythonArgs, 15);
                 Sys.Note("  python installer exit " + code);
                 // Lets running programs pick up the new PATH without the person signing out.
                 if (code == 0) BroadcastEnvironmentChange();
@@ -482,7 +482,7 @@ class Installer {
             if (Sys.Sandbox) {
                 Sys.Note("  sandbox: would download https://go.microsoft.com/fwlink/p/?LinkId=2124703 and run it with /silent /install");
             } else {
-                string exe = Download("https://go.microsoft.com/fwlink/p/?LinkId=2124703", "MicrosoftEdgeWebview2Setup.exe", "Microsoft Corporation");
+                string exe = Download(Config.WebView2Download, "MicrosoftEdgeWebview2Setup.exe", "Microsoft Corporation");
                 int code = exe == null ? -1 : RunAndWait(exe, "/silent /install", 10);
                 Sys.Note("  WebView2 installer exit " + code + ", installed now: " + WebView2Installed());
                 // Success is judged by the registry and not by the installer's exit code.
@@ -499,7 +499,7 @@ class Installer {
         InstalledFiles.Add(PayloadFiles());
         int n = ExtractPayload(Sys.InstallDir);
         Sys.Note("  payload: " + n + " files into " + Sys.InstallDir);
-        // host.txt is in the payload only for the Codex tap; a Claude install deletes it after
+        // host.txt is in the payload only for the Codex edition; a Claude install deletes it after
         // extracting.
         if (!Host.Codex) File.Delete(Path.Combine(Sys.InstallDir, "host.txt"));
         RemoveOldNames();
@@ -507,7 +507,7 @@ class Installer {
         StartSearchIndex();
         // The setup copies itself in as the uninstaller.
         string self = Assembly.GetExecutingAssembly().Location;
-        string uninstaller = Path.Combine(Sys.InstallDir, "zalriVia-Setup.exe");
+        string uninstaller = Path.Combine(Sys.InstallDir, Config.SetupExe);
         // When the setup is already running from the install folder, it is not copied onto itself.
         if (!string.Equals(Path.GetFullPath(self), Path.GetFullPath(uninstaller), StringComparison.OrdinalIgnoreCase))
         {
@@ -519,19 +519,19 @@ class Installer {
         Files.DeleteMovedAside(Sys.InstallDir);
         Record.Add(new Dictionary<string, object> { { "type", "dir" }, { "path", Sys.InstallDir } });
         // Starts at login.
-        Reg.Set(@"HKCU", @"Software\Microsoft\Windows\CurrentVersion\Run", "zalriVia", "\"" + ToolbarPath + "\"", RegistryValueKind.String);
+        Reg.Set(@"HKCU", Config.RunKey, "zalriVia", "\"" + ToolbarPath + "\"", RegistryValueKind.String);
         string lnk = Path.Combine(Sys.StartMenu, "zalriVia.lnk");
         if (Shortcut(lnk, ToolbarPath, Sys.InstallDir, "zalriVia, your AI toolbar.")) Record.Add(new Dictionary<string, object> { { "type", "file" }, { "path", lnk } });
-        Reg.Set(@"HKCU", @"Software\Microsoft\Windows\CurrentVersion\Uninstall\zalriVia", "DisplayName", "zalriVia", RegistryValueKind.String);
-        Reg.Set(@"HKCU", @"Software\Microsoft\Windows\CurrentVersion\Uninstall\zalriVia", "DisplayVersion", "0.1.135", RegistryValueKind.String);
-        Reg.Set(@"HKCU", @"Software\Microsoft\Windows\CurrentVersion\Uninstall\zalriVia", "Publisher", "zalriVia.ai", RegistryValueKind.String);
-        Reg.Set(@"HKCU", @"Software\Microsoft\Windows\CurrentVersion\Uninstall\zalriVia", "DisplayIcon", ToolbarPath, RegistryValueKind.String);
-        Reg.Set(@"HKCU", @"Software\Microsoft\Windows\CurrentVersion\Uninstall\zalriVia", "InstallLocation", Sys.InstallDir, RegistryValueKind.String);
-        Reg.Set(@"HKCU", @"Software\Microsoft\Windows\CurrentVersion\Uninstall\zalriVia", "UninstallString", "\"" + uninstaller + "\" --uninstall", RegistryValueKind.String);
-        Reg.Set(@"HKCU", @"Software\Microsoft\Windows\CurrentVersion\Uninstall\zalriVia", "NoModify", 1, RegistryValueKind.DWord);
-        Reg.Set(@"HKCU", @"Software\Microsoft\Windows\CurrentVersion\Uninstall\zalriVia", "NoRepair", 1, RegistryValueKind.DWord);
+        Reg.Set(@"HKCU", Config.UninstallKey, "DisplayName", "zalriVia", RegistryValueKind.String);
+        Reg.Set(@"HKCU", Config.UninstallKey, "DisplayVersion", Program.Version, RegistryValueKind.String);
+        Reg.Set(@"HKCU", Config.UninstallKey, "Publisher", "zalriVia.ai", RegistryValueKind.String);
+        Reg.Set(@"HKCU", Config.UninstallKey, "DisplayIcon", ToolbarPath, RegistryValueKind.String);
+        Reg.Set(@"HKCU", Config.UninstallKey, "InstallLocation", Sys.InstallDir, RegistryValueKind.String);
+        Reg.Set(@"HKCU", Config.UninstallKey, "UninstallString", "\"" + uninstaller + "\" --uninstall", RegistryValueKind.String);
+        Reg.Set(@"HKCU", Config.UninstallKey, "NoModify", 1, RegistryValueKind.DWord);
+        Reg.Set(@"HKCU", Config.UninstallKey, "NoRepair", 1, RegistryValueKind.DWord);
         UpdateTask.Ensure(uninstaller);
-        Record.Add(new Dictionary<string, object> { { "type", "task" }, { "name", "zalriVia Update" } });
+        Record.Add(new Dictionary<string, object> { { "type", "task" }, { "name", Config.UpdateTaskName } });
         ui.State("tools", RowState.Done);
     }
 
@@ -579,7 +579,7 @@ class Installer {
     static List<KeyValuePair<Process, string>> ToolbarProcesses() {
         List<KeyValuePair<Process, string>> found = new List<KeyValuePair<Process, string>>();
         List<string> names = new List<string>(Config.OldToolbarExes);
-        names.Add("zalriVia.exe");
+        names.Add(Config.ToolbarExe);
         foreach (string exe in names)
             foreach (Process p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(exe))) {
                 string path = "";
@@ -650,10 +650,10 @@ class Installer {
     /// and moves desktop shortcuts that point at them out of the way.
     internal void RemoveOldNames() {
         foreach (string old in Config.OldToolbarExes) {
-            string op = Path.Combine(Sys.InstallDir, old);
-            if (File.Exists(op)) {
-                try { File.Delete(op); Sys.Note("  removed the old " + old); }
-                catch (Exception e) { Sys.Note("  couldn't remove " + op + ": " + e.Message); }
+            string oldPath = Path.Combine(Sys.InstallDir, old);
+            if (File.Exists(oldPath)) {
+                try { File.Delete(oldPath); Sys.Note("  removed the old " + old); }
+                catch (Exception e) { Sys.Note("  couldn't remove " + oldPath + ": " + e.Message); }
             }
         }
         string desktop = Sys.Sandbox
@@ -753,7 +753,7 @@ class Installer {
         }
         // Always written: the toolbar reads it to find the files folder.
         string filesNote = Path.Combine(Sys.InstallDir, "files-folder.txt");
-        // Written for both taps, before the Codex branch returns.
+        // Written for both editions, before the Codex branch returns.
         Files.WriteAtomic(filesNote, a.FilesDir);
         if (Host.Codex) { ui.State("settings", RowState.Done); return; }
         string claudeDir = Path.Combine(Sys.Home, ".claude");
@@ -831,9 +831,9 @@ class Installer {
             ? "My own instructions say where to save the files you make for me. The My Files button on my zalriVia toolbar opens `" + a.FilesDir + "`." + eol
             : "When you make a file for me to open, like a document, spreadsheet, picture or report, save it in `" + a.FilesDir + "` and tell me its name." + eol +
               "The My Files button on my zalriVia toolbar opens that folder. Files that belong to a project stay in the project." + eol;
-        string block = "<!-- zalriVia: start. zalriVia keeps this part up to date; edit outside it. -->" + eol +
-            "## Files you make for me" + eol + about + "<!-- zalriVia: end -->" + eol;
-        int start = before.IndexOf("<!-- zalriVia: start. zalriVia keeps this part up to date; edit outside it. -->", StringComparison.Ordinal), end = before.IndexOf("<!-- zalriVia: end -->", StringComparison.Ordinal);
+        string block = Config.ClaudeMdStart + eol +
+            "## Files you make for me" + eol + about + Config.ClaudeMdEnd + eol;
+        int start = before.IndexOf(Config.ClaudeMdStart, StringComparison.Ordinal), end = before.IndexOf(Config.ClaudeMdEnd, StringComparison.Ordinal);
         string separator = "";
         // When both markers are present in order, only the marked part is replaced. A missing
         // marker, or an end before the start, adds a new block at the end instead.
@@ -864,7 +864,7 @@ class Installer {
     /// Where the part the setup wrote ends: after the end marker and the line
     /// it ends, so taking it away leaves the file as the person had it.
     public static int BlockEnd(string text, int endMarker) {
-        int e = endMarker + "<!-- zalriVia: end -->".Length;
+        int e = endMarker + Config.ClaudeMdEnd.Length;
         // Steps past one CR and one LF after the marker. For "…-->\r\nX", e points at X.
         if (e < text.Length && text[e] == '\r') e++;
         if (e < text.Length && text[e] == '\n') e++;
@@ -875,8 +875,8 @@ class Installer {
 
     void Notices() {
         bool ok = true;
-        ok &= TurnOn("HKCU", @"Software\Microsoft\Windows\CurrentVersion\PushNotifications", "ToastEnabled");
-        ok &= TurnOn("HKCU", @"Software\Microsoft\Windows\CurrentVersion\Notifications\Settings\Claude_pzs8sxrjxfjjc!Claude", "Enabled");
+        ok &= TurnOn("HKCU", Config.ToastKey, "ToastEnabled");
+        ok &= TurnOn("HKCU", Config.NotifySettingsKey + "\\" + Config.ClaudeAumid, "Enabled");
         if (ok) { ui.State("notices", RowState.Done); return; }
         NeedsYou("notices", "Windows didn't let zalriVia turn on notices. GO! opens the page: turn on Notifications, and Claude in the list.", "ms-settings:notifications");
     }
@@ -897,10 +897,10 @@ class Installer {
     void Microphone() {
         // A single & rather than &&, so the NonPackaged switch is still set when the first one
         // fails.
-        bool ok = AllowMic(@"Software\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\microphone")
-                & AllowMic(@"Software\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\microphone\NonPackaged");
-        if (Reg.KeyExists("HKCU", @"Software\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\microphone\Claude_pzs8sxrjxfjjc"))
-            ok &= AllowMic(@"Software\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\microphone\Claude_pzs8sxrjxfjjc");
+        bool ok = AllowMic(Config.MicKey)
+                & AllowMic(Config.MicKey + @"\NonPackaged");
+        if (Reg.KeyExists("HKCU", Config.MicKey + "\\" + Config.ClaudePfn))
+            ok &= AllowMic(Config.MicKey + "\\" + Config.ClaudePfn);
         // An unset machine switch counts as allowed; only a different value asks for the elevated
         // change.
         bool machineOk = S.MachineMic == null || S.MachineMic == "Allow";
@@ -926,17 +926,17 @@ class Installer {
 
     bool TurnOnMachineMic() {
         if (DeclineAdmin) { Sys.Note("  test: admin prompt declined"); return false; }
-        if (Sys.Sandbox) return Reg.Set("HKLM", @"Software\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\microphone", "Value", "Allow", RegistryValueKind.String);
+        if (Sys.Sandbox) return Reg.Set("HKLM", Config.MicKey, "Value", "Allow", RegistryValueKind.String);
         try {
             // Runs this program again elevated with --machine-mic, which leads to
             // MachineMicElevated. When the person declines the prompt, Win32Exception is thrown.
             Process p = Process.Start(new ProcessStartInfo(Assembly.GetExecutingAssembly().Location, "--machine-mic") { UseShellExecute = true, Verb = "runas" });
             p.WaitForExit();
             // The exit code and the HKLM value read back must both agree.
-            bool done = p.ExitCode == 0 && Reg.GetString("HKLM", @"Software\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\microphone", "Value") == "Allow";
+            bool done = p.ExitCode == 0 && Reg.GetString("HKLM", Config.MicKey, "Value") == "Allow";
             if (done) {
                 // Recorded with what was there before, so the uninstall can put it back.
-                Record.Add(new Dictionary<string, object> { { "type", "reg" }, { "hive", "HKLM" }, { "key", @"Software\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\microphone" }, { "name", "Value" }, { "existed", S.MachineMic != null }, { "before", S.MachineMic }, { "kind", "String" }, { "after", "Allow" }, { "admin", true } });
+                Record.Add(new Dictionary<string, object> { { "type", "reg" }, { "hive", "HKLM" }, { "key", Config.MicKey }, { "name", "Value" }, { "existed", S.MachineMic != null }, { "before", S.MachineMic }, { "kind", "String" }, { "after", "Allow" }, { "admin", true } });
             }
             return done;
         } catch (Win32Exception e) { Sys.Note("  admin prompt: " + e.Message); return false; }
@@ -944,7 +944,7 @@ class Installer {
 
     public static int MachineMicElevated() {
         try {
-            using (RegistryKey k = Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\microphone"))
+            using (RegistryKey k = Registry.LocalMachine.CreateSubKey(Config.MicKey))
                 k.SetValue("Value", "Allow", RegistryValueKind.String);
             return 0;
         } catch { return 1; }
@@ -969,7 +969,7 @@ class Installer {
             ui.State("chrome", RowState.Working, "Installing Chrome.");
             if (Sys.Sandbox) { Sys.Note("  sandbox: would download Chrome's per-user installer and run it with /silent /install"); S.ChromePath = "(sandbox)"; }
             else {
-                string exe = Download("https://dl.google.com/tag/s/appguid%3D%7B8A69D345-D564-463C-AFF1-A69D9E530F96%7D%26iid%3D%7B00000000-0000-0000-0000-000000000000%7D%26lang%3Den%26browser%3D4%26usagestats%3D0%26appname%3DGoogle%2520Chrome%26needsadmin%3Dfalse/update2/installers/ChromeSetup.exe", "ChromeSetup.exe", "Google");
+                string exe = Download(Config.ChromeDownload, "ChromeSetup.exe", "Google");
                 int code = exe == null ? -1 : RunAndWait(exe, "/silent /install", 15);
                 Sys.Note("  chrome installer exit " + code);
                 S.ChromePath = ChromePath();
@@ -980,10 +980,10 @@ class Installer {
             ui.State("chrome", RowState.Skipped, "Chrome isn't on this computer, so Claude can't use a web browser yet."); return;
         }
         if (ChromeHasExtension()) { ui.State("chrome", RowState.Done, "Claude's extension is already in Chrome."); return; }
-        string policy = @"Software\Google\Chrome\Extensions\fcoeoabgfenejglbffodgkkbkcdhcgfn";
+        string policy = @"Software\Google\Chrome\Extensions\" + Config.ChromeExtension;
         // The value is written only when it is not already set to the store's update address.
-        bool wrote = Reg.GetString("HKCU", policy, "update_url") == "https://clients2.google.com/service/update2/crx"
-                  || Reg.Set("HKCU", policy, "update_url", "https://clients2.google.com/service/update2/crx", RegistryValueKind.String);
+        bool wrote = Reg.GetString("HKCU", policy, "update_url") == Config.ChromeUpdateUrl
+                  || Reg.Set("HKCU", policy, "update_url", Config.ChromeUpdateUrl, RegistryValueKind.String);
         if (wrote) { ui.State("chrome", RowState.Done, "Next time Chrome opens, it asks to turn on Claude. Click \"Enable extension\"."); return; }
         NeedsYou("chrome", "GO! opens Claude's page in Chrome's store. Click \"Add to Chrome\".", "https://chromewebstore.google.com/detail/claude/fcoeoabgfenejglbffodgkkbkcdhcgfn");
     }
@@ -992,7 +992,7 @@ class Installer {
         string userData = Path.Combine(Sys.RealLocalAppData, @"Google\Chrome\User Data");
         if (!Directory.Exists(userData)) return false;
         foreach (string profile in Directory.GetDirectories(userData)) {
-            string dir = Path.Combine(profile, "Extensions", "fcoeoabgfenejglbffodgkkbkcdhcgfn");
+            string dir = Path.Combine(profile, "Extensions", Config.ChromeExtension);
             // An extension folder counts only when it has a version subfolder.
             if (Directory.Exists(dir) && Directory.GetDirectories(dir).Length > 0) return true; // installed = has version dirs
         }
@@ -1245,7 +1245,7 @@ class Installer {
             // the target is not on the trusted host.
             if (url.StartsWith("https://claude.ai/")) { url = ResolveWithCurl(url); if (url == null) return null; }
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
-            req.UserAgent = "Mozilla/5.0 (Windows NT 10.0; Win64; x64) zalriVia-Setup/0.1.135";
+            req.UserAgent = "Mozilla/5.0 (Windows NT 10.0; Win64; x64) zalriVia-Setup/" + Program.Version;
             req.AllowAutoRedirect = true; req.Timeout = 60000;
             using (WebResponse resp = req.GetResponse())
             using (Stream src = resp.GetResponseStream())

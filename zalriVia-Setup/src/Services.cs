@@ -97,7 +97,7 @@ internal static class Audio
 /// <summary>The scheduled "zalriVia Update" task, through schtasks.exe.</summary>
 internal static class UpdateTask
 {
-    public const string Name = "zalriVia Update";
+    public const string Name = Config.UpdateTaskName;
 
     public static void Ensure(string exe) { Ensure(exe, Name); }
 

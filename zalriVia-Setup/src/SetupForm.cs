@@ -124,7 +124,7 @@ internal class SetupForm : Form, IProgress
     /// The content width is the client width less the 28-pixel margins on each side and room for
     /// the vertical scroll bar.
     /// </summary>
-    private int Width0 { get { return ClientSize.Width - Look.Px(56) - SystemInformation.VerticalScrollBarWidth; } }
+    private int ContentWidth { get { return ClientSize.Width - Look.Px(56) - SystemInformation.VerticalScrollBarWidth; } }
 
     private Label AddLabel(Control parent, string text, Font f, Color c, int x, ref int y, int width)
     {
@@ -150,7 +150,7 @@ internal class SetupForm : Form, IProgress
     private void ShowEula()
     {
         body.Controls.Clear();
-        int x = Look.Px(28), y = Look.Px(18), w = Width0;
+        int x = Look.Px(28), y = Look.Px(18), w = ContentWidth;
 
         Panel mark = new Panel();
         mark.Location = new Point(x, y);
@@ -234,7 +234,7 @@ internal class SetupForm : Form, IProgress
         FilesRule rule = Host.Codex ? null : FilesRule.Find(Installer.ClaudeMdText());
         if (rule != null && rule.Folder != null) answers.FilesDir = rule.Folder;
 
-        int x = Look.Px(28), y = Look.Px(18), w = Width0;
+        int x = Look.Px(28), y = Look.Px(18), w = ContentWidth;
 
         Panel mark = new Panel();
         mark.Location = new Point(x, y);
@@ -261,9 +261,9 @@ internal class SetupForm : Form, IProgress
         int tx = Look.Px(46);
         int tw = w - tx - Look.Px(18);
 
-        string[] said;
+        string[] lines;
         if (!Host.Codex)
-            said = new string[] {
+            lines = new string[] {
                 "Put zalriVia in your own account on this computer, and start it each time you sign in to Windows.",
                 "Keep zalriVia up to date. It updates itself automatically, usually in the background.",
                 "Install Claude if it isn't here yet, and Python, a free helper some zalriVia tools use.",
@@ -273,13 +273,12 @@ internal class SetupForm : Form, IProgress
                 "Save your two answers below in Claude's settings, then restart Claude once so they take effect.",
             };
         else
-            said = new string[] {
+            lines = new string[] {
                 "Put zalriVia in your own account on this computer, and start it each time you sign in to Windows.",
                 "Keep zalriVia up to date. It updates itself automatically, usually in the background.",
                 "Install Python, a free helper some zalriVia tools use, if it isn't here yet.",
                 "Make the folder below for the files zalriVia makes.",
             };
-        string[] lines = said;
         if (Host.Search)
         {
             List<string> l = new List<string>(lines);
@@ -485,7 +484,7 @@ internal class SetupForm : Form, IProgress
     private void BuildProgressPage()
     {
         body.Controls.Clear();
-        int x = Look.Px(28), y = Look.Px(24), w = Width0;
+        int x = Look.Px(28), y = Look.Px(24), w = ContentWidth;
         progressHeading = AddLabel(body, "Setting up zalriVia.", Look.Semibold(24), Look.Ink, x, ref y, w);
         y += Look.Px(4);
         AddLabel(body, "This takes a few minutes. zalriVia tells you if it needs you.", Look.Font(14), Look.Ink2, x, ref y, w);
@@ -1031,7 +1030,7 @@ internal class SetupForm : Form, IProgress
             if (ClaudeInFront()) BringBack();       // Claude came back up over this window
         });
         body.Controls.Clear();
-        int x = Look.Px(28), y = Look.Px(24), w = Width0;
+        int x = Look.Px(28), y = Look.Px(24), w = ContentWidth;
         AddLabel(body, stopped ? "zalriVia isn't set up yet." : "zalriVia is ready.", Look.Semibold(24), Look.Ink, x, ref y, w);
         y += Look.Px(4);
         AddLabel(body, stopped ? "Setup stopped here and installed nothing." : SetupDoneLine(),
@@ -1107,22 +1106,22 @@ internal class SetupForm : Form, IProgress
                 body.Controls.Add(acct);
                 y += acct.Height + Look.Px(16);
             }
-            Card open2 = new Card();
-            open2.Location = new Point(x, y);
-            open2.Width = w;
+            Card continueCard = new Card();
+            continueCard.Location = new Point(x, y);
+            continueCard.Width = w;
             // Continue Setup is only for Claude.
-            open2.Visible = !Host.Codex;
+            continueCard.Visible = !Host.Codex;
             int py = Look.Px(16);
-            AddLabel(open2, "Continue Setup", Look.Semibold(16), Look.Ink, Look.Px(18), ref py, w - Look.Px(36));
+            AddLabel(continueCard, "Continue Setup", Look.Semibold(16), Look.Ink, Look.Px(18), ref py, w - Look.Px(36));
             py += Look.Px(2);
-            AddLabel(open2, (needsSignIn
+            AddLabel(continueCard, (needsSignIn
                         ? "When you've signed in, Continue Setup opens by itself. It has a few switches only you can turn on, like connecting your email and calendar. Do them whenever you have a minute."
                         : "A few switches only you can turn on, like connecting your email and calendar. Do them whenever you have a minute. GO! opens Continue Setup.")
                     + " If you don't have time to do them now, you can come back to them with the Continue Setup "
                     + "button in the bar along the bottom of Claude's window.",
                      Look.Font(14), Look.Ink2, Look.Px(18), ref py, w - Look.Px(36));
-            open2.Height = py + Look.Px(16);
-            body.Controls.Add(open2);
+            continueCard.Height = py + Look.Px(16);
+            body.Controls.Add(continueCard);
             go.Visible = true;
             go.Enabled = true;
             cancel.Text = "Close";

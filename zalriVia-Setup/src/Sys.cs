@@ -56,7 +56,7 @@ internal static class Reg
         return new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
     }
 
-    static string Path2(string hive, string key) { return hive + "\\" + key.TrimEnd('\\'); }
+    static string KeyName(string hive, string key) { return hive + "\\" + key.TrimEnd('\\'); }
     static RegistryKey Root(string hive) { return hive == "HKLM" ? Registry.LocalMachine : Registry.CurrentUser; }
 
     public static object Get(string hive, string key, string name)
@@ -66,7 +66,7 @@ internal static class Reg
             if (Sys.Sandbox)
             {
                 object values, v;
-                return Sandboxed().TryGetValue(Path2(hive, key), out values) && ((Dictionary<string, object>)values).TryGetValue(name, out v) ? v : null;
+                return Sandboxed().TryGetValue(KeyName(hive, key), out values) && ((Dictionary<string, object>)values).TryGetValue(name, out v) ? v : null;
             }
             using (RegistryKey k = Root(hive).OpenSubKey(key)) return k == null ? null : k.GetValue(name);
         }
@@ -81,7 +81,7 @@ internal static class Reg
 
     public static bool KeyExists(string hive, string key)
     {
-        if (Sys.Sandbox) return Sandboxed().ContainsKey(Path2(hive, key));
+        if (Sys.Sandbox) return Sandboxed().ContainsKey(KeyName(hive, key));
         try { using (RegistryKey k = Root(hive).OpenSubKey(key)) return k != null; } catch { return false; }
     }
 
@@ -95,14 +95,14 @@ internal static class Reg
         {
             var all = Sandboxed();
             object values;
-            if (!all.TryGetValue(Path2(hive, key), out values)) all[Path2(hive, key)] = values = new Dictionary<string, object>();
+            if (!all.TryGetValue(KeyName(hive, key), out values)) all[KeyName(hive, key)] = values = new Dictionary<string, object>();
             ((Dictionary<string, object>)values)[name] = value;
             Files.WriteAtomic(SandboxFile, Json.Write(all));
         }
         else
             using (RegistryKey k = Root(hive).CreateSubKey(key)) k.SetValue(name, value, kind);
         }
-        catch (Exception e) { Sys.Note("registry: couldn't set " + Path2(hive, key) + "\\" + name + ": " + e.Message); return false; }
+        catch (Exception e) { Sys.Note("registry: couldn't set " + KeyName(hive, key) + "\\" + name + ": " + e.Message); return false; }
         Record.Add(new Dictionary<string, object> { { "type", "reg" }, { "hive", hive }, { "key", key }, { "name", name },
             { "existed", before != null }, { "before", before == null ? null : Convert.ToString(before) }, { "kind", kind.ToString() }, { "after", Convert.ToString(value) } });
         return true;
@@ -114,7 +114,7 @@ internal static class Reg
         {
             var all = Sandboxed();
             object values;
-            if (all.TryGetValue(Path2(hive, key), out values) && ((Dictionary<string, object>)values).Remove(name)) Files.WriteAtomic(SandboxFile, Json.Write(all));
+            if (all.TryGetValue(KeyName(hive, key), out values) && ((Dictionary<string, object>)values).Remove(name)) Files.WriteAtomic(SandboxFile, Json.Write(all));
             return;
         }
         try { using (RegistryKey k = Root(hive).OpenSubKey(key, true)) if (k != null) k.DeleteValue(name, false); } catch { }
@@ -126,7 +126,7 @@ internal static class Reg
         {
             var all = Sandboxed();
             foreach (string k in new List<string>(all.Keys))
-                if (k.Equals(Path2(hive, key), StringComparison.OrdinalIgnoreCase) || k.StartsWith(Path2(hive, key) + "\\", StringComparison.OrdinalIgnoreCase)) all.Remove(k);
+                if (k.Equals(KeyName(hive, key), StringComparison.OrdinalIgnoreCase) || k.StartsWith(KeyName(hive, key) + "\\", StringComparison.OrdinalIgnoreCase)) all.Remove(k);
             Files.WriteAtomic(SandboxFile, Json.Write(all));
             return;
         }

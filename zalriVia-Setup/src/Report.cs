@@ -20,7 +20,7 @@ internal static class Report
         b.AppendLine();
         b.AppendLine("- When: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"));
         b.AppendLine("- Computer: " + Environment.MachineName + ", " + WindowsVersion());
-        b.AppendLine("- Installer: 0.1.135" + (Sys.Sandbox ? " (sandbox, nothing real was changed)" : ""));
+        b.AppendLine("- Installer: " + Program.Version + (Sys.Sandbox ? " (sandbox, nothing real was changed)" : ""));
         b.AppendLine("- License agreement: " + (a.EulaVersion != null ? "version " + a.EulaVersion + ", agreed" : "not shown (test run)"));
         b.AppendLine("- Answers: Claude asks " + a.Mode + "; files go in " + a.FilesDir + "; install Chrome if missing: " + (a.InstallChrome ? "yes" : "no"));
         b.AppendLine();
@@ -96,19 +96,19 @@ internal static class Report
         // Only a process whose main module is this install's exe counts, so a zalriVia.exe running
         // from another folder doesn't show as running. MainModule can throw for processes this one
         // may not open, and those are skipped.
-        foreach (Process p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension("zalriVia.exe")))
+        foreach (Process p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Config.ToolbarExe)))
             using (p) try { if (string.Equals(p.MainModule.FileName, exePath, StringComparison.OrdinalIgnoreCase)) running = true; } catch { }
         b.Add("Toolbar running: " + YN(running));
         b.Add("Claude running: " + YN(Process.GetProcessesByName("Claude").Length > 0));
-        b.Add("Start at login: " + (Reg.GetString(@"HKCU", @"Software\Microsoft\Windows\CurrentVersion\Run", "zalriVia") ?? "not set"));
-        b.Add("Settings > Apps entry: " + YN(Reg.GetString(@"HKCU", @"Software\Microsoft\Windows\CurrentVersion\Uninstall\zalriVia", "DisplayName") == "zalriVia"));
-        b.Add("Notifications main switch (ToastEnabled): " + (Reg.GetString(@"HKCU", @"Software\Microsoft\Windows\CurrentVersion\PushNotifications", "ToastEnabled") ?? "not set (on)"));
-        b.Add("Claude notifications (Enabled): " + (Reg.GetString(@"HKCU", @"Software\Microsoft\Windows\CurrentVersion\Notifications\Settings\Claude_pzs8sxrjxfjjc!Claude", "Enabled") ?? "not set (on)"));
-        b.Add("Apps may use microphone: " + (Reg.GetString(@"HKCU", @"Software\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\microphone", "Value") ?? "not set"));
-        b.Add("Desktop apps may use microphone: " + (Reg.GetString(@"HKCU", @"Software\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\microphone\NonPackaged", "Value") ?? "not set"));
-        b.Add("Claude may use microphone: " + (Reg.GetString(@"HKCU", @"Software\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\microphone\Claude_pzs8sxrjxfjjc", "Value") ?? "not set"));
-        b.Add("Main microphone switch: " + (Reg.GetString(@"HKLM", @"Software\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\microphone", "Value") ?? "not set (on)"));
-        b.Add("Chrome extension offered: " + (Reg.GetString(@"HKCU", @"Software\Google\Chrome\Extensions\fcoeoabgfenejglbffodgkkbkcdhcgfn", "update_url") ?? "no (or already installed)"));
+        b.Add("Start at login: " + (Reg.GetString(@"HKCU", Config.RunKey, "zalriVia") ?? "not set"));
+        b.Add("Settings > Apps entry: " + YN(Reg.GetString(@"HKCU", Config.UninstallKey, "DisplayName") == "zalriVia"));
+        b.Add("Notifications main switch (ToastEnabled): " + (Reg.GetString(@"HKCU", Config.ToastKey, "ToastEnabled") ?? "not set (on)"));
+        b.Add("Claude notifications (Enabled): " + (Reg.GetString(@"HKCU", Config.NotifySettingsKey + "\\" + Config.ClaudeAumid, "Enabled") ?? "not set (on)"));
+        b.Add("Apps may use microphone: " + (Reg.GetString(@"HKCU", Config.MicKey, "Value") ?? "not set"));
+        b.Add("Desktop apps may use microphone: " + (Reg.GetString(@"HKCU", Config.MicKey + @"\NonPackaged", "Value") ?? "not set"));
+        b.Add("Claude may use microphone: " + (Reg.GetString(@"HKCU", Config.MicKey + "\\" + Config.ClaudePfn, "Value") ?? "not set"));
+        b.Add("Main microphone switch: " + (Reg.GetString(@"HKLM", Config.MicKey, "Value") ?? "not set (on)"));
+        b.Add("Chrome extension offered: " + (Reg.GetString(@"HKCU", @"Software\Google\Chrome\Extensions\" + Config.ChromeExtension, "update_url") ?? "no (or already installed)"));
         b.Add("Python launcher: " + (Installer.PythonLauncher() ?? "not found"));
         b.Add("Microsoft WebView2 (for zalriVia's screens): " + (Installer.WebView2Installed() ? "yes" : "NOT installed"));
         try
@@ -124,7 +124,7 @@ internal static class Report
         catch (Exception ex) { b.Add("Claude settings: couldn't read (" + ex.Message + ")"); }
         // Only the marker line is looked for, so this shows the managed part was written, not what
         // it says. A missing or unreadable file reads as "no file".
-        try { b.Add("CLAUDE.md files rule: " + YN(File.ReadAllText(Path.Combine(Sys.Home, ".claude", "CLAUDE.md")).Contains("<!-- zalriVia: start. zalriVia keeps this part up to date; edit outside it. -->"))); }
+        try { b.Add("CLAUDE.md files rule: " + YN(File.ReadAllText(Path.Combine(Sys.Home, ".claude", "CLAUDE.md")).Contains(Config.ClaudeMdStart))); }
         catch { b.Add("CLAUDE.md files rule: no file"); }
         b.Add("Files folder exists: " + YN(Directory.Exists(a.FilesDir)));
         b.Add("Do not disturb now: " + Dnd(Wnf.QuietHoursProfile()));

@@ -53,10 +53,10 @@ internal static class Program {
     // recognised fetches Chrome.
     if (argv.Contains("--download") && Sys.Sandbox) {
       string which = Value(argv, "--download");
-      string path = which == "claude" ? Installer.Download("https://claude.ai/api/desktop/win32/x64/exe/latest/redirect", "Claude-Setup.exe", "Anthropic")
-                 : which == "python" ? Installer.Download("https://www.python.org/ftp/python/3.13.12/python-3.13.12-amd64.exe", "python-setup.exe", "Python Software Foundation")
-                 : which == "webview2" ? Installer.Download("https://go.microsoft.com/fwlink/p/?LinkId=2124703", "MicrosoftEdgeWebview2Setup.exe", "Microsoft Corporation")
-                 : Installer.Download("https://dl.google.com/tag/s/appguid%3D%7B8A69D345-D564-463C-AFF1-A69D9E530F96%7D%26iid%3D%7B00000000-0000-0000-0000-000000000000%7D%26lang%3Den%26browser%3D4%26usagestats%3D0%26appname%3DGoogle%2520Chrome%26needsadmin%3Dfalse/update2/installers/ChromeSetup.exe", "ChromeSetup.exe", "Google");
+      string path = which == "claude" ? Installer.Download(Config.ClaudeDownload, "Claude-Setup.exe", "Anthropic")
+                 : which == "python" ? Installer.Download(Config.PythonDownload, "python-setup.exe", "Python Software Foundation")
+                 : which == "webview2" ? Installer.Download(Config.WebView2Download, "MicrosoftEdgeWebview2Setup.exe", "Microsoft Corporation")
+                 : Installer.Download(Config.ChromeDownload, "ChromeSetup.exe", "Google");
       Console.WriteLine(path != null ? "downloaded and signature checked: " + path : "download or signature check FAILED");
       return path != null ? 0 : 1;
     }
@@ -182,7 +182,7 @@ internal static class Program {
     if (shots != null) {
       // Pictures of the window. They never go in the log file.
       Sys.NoLogFile = true;
-      Reports.ForPictures = System.Environment.GetEnvironmentVariable("HITGO_REPORTS") != null;
+      Reports.ForPictures = Environment.GetEnvironmentVariable("HITGO_REPORTS") != null;
       form.Shots(shots);
       return 0;
     }
@@ -257,8 +257,8 @@ internal static class Uninstall {
       } catch (Exception e) { Sys.Note("uninstall: couldn't undo " + Json.Write(r).Trim() + ": " + e.Message); }
     }
 
-    Reg.DeleteTree("HKCU", @"Software\Microsoft\Windows\CurrentVersion\Uninstall\zalriVia");
-    Reg.DeleteValue("HKCU", @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run", "zalriVia");
+    Reg.DeleteTree("HKCU", Config.UninstallKey);
+    Reg.DeleteValue("HKCU", Config.StartupApprovedKey, "zalriVia");
     try { if (Directory.Exists(Reports.Dir)) Directory.Delete(Reports.Dir, true); } catch { }
     RemoveSearchIndex();
     Record.Clear();
