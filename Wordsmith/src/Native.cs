@@ -127,7 +127,7 @@ internal static class Native
       if (!pids.Contains(pid) || !IsWindowVisible(h)) return true;
       if (GetWindow(h, GW_OWNER) != IntPtr.Zero) return true;
       if (GetWindowTextLength(h) == 0) return true;
-      if ((GetWindowLongPtr(h, Native.GWL_EXSTYLE).ToInt64() & WS_EX_TOOLWINDOW) != 0) return true;
+      if ((GetWindowLongPtr(h, GWL_EXSTYLE).ToInt64() & WS_EX_TOOLWINDOW) != 0) return true;
       if (IsIconic(h)) return true;
       RECT b = VisibleBounds(h);
       if (hint.HasValue && match == IntPtr.Zero &&

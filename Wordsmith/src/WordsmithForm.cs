@@ -270,7 +270,7 @@ internal class WordsmithForm : Form
   private void KeepJustAboveClaude()
   {
     if (claude == IntPtr.Zero || !Visible || !Native.IsWindow(claude)) return;
-    uint mePid = (uint)System.Diagnostics.Process.GetCurrentProcess().Id;
+    uint mePid = (uint)Process.GetCurrentProcess().Id;
     IntPtr above = Native.GetWindow(claude, Native.GW_HWNDPREV);
     while (above != IntPtr.Zero)
     {
