@@ -70,10 +70,10 @@ internal static class Program
         r = new Native.RECT();
         if (string.IsNullOrEmpty(s)) return false;
         string[] p = s.Split(',');
-        int l, t, rr, b;
-        if (p.Length != 4 || !int.TryParse(p[0].Trim(), out l) || !int.TryParse(p[1].Trim(), out t) ||
-            !int.TryParse(p[2].Trim(), out rr) || !int.TryParse(p[3].Trim(), out b) || rr - l < 200 || b - t < 200) return false;
-        r.Left = l; r.Top = t; r.Right = rr; r.Bottom = b;
+        int left, top, right, bottom;
+        if (p.Length != 4 || !int.TryParse(p[0].Trim(), out left) || !int.TryParse(p[1].Trim(), out top) ||
+            !int.TryParse(p[2].Trim(), out right) || !int.TryParse(p[3].Trim(), out bottom) || right - left < 200 || bottom - top < 200) return false;
+        r.Left = left; r.Top = top; r.Right = right; r.Bottom = bottom;
         return true;
     }
 
@@ -503,9 +503,9 @@ internal static class Host
         {
             // The executable's folder's grandparent holds host.txt; if there is no such level, the
             // answer is false.
-            DirectoryInfo brace = Directory.GetParent(Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath));
-            if (brace == null || brace.Parent == null) return false;
-            string f = Path.Combine(brace.Parent.FullName, "host.txt");
+            DirectoryInfo parent = Directory.GetParent(Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath));
+            if (parent == null || parent.Parent == null) return false;
+            string f = Path.Combine(parent.Parent.FullName, "host.txt");
             return File.Exists(f) && File.ReadAllText(f).Trim().Equals("codex", StringComparison.OrdinalIgnoreCase);
         }
         catch (Exception) { return false; }
