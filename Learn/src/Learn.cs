@@ -50,9 +50,9 @@ static class Program
             Application.SetCompatibleTextRenderingDefault(false);
 
             Native.RECT start;
-            var w = PickWindow(Arg(args, "--claude-bounds"), out start);
+            var claude = PickWindow(Arg(args, "--claude-bounds"), out start);
 
-            var form = new LearnForm(appDir, video, w, start);
+            var form = new LearnForm(appDir, video, claude, start);
 
             // Application.Run has no way of reporting the outcome, so it is written to standard
             // output once the window has closed.
@@ -284,20 +284,20 @@ class LearnForm : Form
         web.CoreWebView2.SetVirtualHostNameToFolderMapping(
             "learn.zalrivia.local", appDir, CoreWebView2HostResourceAccessKind.Allow);
 
-        web.CoreWebView2.NavigationStarting += delegate(object o, Microsoft.Web.WebView2.Core.CoreWebView2NavigationStartingEventArgs args) {
+        web.CoreWebView2.NavigationStarting += delegate(object o, CoreWebView2NavigationStartingEventArgs args) {
             const string prefix = "https://learn.zalrivia.local/";
             // Anything outside the mapped local host is cancelled, so the guide only ever shows
             // pages from appDir.
             if (!args.Uri.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) args.Cancel = true;
         };
-        web.CoreWebView2.NewWindowRequested += delegate(object o, Microsoft.Web.WebView2.Core.CoreWebView2NewWindowRequestedEventArgs args) {
+        web.CoreWebView2.NewWindowRequested += delegate(object o, CoreWebView2NewWindowRequestedEventArgs args) {
             // Marking the request handled with no new window set suppresses popups entirely.
             args.Handled = true;
         };
         web.CoreWebView2.WindowCloseRequested += delegate(object sender, object args) { Close(); };
 
         // "close" closes the guide; "open <choice>" closes it and hands the choice back as the result.
-        web.CoreWebView2.WebMessageReceived += delegate(object o, Microsoft.Web.WebView2.Core.CoreWebView2WebMessageReceivedEventArgs args) {
+        web.CoreWebView2.WebMessageReceived += delegate(object o, CoreWebView2WebMessageReceivedEventArgs args) {
             var msg = args.TryGetWebMessageAsString() ?? "";
             if (msg == "close") { Program.Result = "closed"; Close(); return; }
             // The whole message, "open " prefix included, becomes the line written to standard
