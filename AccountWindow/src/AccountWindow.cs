@@ -41,20 +41,20 @@ static class Program
 
         // Bounds from the toolbar are used to pick Claude's window and, failing that, as the start
         // position.
-        bool provenScale = ParseBounds(Arg(args, "--claude-bounds"), out var proven);
-        bool host = string.Equals(Arg(args, "--host"), "codex", StringComparison.OrdinalIgnoreCase);
+        bool hinted = ParseBounds(Arg(args, "--claude-bounds"), out var claudeBounds);
+        bool codex = string.Equals(Arg(args, "--host"), "codex", StringComparison.OrdinalIgnoreCase);
 
         // With --test or a codex host no Claude window is looked up, so no following happens.
-        IntPtr claude = (Test || host)
+        IntPtr claude = (Test || codex)
             ? IntPtr.Zero
-            : Native.FindClaudeWindow(provenScale ? (Native.RECT?)proven : null);
+            : Native.FindClaudeWindow(hinted ? (Native.RECT?)claudeBounds : null);
 
         // Why the account window sits where it does, so a field report shows what happened.
-        Log(host
+        Log(codex
             ? "host: codex, the toolbar holds this window"
             : claude != IntPtr.Zero
                 ? "host: following Claude's window"
-                : provenScale
+                : hinted
                     ? "host: no Claude window at the toolbar's bounds; staying on them"
                     : "host: no Claude window");
 
@@ -62,7 +62,7 @@ static class Program
         // there is one, else centred on the monitor. Following takes over as soon as Claude moves.
         Native.RECT start;
         if (claude != IntPtr.Zero) start = Native.VisibleBounds(claude);
-        else if (provenScale) start = proven;
+        else if (hinted) start = claudeBounds;
         else start = CenteredOnScreen();
 
         Application.Run(new AccountForm(page, claude, start));
@@ -106,14 +106,14 @@ static class Program
         if (string.IsNullOrEmpty(s)) return false;
         string[] parts = s.Split(',');
         if (parts.Length != 4) return false;
-        int l, t, rr, b;
-        if (!int.TryParse(parts[0].Trim(), out l) || !int.TryParse(parts[1].Trim(), out t) ||
-            !int.TryParse(parts[2].Trim(), out rr) || !int.TryParse(parts[3].Trim(), out b))
+        int left, top, right, bottom;
+        if (!int.TryParse(parts[0].Trim(), out left) || !int.TryParse(parts[1].Trim(), out top) ||
+            !int.TryParse(parts[2].Trim(), out right) || !int.TryParse(parts[3].Trim(), out bottom))
             return false;
         // Widths and heights of 200 or more pass; a reversed rectangle fails too since its width
         // is negative.
-        if (rr - l < 200 || b - t < 200) return false;
-        r.Left = l; r.Top = t; r.Right = rr; r.Bottom = b;
+        if (right - left < 200 || bottom - top < 200) return false;
+        r.Left = left; r.Top = top; r.Right = right; r.Bottom = bottom;
         return true;
     }
 
@@ -134,9 +134,7 @@ static class Program
 
 class AccountForm : Form
 {
-    public const int WM_APP_SHOW = 0x0001 + 0x8000;   // asks the window to show itself
-
-    const long WS_EX_TOPMOST = 0x8;
+    public const int WM_APP_SHOW = 0x8001;   // asks the window to show itself
 
     static readonly Color Bg = Color.FromArgb(0xF0, 0xF0, 0xF2);
 
@@ -522,7 +520,7 @@ p{line-height:1.5;margin:0 0 14px}.muted{color:#5f5f66;font-size:15px}a{color:#1
     {
         // Read before writing so the repeated calls from Follow and the show message don't reset
         // the owner every time.
-        if (claude != IntPtr.Zero && (IntPtr)Native.GetWindowLongPtr(Handle, Native.GWLP_HWNDPARENT) != claude)
+        if (claude != IntPtr.Zero && Native.GetWindowLongPtr(Handle, Native.GWLP_HWNDPARENT) != claude)
             Native.SetWindowLongPtr(Handle, Native.GWLP_HWNDPARENT, claude);
     }
 
@@ -577,7 +575,7 @@ p{line-height:1.5;margin:0 0 14px}.muted{color:#5f5f66;font-size:15px}a{color:#1
         if (above == IntPtr.Zero) return;                            // Claude is not stacked yet; next time
         // A topmost window is left alone; placing ours below it would not keep ours above Claude
         // in any useful way.
-        if ((((IntPtr)Native.GetWindowLongPtr(above, Native.GWL_EXSTYLE)).ToInt64() & WS_EX_TOPMOST) != 0) return;
+        if ((Native.GetWindowLongPtr(above, Native.GWL_EXSTYLE).ToInt64() & Native.WS_EX_TOPMOST) != 0) return;
 
         // Inserting after "above" puts this window directly beneath it, which is just above
         // Claude. NOOWNERZORDER keeps Claude itself from being moved.
