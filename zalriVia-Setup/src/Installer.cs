@@ -328,7 +328,7 @@ class Installer {
 	void Claude() {
 		if (!S.ClaudeInstalled) {
 			ui.State("claude", RowState.Working, "Downloading Claude.");
-			if (Sys.Sandbox) { Sys.Note("  sandbox: would download https://claude.ai/api/desktop/win32/x64/exe/latest/redirect and run it"); }
+			if (Sys.Sandbox) { Sys.Note("  sandbox: would download " + Config.ClaudeDownload + " and run it"); }
 			else {
 				string exe = Download(Config.ClaudeDownload, "Claude-Setup.exe", "Anthropic");
 				if (exe == null) { NeedsYou("claude", "Claude didn't download. GO! opens Claude's download page.", "https://claude.ai/download"); return; }
@@ -378,7 +378,7 @@ class Installer {
         Sys.Note("codex version: " + version);
         S.CodexVersion = version.Length > 40 ? version.Substring(0, 40) : version;
         Record.Add(new Dictionary<string, object> { { "type", "codex" }, { "version", version } });
-        string extra = version == Config.CodexTested ? "" : " Its Codex is " + version + ", not the 0.164.0-alpha.11.1 zalriVia was tested with.";
+        string extra = version == Config.CodexTested ? "" : " Its Codex is " + version + ", not the " + Config.CodexTested + " zalriVia was tested with.";
         // The sandbox test runs a harmless command through Codex. A failure here does not stop the
         // run; the row is only marked as needing the person.
         code = PretendMissing.Contains("codexsandbox") ? 1 : RunQuiet(exe, "sandbox powershell.exe -NoProfile -Command Get-Date", 30, out said);
@@ -465,7 +465,7 @@ class Installer {
         if (!S.PythonOk) {
             ui.State("tools", RowState.Working, "Installing Python, a free helper some zalriVia tools use.");
             if (Sys.Sandbox) {
-                Sys.Note("  sandbox: would download https://www.python.org/ftp/python/3.13.12/python-3.13.12-amd64.exe and run it with /quiet InstallAllUsers=0 PrependPath=1 Include_launcher=1 InstallLauncherAllUsers=0 Include_test=0 Shortcuts=0");
+                Sys.Note("  sandbox: would download " + Config.PythonDownload + " and run it with " + Config.PythonArgs);
             } else {
                 string exe = Download(Config.PythonDownload, "python-setup.exe", "Python Software Foundation");
                 // The setup is per user (InstallAllUsers=0), which puts the launcher under
@@ -480,7 +480,7 @@ class Installer {
 		if (!S.WebView2Ok) {
 			ui.State("tools", RowState.Working, "Installing a Microsoft part that zalriVia's screens use.");
             if (Sys.Sandbox) {
-                Sys.Note("  sandbox: would download https://go.microsoft.com/fwlink/p/?LinkId=2124703 and run it with /silent /install");
+                Sys.Note("  sandbox: would download " + Config.WebView2Download + " and run it with /silent /install");
             } else {
                 string exe = Download(Config.WebView2Download, "MicrosoftEdgeWebview2Setup.exe", "Microsoft Corporation");
                 int code = exe == null ? -1 : RunAndWait(exe, "/silent /install", 10);
